@@ -1,0 +1,14 @@
+using BelvoTo.ContentSystem;
+using BelvoTo.Utilities;
+
+namespace BelvoTo.Pelberia.Shared
+{
+	public class IotWristButtonSetup : WristButtonSetup
+	{
+		public override void Setup()
+		{
+			// Hidden unless every link in the chain exists and iotEnabled is true.
+			gameObject.SetActive(MonoSingleton<ContentSpaceManager>.Instance?.ContentSystemManager?.AppSettings?.iotEnabled == true);
+		}
+	}
+}
