@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Runtime.InteropServices;
+using BelvoTo.DrawingSynchronization;
+using BelvoTo.Pelberia.Shared.Tools;
+using Pelberia;
+using Pelberia.Common.Multiplayer;
+using Pelberia.TestRunner;
+using UnityEngine;
+
+/// <summary>
+/// Plays Unity's part for one job: builds the objects a scene would hold (the app start on the root,
+/// the job's components with their fields), runs the frame loop and prints what the job produced.
+/// </summary>
+static class Program {
+    const string Usage = @"usage: dotnet run --project example -- <job> [args]
+  activate-after-seconds <seconds> [disable-at]   swap two objects for a while
+  billboard <X|Y|Z|Free> <camera x,y,z> [parent euler x,y,z] [target x,y,z]
+  copy-activation <copies>                        enable the copies, then disable them one by one
+  window-size <width> <height>                    WindowSizeManager.ForceToSize
+  face-camera <camera x,y,z> [snap|free] [parent euler x,y,z]
+  spawn-points <child name>...                    RoomSpawnPoints.AttemptMigration, e.g. ""Spawn Point""
+  drawing-indicator <start x,y,z> <end x,y,z> [r,g,b,a] [tracing]";
+
+    static int Main(string[] args) {
+        if (args.Length == 0) {
+            Console.WriteLine(Usage);
+            return 2;
+        }
+        new GameObject("App").AddComponent<PelberiaAppStart>();
+        var rest = args.Skip(1).ToArray();
+        switch (args[0]) {
+            case "activate-after-seconds": ActivateAfterSeconds(rest); break;
+            case "billboard": Billboard(rest); break;
+            case "copy-activation": CopyActivation(rest); break;
+            case "window-size": WindowSize(rest); break;
+            case "face-camera": FaceCamera(rest); break;
+            case "spawn-points": SpawnPoints(rest); break;
+            case "drawing-indicator": DrawingIndicator(rest); break;
+            default:
+                Console.WriteLine(Usage);
+                return 2;
+        }
+        return 0;
+    }
+
+    static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+    static Vector3 V(string s) {
+        var p = s.Split(',').Select(F).ToArray();
+        return new Vector3(p[0], p[1], p[2]);
+    }
+
+    static Transform MainCamera(Vector3 position) {
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+        camera.AddComponent<Camera>();
+        camera.transform.position = position;
+        return camera.transform;
+    }
+
+    static string OnOff(GameObject go) => go.activeSelf ? "on" : "off";
+
+    static void ActivateAfterSeconds(string[] args) {
+        float seconds = F(args[0]);
+        float disableAt = args.Length > 1 ? F(args[1]) : float.MaxValue;
+        var splash = new GameObject("Splash");
+        var content = new GameObject("Content");
+        var swapper = UnityHost.LoadComponent<ActivateAfterSeconds>("Swapper", null,
+            ("_seconds", seconds),
+            ("_objectsToActivate", new List<GameObject> { content }),
+            ("_objectsToDeactivate", new List<GameObject> { splash }));
+        string last = null;
+        void Print(string what) {
+            string now = $"Splash={OnOff(splash)} Content={OnOff(content)}";
+            if (now != last) {
+                Console.WriteLine($"t={Time.time:F2} {what}: {now}");
+                last = now;
+            }
+        }
+        Print("enabled");
+        while (Time.time < seconds + 1 && Time.time < disableAt) {
+            UnityHost.Frame();
+            Print("frame");
+        }
+        swapper.gameObject.SetActive(false);
+        Console.WriteLine($"t={Time.time:F2} disabled: Splash={OnOff(splash)} Content={OnOff(content)}");
+    }
+
+    static Transform Parent(string euler) {
+        var parent = new GameObject("Parent").transform;
+        parent.rotation = Quaternion.Euler(euler == null ? Vector3.zero : V(euler));
+        return parent;
+    }
+
+    static void PrintPose(Transform t, Vector3 target) {
+        Console.WriteLine($"rotation {t.rotation.eulerAngles}");
+        Console.WriteLine($"forward {t.forward}, up {t.up}, to target {(target - t.position).normalized}");
+    }
+
+    static void Billboard(string[] args) {
+        var camera = MainCamera(V(args[1]));
+        var parent = Parent(args.Length > 2 ? args[2] : null);
+        Transform target = args.Length > 3 ? new GameObject("Target").transform : null;
+        if (target != null) {
+            target.position = V(args[3]);
+        }
+        var billboard = UnityHost.LoadComponent<BillboardLocal>("Label", parent,
+            ("pivotAxis", Enum.Parse<BillboardLocal.PivotAxis>(args[0])), ("targetTransform", target));
+        UnityHost.Frame();
+        PrintPose(billboard.transform, billboard.TargetTransform.position);
+    }
+
+    static void CopyActivation(string[] args) {
+        var other = new GameObject("Other");
+        other.SetActive(false);
+        var copies = new List<GameObject>();
+        for (int i = 1; i <= int.Parse(args[0]); i++) {
+            copies.Add(UnityHost.LoadComponent<CopyActivationToOther>("Copy " + i, null, ("_other", other)).gameObject);
+            Console.WriteLine($"Copy {i} enabled: Other={OnOff(other)}");
+        }
+        foreach (var copy in copies) {
+            copy.SetActive(false);
+            Console.WriteLine($"{copy.name} disabled: Other={OnOff(other)}");
+        }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct Rect32 {
+        public int Left, Top, Right, Bottom;
+    }
+
+    [DllImport("user32.dll")]
+    static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+
+    [DllImport("user32.dll")]
+    static extern bool GetWindowRect(IntPtr hWnd, out Rect32 rect);
+
+    [DllImport("user32.dll")]
+    static extern IntPtr GetActiveWindow();
+
+    static void PrintWindow(string when) {
+        var window = GetActiveWindow();
+        GetWindowRect(window, out var rect);
+        Console.WriteLine($"{when}: window style 0x{GetWindowLong(window, -16):X8}, size {rect.Right - rect.Left}x{rect.Bottom - rect.Top}");
+    }
+
+    static void WindowSize(string[] args) {
+        var manager = new GameObject("Window").AddComponent<WindowSizeManager>();
+        PrintWindow("before");
+        manager.ForceToSize(int.Parse(args[0]), int.Parse(args[1]), () => Console.WriteLine("onDone called"));
+        PrintWindow("after");
+        Console.WriteLine($"screen {Screen.width}x{Screen.height} {Screen.fullScreenMode}");
+    }
+
+    static void FaceCamera(string[] args) {
+        var camera = MainCamera(V(args[0]));
+        var parent = Parent(args.Length > 2 ? args[2] : null);
+        var label = UnityHost.LoadComponent<FaceCameraAroundParentY>("Label", parent,
+            ("_snapToNearest90Degrees", args.Length > 1 && args[1] == "snap"));
+        UnityHost.Frame();
+        PrintPose(label.transform, camera.position);
+    }
+
+    static void SpawnPoints(string[] args) {
+        var points = UnityHost.LoadComponent<RoomSpawnPoints>(RoomSpawnPoints.SpawnpointParentNaming, null);
+        for (int i = 0; i < args.Length; i++) {
+            var child = new GameObject(args[i]).transform;
+            child.SetParent(points.transform, false);
+            child.localPosition = new Vector3(i, 0, 0);
+        }
+        points.AttemptMigration();
+        Console.WriteLine($"valid {points.Validate()}, look at {points.SpawnLookAtPoint}");
+        foreach (var point in points.SpawnPoints) {
+            Console.WriteLine($"spawn point {point.name} at {point.position}");
+        }
+    }
+
+    static Material LineMaterial(string name, float alpha) {
+        var material = new Material(Shader.Find("Universal Render Pipeline/Unlit")) { name = name, renderQueue = 3000 };
+        material.SetColor("_BaseColor", new Color(1, 1, 1, alpha));
+        return material;
+    }
+
+    static void DrawingIndicator(string[] args) {
+        var tip = new GameObject("Pen Tip").transform;
+        var controller = new GameObject("Controller").transform;
+        tip.position = V(args[0]);
+        controller.position = V(args[1]);
+        var indicator = tip.gameObject.AddComponent<PelberiaDrawingIndicator>();
+        var outer = LineMaterial("Outer", 0.4f);
+        indicator.Init(tip, controller, LineMaterial("Inner", 1f), outer, 0.005f);
+        UnityHost.Frame();
+        var line = GameObject.Find("PelberiaDrawingIndicator");
+        var lineMaterial = line.GetComponent<Renderer>().material;
+        Console.WriteLine($"line at {line.transform.position}, along {line.transform.up}, scale {line.transform.localScale.ToString("F3")}");
+        Console.WriteLine($"inner scale {line.transform.Cast<Transform>().Single().localScale.ToString("F3")}, render queue {lineMaterial.renderQueue} (source {outer.renderQueue})");
+        if (args.Length > 2) {
+            var c = args[2].Split(',').Select(F).ToArray();
+            indicator.SetColor(new Color(c[0], c[1], c[2], c[3]));
+            indicator.SetTracing(args.Length > 3 && args[3] == "tracing");
+            Console.WriteLine($"line colour {lineMaterial.GetColor("_BaseColor")}");
+        }
+        UnityEngine.Object.Destroy(indicator);
+        UnityHost.Frame();
+        Console.WriteLine($"after destroy: line removed {line == null}, material removed {lineMaterial == null}");
+    }
+}

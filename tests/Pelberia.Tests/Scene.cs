@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+// The engine stand-in holds one scene for the process, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Pelberia.Tests {
+    /// <summary>A fresh scene for each test, with the console captured.</summary>
+    public abstract class Scene : IDisposable {
+        readonly TextWriter _console = Console.Out;
+        protected readonly StringWriter Log = new StringWriter();
+
+        protected Scene() {
+            UnityHost.Reset();
+            Console.SetOut(Log);
+        }
+
+        public void Dispose() => Console.SetOut(_console);
+
+        protected static Transform MainCamera(Vector3 position) {
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            camera.AddComponent<Camera>();
+            camera.transform.position = position;
+            return camera.transform;
+        }
+
+        protected static void Near(Vector3 expected, Vector3 actual) =>
+            Assert.True((expected - actual).magnitude < 1e-4f, $"expected {expected.ToString("F4")}, got {actual.ToString("F4")}");
+    }
+}
