@@ -70,7 +70,6 @@ namespace UnityEngine {
     public static class Time {
         public static float time => (float)timeAsDouble;
         public static double timeAsDouble { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 }

@@ -16,8 +16,6 @@ namespace UnityEngine {
         /// <summary>The activeInHierarchy that the components were last told of.</summary>
         internal bool _activeSent = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) {
             this.name = name;
             transform = new Transform { gameObject = this };
@@ -26,7 +24,6 @@ namespace UnityEngine {
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);

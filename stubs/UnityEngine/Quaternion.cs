@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.Quaternion: rotations with Unity's conventions (Euler order Z, X, Y;
 // LookRotation with Z forward and Y up).
 using System;
-using System.Globalization;
 
 namespace UnityEngine {
     public struct Quaternion {
@@ -86,8 +85,6 @@ namespace UnityEngine {
             return d < 0f ? d + 360f : Math.Abs(d);
         }
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
         /// <summary>Z along forward and Y as near to up as possible. A zero forward logs and gives identity,
         /// as in Unity; an up parallel to forward falls back to the shortest turn from Z.</summary>
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards) {
@@ -128,8 +125,5 @@ namespace UnityEngine {
             }
             return Normalize(q);
         }
-
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 }

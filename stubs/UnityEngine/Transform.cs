@@ -33,7 +33,6 @@ namespace UnityEngine {
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
 
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 point) => position + TransformVector(point);
