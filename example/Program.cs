@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
+using Backend;
 using BelvoTo.DrawingSynchronization;
 using BelvoTo.Pelberia.Shared.Tools;
 using Pelberia;
@@ -14,7 +15,7 @@ using UnityEngine;
 /// Plays Unity's part for one job: builds the objects a scene would hold (the app start on the root,
 /// the job's components with their fields), runs the frame loop and prints what the job produced.
 /// </summary>
-static class Program {
+static partial class Program {
     const string Usage = @"usage: dotnet run --project example -- <job> [args]
   activate-after-seconds <seconds> [disable-at]   swap two objects for a while
   billboard <X|Y|Z|Free> <camera x,y,z> [parent euler x,y,z] [target x,y,z]
@@ -22,14 +23,24 @@ static class Program {
   window-size <width> <height>                    WindowSizeManager.ForceToSize
   face-camera <camera x,y,z> [snap|free] [parent euler x,y,z]
   spawn-points <child name>...                    RoomSpawnPoints.AttemptMigration, e.g. ""Spawn Point""
-  drawing-indicator <start x,y,z> <end x,y,z> [r,g,b,a] [tracing]";
+  drawing-indicator <start x,y,z> <end x,y,z> [r,g,b,a] [tracing]
+  wrist-buttons <step>...                         equipment, IoT and LMS buttons through sign-in, settings and spaces
+  wrist-menu <step>...                            WristMenuFunctions: clicks, microphone, camera, spaces, procedures
+  tooltip <text> <step>...                        hover a tooltip trigger: enter, wait, set, exit, disable
+  tooltip-box <text> <trigger x,y> [pivot x,y] [nowrap] [canvas w,h]
+  hints <camera x,y,z> <look at x,y,z> [hide]     a controller hint label fading with the view angle
+  iot-cell <reading>... [ios] [click] [hide]      an IoT dashboard cell refreshing every second
+  tips <data folder> [platform] [activations]     tips and tricks from the backend stand-in";
 
     static int Main(string[] args) {
         if (args.Length == 0) {
             Console.WriteLine(Usage);
             return 2;
         }
-        new GameObject("App").AddComponent<PelberiaAppStart>();
+        // The tips job reads the backend stand-in, serving the data folder given.
+        using var backend = args[0] == "tips" && args.Length > 1 ? new BackendServer(args[1]) : null;
+        UnityHost.LoadComponent<PelberiaAppStart>("App", null,
+            backend == null ? new (string, object)[0] : new[] { ("_backendAddress", (object)backend.Address) });
         var rest = args.Skip(1).ToArray();
         switch (args[0]) {
             case "activate-after-seconds": ActivateAfterSeconds(rest); break;
@@ -39,6 +50,13 @@ static class Program {
             case "face-camera": FaceCamera(rest); break;
             case "spawn-points": SpawnPoints(rest); break;
             case "drawing-indicator": DrawingIndicator(rest); break;
+            case "wrist-buttons": WristButtons(rest); break;
+            case "wrist-menu": WristMenu(rest); break;
+            case "tooltip": Tooltip(rest); break;
+            case "tooltip-box": TooltipBox(rest); break;
+            case "hints": Hints(rest); break;
+            case "iot-cell": IotCell(rest); break;
+            case "tips": Tips(rest); break;
             default:
                 Console.WriteLine(Usage);
                 return 2;

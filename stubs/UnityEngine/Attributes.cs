@@ -16,6 +16,19 @@ namespace UnityEngine {
         public TooltipAttribute(string tooltip) { }
     }
 
+    [AttributeUsage(AttributeTargets.Field)]
+    public class TextAreaAttribute : Attribute { }
+
+    /// <summary>GameObject.AddComponent adds the required type first when the object lacks it.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute {
+        internal readonly Type _type;
+
+        public RequireComponent(Type requiredComponent) {
+            _type = requiredComponent;
+        }
+    }
+
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class AddComponentMenu : Attribute {
         public AddComponentMenu(string menuName) { }

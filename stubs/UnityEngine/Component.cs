@@ -14,6 +14,9 @@ namespace UnityEngine {
         }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         internal override void DestroyNow() {
             gameObject._components.Remove(this);
@@ -55,6 +58,9 @@ namespace UnityEngine {
                 routine.Done = true;
             }
         }
+
+        /// <summary>Stops the coroutine that StartCoroutine began with this routine.</summary>
+        public void StopCoroutine(IEnumerator routine) => UnityHost.StopCoroutine(this, routine);
 
         internal override void DestroyNow() {
             if (gameObject._activeSent && enabled) {

@@ -24,10 +24,12 @@ namespace UnityEngine {
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) {
             Owner = owner;
+            Routine = routine;
             _routines.Push(routine);
         }
 
         internal MonoBehaviour Owner { get; }
+        internal IEnumerator Routine { get; }
         internal bool Done { get; set; }
 
         internal bool Ready => !Done && Time.frameCount > _yieldFrame && (_waitingFor switch {
@@ -71,5 +73,6 @@ namespace UnityEngine {
         public static float time => (float)timeAsDouble;
         public static double timeAsDouble { get; internal set; }
         public static int frameCount { get; internal set; }
+        public static float deltaTime { get; internal set; }
     }
 }

@@ -16,14 +16,18 @@ namespace UnityEngine {
         /// <summary>The activeInHierarchy that the components were last told of.</summary>
         internal bool _activeSent = true;
 
-        public GameObject(string name) {
+        public GameObject(string name, params Type[] components) {
             this.name = name;
             transform = new Transform { gameObject = this };
             _components.Add(transform);
             UnityHost.Register(this);
+            foreach (var type in components) {
+                AddComponent(type);
+            }
         }
 
-        public Transform transform { get; }
+        /// <summary>A RectTransform once the object has one.</summary>
+        public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -38,19 +42,75 @@ namespace UnityEngine {
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        /// <summary>On an active object, a MonoBehaviour gets Awake and OnEnable at once.</summary>
+        /// <summary>Adds first each [RequireComponent] type the object lacks. On an active object, a
+        /// MonoBehaviour gets Awake and OnEnable at once. A RectTransform takes the Transform's place.</summary>
         public Component AddComponent(Type componentType) {
+            foreach (RequireComponent require in componentType.GetCustomAttributes(typeof(RequireComponent), true)) {
+                if (!_components.Any(require._type.IsInstanceOfType)) {
+                    AddComponent(require._type);
+                }
+            }
+            if (componentType == typeof(RectTransform)) {
+                return MakeRectTransform();
+            }
             var component = (Component)Activator.CreateInstance(componentType, true);
+            Attach(component);
+            return component;
+        }
+
+        internal void Attach(Component component) {
             component.gameObject = this;
             _components.Add(component);
             if (component is MonoBehaviour behaviour) {
                 UnityHost.Attach(behaviour);
             }
-            return component;
+        }
+
+        internal RectTransform MakeRectTransform() {
+            if (transform is RectTransform existing) {
+                return existing;
+            }
+            var rect = new RectTransform { gameObject = this };
+            transform.ReplaceWith(rect);
+            transform._destroyed = true;
+            _components[_components.IndexOf(transform)] = rect;
+            transform = rect;
+            return rect;
         }
 
         /// <summary>T may be a base class or an interface.</summary>
         public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
+
+        /// <summary>This object first, then its parents; inactive objects are skipped.</summary>
+        public T GetComponentInParent<T>() {
+            for (var t = transform; t != null; t = t.parent) {
+                var component = t.gameObject.activeInHierarchy ? t.gameObject.GetComponent<T>() : default;
+                if (component != null) {
+                    return component;
+                }
+            }
+            return default;
+        }
+
+        /// <summary>This object first, then its children depth first.</summary>
+        public T GetComponentInChildren<T>(bool includeInactive = false) => ComponentsInChildren<T>(includeInactive).FirstOrDefault();
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => ComponentsInChildren<T>(includeInactive).ToArray();
+
+        IEnumerable<T> ComponentsInChildren<T>(bool includeInactive) =>
+            SelfAndDescendants(includeInactive).SelectMany(go => go._components.OfType<T>());
+
+        IEnumerable<GameObject> SelfAndDescendants(bool includeInactive) {
+            if (!includeInactive && !activeInHierarchy) {
+                yield break;
+            }
+            yield return this;
+            foreach (Transform child in transform) {
+                foreach (var go in child.gameObject.SelfAndDescendants(includeInactive)) {
+                    yield return go;
+                }
+            }
+        }
 
         /// <summary>The first active object of that name; null when none.</summary>
         public static GameObject Find(string name) => UnityHost.FindObject(name);

@@ -18,6 +18,17 @@ namespace UnityEngine {
             }
         }
 
+        /// <summary>Clones the original's object with its children (see Cloner); the clone stays where the
+        /// original is in the world.</summary>
+        public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, true);
+
+        /// <summary>The clone's behaviours get Awake and OnEnable before this returns when parent is active.</summary>
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
+            Cloner.Clone(original, parent, worldPositionStays);
+
+        /// <summary>The first of type T on an active object; null when none.</summary>
+        public static T FindObjectOfType<T>() where T : Object => UnityHost.FindObjectOfType<T>();
+
         /// <summary>Carries out a Destroy: subclasses send their messages and detach first.</summary>
         internal virtual void DestroyNow() {
             _destroyed = true;

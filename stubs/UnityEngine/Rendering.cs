@@ -1,5 +1,7 @@
 // Stand-in for UnityEngine's rendering objects: materials keep their named colours and render
-// queue; renderers and colliders hold what the scene gives them. Nothing is drawn.
+// queue; renderers (a line's points and widths too) and colliders hold what the scene gives them.
+// Nothing is drawn.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine {
@@ -33,35 +35,85 @@ namespace UnityEngine {
         public void SetColor(string name, Color value) => _colors[name] = value;
     }
 
+    /// <summary>Materials by slot; material and sharedMaterial are slot 0.</summary>
     public class Renderer : Component {
-        Material _material;
-        bool _ownsMaterial;
+        Material[] _materials = { };
+        bool[] _owned = { };
 
-        /// <summary>The first read copies a shared material for this renderer alone, as in Unity.</summary>
+        /// <summary>The first read copies each shared material for this renderer alone, as in Unity.</summary>
+        public Material[] materials {
+            get {
+                for (int i = 0; i < _materials.Length; i++) {
+                    Own(i);
+                }
+                return (Material[])_materials.Clone();
+            }
+            set => Store(value, true);
+        }
+
+        public Material[] sharedMaterials {
+            get => (Material[])_materials.Clone();
+            set => Store(value, false);
+        }
+
         public Material material {
             get {
-                if (!_ownsMaterial && _material != null) {
-                    _material = new Material(_material) { name = _material.name + " (Instance)" };
-                    _ownsMaterial = true;
+                if (_materials.Length == 0) {
+                    return null;
                 }
-                return _material;
+                Own(0);
+                return _materials[0];
             }
-            set {
-                _material = value;
-                _ownsMaterial = true;
-            }
+            set => SetFirst(value, true);
         }
 
         public Material sharedMaterial {
-            get => _material;
-            set {
-                _material = value;
-                _ownsMaterial = false;
+            get => _materials.Length == 0 ? null : _materials[0];
+            set => SetFirst(value, false);
+        }
+
+        void Own(int slot) {
+            if (!_owned[slot] && _materials[slot] != null) {
+                _materials[slot] = new Material(_materials[slot]) { name = _materials[slot].name + " (Instance)" };
+                _owned[slot] = true;
+            }
+        }
+
+        void Store(Material[] value, bool owned) {
+            _materials = (Material[])value.Clone();
+            _owned = new bool[value.Length];
+            Array.Fill(_owned, owned);
+        }
+
+        void SetFirst(Material value, bool owned) {
+            if (_materials.Length == 0) {
+                Store(new[] { value }, owned);
+            }
+            else {
+                _materials[0] = value;
+                _owned[0] = owned;
             }
         }
     }
 
     public class MeshRenderer : Renderer { }
+
+    public class LineRenderer : Renderer {
+        Vector3[] _positions = new Vector3[2];
+
+        public int positionCount {
+            get => _positions.Length;
+            set => Array.Resize(ref _positions, value);
+        }
+
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public bool useWorldSpace { get; set; } = true;
+
+        public void SetPosition(int index, Vector3 position) => _positions[index] = position;
+
+        public Vector3 GetPosition(int index) => _positions[index];
+    }
 
     public class Collider : Component { }
 

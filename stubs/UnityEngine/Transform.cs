@@ -11,7 +11,7 @@ namespace UnityEngine {
         internal Transform() { }
 
         public Transform parent { get; private set; }
-        public Vector3 localPosition { get; set; }
+        public virtual Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Quaternion localRotation {
@@ -32,6 +32,7 @@ namespace UnityEngine {
         /// <summary>Approximate under rotated parents, as in Unity.</summary>
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
 
+        public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
 
@@ -64,6 +65,30 @@ namespace UnityEngine {
                 localScale = newParent == null ? scale : InverseScale(scale, newParent.lossyScale);
             }
             UnityHost.RefreshActive(this);
+        }
+
+        public int childCount => _children.Count;
+
+        public Transform GetChild(int index) => _children[index];
+
+        /// <summary>A root's index is among the scene's roots.</summary>
+        public int GetSiblingIndex() => parent != null ? parent._children.IndexOf(this) : UnityHost.Roots().IndexOf(gameObject);
+
+        /// <summary>Puts replacement in this transform's place: same parent, sibling index, children and local pose.</summary>
+        internal void ReplaceWith(Transform replacement) {
+            replacement.parent = parent;
+            if (parent != null) {
+                parent._children[parent._children.IndexOf(this)] = replacement;
+            }
+            foreach (var child in _children) {
+                child.parent = replacement;
+            }
+            replacement._children.AddRange(_children);
+            _children.Clear();
+            parent = null;
+            replacement.localPosition = localPosition;
+            replacement.localRotation = localRotation;
+            replacement.localScale = localScale;
         }
 
         static Vector3 InverseScale(Vector3 a, Vector3 b) => new Vector3(a.x / b.x, a.y / b.y, a.z / b.z);

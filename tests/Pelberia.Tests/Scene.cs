@@ -19,6 +19,10 @@ namespace Pelberia.Tests {
 
         public void Dispose() => Console.SetOut(_console);
 
+        /// <summary>The program's start on the scene's root, as the example puts it there.</summary>
+        protected static PelberiaAppStart StartApp(params (string field, object value)[] fields) =>
+            UnityHost.LoadComponent<PelberiaAppStart>("App", null, fields);
+
         protected static Transform MainCamera(Vector3 position) {
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();

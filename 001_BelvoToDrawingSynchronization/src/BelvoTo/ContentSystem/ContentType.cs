@@ -1,0 +1,9 @@
+namespace BelvoTo.ContentSystem
+{
+    public enum ContentType
+    {
+        SelectCashed,
+        IoT,
+        BuildingLink
+    }
+}

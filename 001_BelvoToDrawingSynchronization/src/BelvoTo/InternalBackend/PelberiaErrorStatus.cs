@@ -1,0 +1,8 @@
+namespace BelvoTo.InternalBackend
+{
+    public enum PelberiaErrorStatus
+    {
+        Connection_Error,
+        Invalid_Response
+    }
+}

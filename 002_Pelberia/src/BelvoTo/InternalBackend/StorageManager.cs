@@ -1,0 +1,55 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using BelvoTo.UnityUtil;
+
+namespace BelvoTo.InternalBackend
+{
+    /// <summary>
+    /// Fetches the program's documents from the backend over HTTP. The callbacks run on the main
+    /// thread, where the request was made.
+    /// </summary>
+    public class StorageManager
+    {
+        static readonly HttpClient _client = new HttpClient();
+        readonly Uri _backendAddress;
+
+        public StorageManager(string backendAddress)
+        {
+            _backendAddress = new Uri(backendAddress);
+        }
+
+        /// <param name="offline">Asks for the tips of the offline flow.</param>
+        public void GetAllTips(bool offline, Action<Tips> onOk, Action<PelberiaHttpError> onError)
+        {
+            Get("tips?offline=" + (offline ? "true" : "false"),
+                bytes => onOk(JsonHelper.FromJson<Tips>(Encoding.UTF8.GetString(bytes))), onError);
+        }
+
+        public void GetTipsImage(string path, Action<byte[]> onOk, Action<PelberiaHttpError> onError)
+        {
+            Get(path, onOk, onError);
+        }
+
+        async void Get(string path, Action<byte[]> onOk, Action<PelberiaHttpError> onError)
+        {
+            byte[] bytes;
+            try
+            {
+                using var response = await _client.GetAsync(new Uri(_backendAddress, path));
+                if (!response.IsSuccessStatusCode)
+                {
+                    onError(new PelberiaHttpError(PelberiaErrorStatus.Invalid_Response, (int)response.StatusCode + " for " + path));
+                    return;
+                }
+                bytes = await response.Content.ReadAsByteArrayAsync();
+            }
+            catch (HttpRequestException e)
+            {
+                onError(new PelberiaHttpError(PelberiaErrorStatus.Connection_Error, e.Message));
+                return;
+            }
+            onOk(bytes);
+        }
+    }
+}

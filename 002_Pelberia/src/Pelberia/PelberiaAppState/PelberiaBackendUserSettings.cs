@@ -1,0 +1,11 @@
+using Pelberia.StateManager;
+
+namespace Pelberia.PelberiaAppState
+{
+    /// <summary>
+    /// The user's settings kept by the backend.
+    /// </summary>
+    public class PelberiaBackendUserSettings : StateHolder<PelberiaBackendUserSettings>
+    {
+    }
+}

@@ -1,0 +1,31 @@
+using Pelberia.StateManager;
+
+namespace Pelberia.PelberiaAppState
+{
+    /// <summary>
+    /// The platform the program runs on. The type names are the platform names the backend uses.
+    /// </summary>
+    public class PlatformState : StateHolder<PlatformState>
+    {
+        public enum Type
+        {
+            Unknown,
+            VrTrainerClient,
+            StandaloneVR,
+            StandaloneWindows
+        }
+
+        public enum SubState
+        {
+            Unknown,
+            Lobby
+        }
+
+        public StateField<Type> PlatformType = new StateField<Type>(Type.Unknown);
+        public StateField<SubState> PlatformSubState = new StateField<SubState>(SubState.Unknown);
+        public StateField<bool> IsVR = new StateField<bool>();
+        public StateField<bool> IsIOS = new StateField<bool>();
+        public StateField<bool> IsVisionOS = new StateField<bool>();
+        public StateField<bool> IsARSupported = new StateField<bool>();
+    }
+}

@@ -1,0 +1,9 @@
+namespace BelvoTo.ContentSystem
+{
+    public enum MeasurementAxisLock
+    {
+        Vertical,
+        Horizontal,
+        Freeform
+    }
+}

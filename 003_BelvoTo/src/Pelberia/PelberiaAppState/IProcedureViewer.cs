@@ -1,0 +1,7 @@
+namespace Pelberia.PelberiaAppState
+{
+    public interface IProcedureViewer
+    {
+        ProcedureRuntimeState GetRuntimeState();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Pelberia.PelberiaAppState
+{
+    public enum ProcedurePlayerMode
+    {
+        Editor,
+        Player
+    }
+}
