@@ -24,12 +24,15 @@ static partial class Program {
   face-camera <camera x,y,z> [snap|free] [parent euler x,y,z]
   spawn-points <child name>...                    RoomSpawnPoints.AttemptMigration, e.g. ""Spawn Point""
   drawing-indicator <start x,y,z> <end x,y,z> [r,g,b,a] [tracing]
-  wrist-buttons <step>...                         equipment, IoT and LMS buttons through sign-in, settings and spaces
-  wrist-menu <step>...                            WristMenuFunctions: clicks, microphone, camera, spaces, procedures
-  tooltip <text> <step>...                        hover a tooltip trigger: enter, wait, set, exit, disable
-  tooltip-box <text> <trigger x,y> [pivot x,y] [nowrap] [canvas w,h]
-  hints <camera x,y,z> <look at x,y,z> [hide]     a controller hint label fading with the view angle
-  iot-cell <reading>... [ios] [click] [hide]      an IoT dashboard cell refreshing every second
+  wrist-buttons <step>...                         equipment, IoT and LMS buttons; steps: <state field>=<value>,
+                                                  ""SetPermission <role>"", iotEnabled=true|false|none, ActivateContentSpace, ""SetActive false""
+  wrist-menu [vr] <step>...                       WristMenuFunctions; steps: ""<public method> [value|button]"", <field>=<value>
+                                                  (app states, space, procedure, video, interactable), ActivateContentSpace, ""SetActive false""
+  tooltip <text> [offline] <step>...              hover a tooltip trigger; steps: enter[=pointer] exit[=pointer] wait=<s> set=<text>
+                                                  alt=<text> disable immediate no-permission not-interactable disable-text=<text>
+  tooltip-box <text> <trigger x,y> [pivot=x,y] [nowrap] [canvas=w,h]
+  hints <camera x,y,z> <look at x,y,z|hide>...    a controller hint label fading with the view angle
+  iot-cell [ios] <reading|click|tooltip step>...  an IoT dashboard cell refreshing every second
   tips <data folder> [platform] [activations]     tips and tricks from the backend stand-in";
 
     static int Main(string[] args) {

@@ -181,6 +181,8 @@ namespace BelvoTo.Pelberia.Shared
 
         public void OnPointerExit(PointerEventData eventData)
         {
+            // The pointer that leaves is taken off the tooltip, not the one that entered last.
+            _currentPointerEventData = eventData;
             TryHideToolTip();
             // Cleared only after hiding, because TryHideToolTip needs the pointer id.
             _currentPointerEventData = null;
