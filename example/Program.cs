@@ -33,7 +33,9 @@ static partial class Program {
   tooltip-box <text> <trigger x,y> [pivot=x,y] [nowrap] [canvas=w,h]
   hints <camera x,y,z> <look at x,y,z|hide>...    a controller hint label fading with the view angle
   iot-cell [ios] <reading|click|tooltip step>...  an IoT dashboard cell refreshing every second
-  tips <data folder> [platform] [activations]     tips and tricks from the backend stand-in";
+  tips <data folder> [platform] [activations]     tips and tricks from the backend stand-in
+  test-runner record <file> <x,y|key>...          TestSequencePlayback records clicks and keys, saves them
+  test-runner play <file> [stop=<seconds>]        ... and plays them back against a lobby UI";
 
     static int Main(string[] args) {
         if (args.Length == 0) {
@@ -60,6 +62,7 @@ static partial class Program {
             case "hints": Hints(rest); break;
             case "iot-cell": IotCell(rest); break;
             case "tips": Tips(rest); break;
+            case "test-runner": TestRunner(rest); break;
             default:
                 Console.WriteLine(Usage);
                 return 2;

@@ -82,7 +82,7 @@ namespace UnityEngine {
             }
             for (var type = from.GetType(); Array.IndexOf(_engineBases, type) < 0; type = type.BaseType) {
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
-                    if (!typeof(Delegate).IsAssignableFrom(field.FieldType) && !typeof(UnityEvent).IsAssignableFrom(field.FieldType)) {
+                    if (!typeof(Delegate).IsAssignableFrom(field.FieldType) && !typeof(UnityEventBase).IsAssignableFrom(field.FieldType)) {
                         field.SetValue(to, Remap(field.GetValue(from), map));
                     }
                 }

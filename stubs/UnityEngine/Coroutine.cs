@@ -74,5 +74,8 @@ namespace UnityEngine {
         public static double timeAsDouble { get; internal set; }
         public static int frameCount { get; internal set; }
         public static float deltaTime { get; internal set; }
+
+        /// <summary>The simulated clock, as time.</summary>
+        public static float realtimeSinceStartup => time;
     }
 }

@@ -1,5 +1,9 @@
-// Stand-in for UnityEngine.EventSystems: the event system that is current, pointer event data and the
-// pointer handler interfaces. No pointer is raycast here; code or tests call the handlers.
+// Stand-in for UnityEngine.EventSystems: the event system that is current, pointer event data, the
+// pointer handlers and ExecuteEvents. No pointer device is read; code or tests raycast and send.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.UI;
+
 namespace UnityEngine.EventSystems {
     public interface IEventSystemHandler { }
 
@@ -9,6 +13,14 @@ namespace UnityEngine.EventSystems {
 
     public interface IPointerExitHandler : IEventSystemHandler {
         void OnPointerExit(PointerEventData eventData);
+    }
+
+    public interface IPointerClickHandler : IEventSystemHandler {
+        void OnPointerClick(PointerEventData eventData);
+    }
+
+    public struct RaycastResult {
+        public GameObject gameObject;
     }
 
     public class BaseEventData {
@@ -36,6 +48,31 @@ namespace UnityEngine.EventSystems {
             if (current == this) {
                 current = null;
             }
+        }
+
+        /// <summary>Each active, enabled raycastTarget Graphic under an enabled Canvas whose rect holds the
+        /// point (see RectTransformUtility), topmost (last in hierarchy order) first.</summary>
+        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) {
+            raycastResults.Clear();
+            raycastResults.AddRange(UnityHost.Roots().SelectMany(go => go.GetComponentsInChildren<Graphic>()).Reverse()
+                .Where(g => g.enabled && g.raycastTarget && g.GetComponentInParent<Canvas>() is Canvas canvas && canvas.enabled
+                    && RectTransformUtility.RectangleContainsScreenPoint((RectTransform)g.transform, eventData.position, null))
+                .Select(g => new RaycastResult { gameObject = g.gameObject }));
+        }
+    }
+
+    public static class ExecuteEvents {
+        public delegate void EventFunction<T>(T handler, BaseEventData eventData);
+
+        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, e) => h.OnPointerEnter((PointerEventData)e);
+        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, e) => h.OnPointerExit((PointerEventData)e);
+        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, e) => h.OnPointerClick((PointerEventData)e);
+
+        /// <summary>To each active and enabled T on target; true when there was one.</summary>
+        public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler {
+            var handlers = target._components.OfType<T>().Where(h => h is Behaviour b ? b.isActiveAndEnabled : target.activeInHierarchy).ToList();
+            handlers.ForEach(h => functor(h, eventData));
+            return handlers.Count > 0;
         }
     }
 }

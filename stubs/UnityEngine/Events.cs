@@ -1,10 +1,14 @@
-// Stand-in for UnityEngine.Events: a UnityEvent with the listeners the program adds at run time.
+// Stand-in for UnityEngine.Events: UnityEvents with the listeners the program adds at run time.
 using System.Collections.Generic;
 
 namespace UnityEngine.Events {
     public delegate void UnityAction();
 
-    public class UnityEvent {
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public abstract class UnityEventBase { }
+
+    public class UnityEvent : UnityEventBase {
         readonly List<UnityAction> _listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
@@ -15,6 +19,20 @@ namespace UnityEngine.Events {
         public void Invoke() {
             foreach (var listener in _listeners.ToArray()) {
                 listener();
+            }
+        }
+    }
+
+    public class UnityEvent<T0> : UnityEventBase {
+        readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
+
+        public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
+
+        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
+
+        public void Invoke(T0 arg0) {
+            foreach (var listener in _listeners.ToArray()) {
+                listener(arg0);
             }
         }
     }

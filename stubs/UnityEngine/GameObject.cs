@@ -29,6 +29,8 @@ namespace UnityEngine {
         /// <summary>A RectTransform once the object has one.</summary>
         public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
+        /// <summary>The object itself, as in Unity.</summary>
+        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Object: the base of engine objects. A destroyed object compares equal to
 // null, as in Unity; Destroy takes effect at the end of the frame.
+using System.Linq;
 using System.Threading;
 
 namespace UnityEngine {
@@ -27,7 +28,10 @@ namespace UnityEngine {
             Cloner.Clone(original, parent, worldPositionStays);
 
         /// <summary>The first of type T on an active object; null when none.</summary>
-        public static T FindObjectOfType<T>() where T : Object => UnityHost.FindObjectOfType<T>();
+        public static T FindObjectOfType<T>() where T : Object => UnityHost.FindObjectsOfType<T>().FirstOrDefault();
+
+        /// <summary>All of type T on active objects.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object => UnityHost.FindObjectsOfType<T>().ToArray();
 
         /// <summary>Carries out a Destroy: subclasses send their messages and detach first.</summary>
         internal virtual void DestroyNow() {

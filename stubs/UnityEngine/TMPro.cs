@@ -1,9 +1,11 @@
-// Stand-in for TextMesh Pro (namespace TMPro): text components, and a dropdown that opens and closes.
-// No font is here, so text is measured by a plain, deterministic rule (see TMP_Text.GetPreferredValues).
+// Stand-in for TextMesh Pro (namespace TMPro): text components, an input field, and a dropdown that
+// opens and closes. No font is here, so text is measured by a plain, deterministic rule (see
+// TMP_Text.GetPreferredValues).
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace TMPro {
@@ -69,6 +71,16 @@ namespace TMPro {
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    public class TMP_InputField : Selectable {
+        public string text { get; set; } = "";
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+
+        /// <summary>Does nothing: the text has no separate label to refresh.</summary>
+        public void ForceLabelUpdate() { }
+
+        public class OnChangeEvent : UnityEvent<string> { }
+    }
 
     public class TMP_Dropdown : Selectable {
         public bool IsExpanded { get; private set; }

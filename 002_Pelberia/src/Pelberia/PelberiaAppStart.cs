@@ -1,6 +1,11 @@
 using BelvoTo.ContentSystem;
 using BelvoTo.InternalBackend;
+using BelvoTo.Multiplayer;
+using BelvoTo.Multiplayer.PhotonImplementation;
 using BelvoTo.Pelberia.Shared.TipsAndTricks;
+using BelvoTo.Utilities;
+using Pelberia.Common.Multiplayer;
+using Pelberia.Modules.PopupSystem;
 using Pelberia.PelberiaAppState;
 using UnityEngine;
 
@@ -14,11 +19,14 @@ namespace Pelberia
     public class PelberiaAppStart : MonoBehaviour
     {
         [SerializeField] private string _backendAddress = "http://127.0.0.1:5080/";
+        [SerializeField] private string _version = "1.0.0";
 
         private void Awake()
         {
             new PlatformState().Publish();
-            new PelberiaUserState().Publish();
+            var userState = new PelberiaUserState();
+            userState.Publish();
+            new PelberiaBackendUserSettings().Publish();
             new ProcedureActiveState().Publish();
             new LiveProcedureState().Publish();
             new AnchorAlignmentState().Publish();
@@ -28,6 +36,26 @@ namespace Pelberia
             contentSpaceManager.ContentSystemManager = new ContentSystemManager();
             contentSpaceManager.StorageManager = new StorageManager(_backendAddress);
             _ = gameObject.AddComponent<TipsManager>().Init(contentSpaceManager.StorageManager);
+
+            ApplicationInformationUtility.Instance = new ApplicationInformationUtility(_version);
+            gameObject.AddComponent<PopupManager>();
+            var matchMaker = gameObject.AddComponent<PhotonMatchMaker>();
+            MatchMakerReference.Implementation = matchMaker;
+            // The user's network state follows the match maker's connection.
+            matchMaker.ConnectionStateChanged += (state, oldState) => userState.ConnectionState.Set(
+                state >= ConnectionState.Joining ? PelberiaUserState.NetworkState.Connected
+                : state == ConnectionState.Connecting ? PelberiaUserState.NetworkState.Connecting
+                : PelberiaUserState.NetworkState.Offline);
+            var multiplayerManager = gameObject.AddComponent<MultiplayerManager>();
+            var multiplayerStateManager = gameObject.AddComponent<MultiplayerStateManager>();
+            MultiplayerStateManager.MultiplayerManager = multiplayerManager;
+            gameObject.AddComponent<PelberiaMultiplayerManager>().Init(matchMaker, multiplayerStateManager, multiplayerManager);
+            gameObject.AddComponent<SharedSessionStateManager>();
+        }
+
+        private void OnApplicationQuit()
+        {
+            PlatformState.IsQuitting = true;
         }
     }
 }

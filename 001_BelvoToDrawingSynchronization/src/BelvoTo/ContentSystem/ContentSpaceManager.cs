@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using BelvoTo.InternalBackend;
 using BelvoTo.Utilities;
 
@@ -25,6 +27,32 @@ namespace BelvoTo.ContentSystem
         {
             CurrentContentSpace = contentSpace;
             OnContentSpaceActivatedEvent?.Invoke();
+        }
+
+        /// <summary>
+        /// Without onError, a failed listing gives onDone null.
+        /// </summary>
+        public void ListAllContentSpaces(Action<List<BackendFileInfo>> onDone, bool includeSharedWorkSpace = false, Action<string> onError = null)
+        {
+            StorageManager.ListContentSpaces(includeSharedWorkSpace, onDone, error =>
+            {
+                if (onError != null)
+                {
+                    onError(error.ToString());
+                }
+                else
+                {
+                    onDone(null);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Gives found the space of that id, or null when there is none.
+        /// </summary>
+        public void FindSpaceAndExecute(string id, bool includeSharedWorkSpace, Action<BackendFileInfo> found, Action<string> error)
+        {
+            ListAllContentSpaces(spaces => found(spaces.FirstOrDefault(space => space.id == id)), includeSharedWorkSpace, error);
         }
 
         public void SetUsingInches(bool usingInches)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using BelvoTo.UnityUtil;
@@ -24,6 +25,20 @@ namespace BelvoTo.InternalBackend
         {
             Get("tips?offline=" + (offline ? "true" : "false"),
                 bytes => onOk(JsonHelper.FromJson<Tips>(Encoding.UTF8.GetString(bytes))), onError);
+        }
+
+        /// <summary>
+        /// The backend the program's content lives in.
+        /// </summary>
+        public string GetBackendContainer()
+        {
+            return _backendAddress.Authority;
+        }
+
+        public void ListContentSpaces(bool includeSharedWorkSpace, Action<List<BackendFileInfo>> onOk, Action<PelberiaHttpError> onError)
+        {
+            Get("spaces?shared=" + (includeSharedWorkSpace ? "true" : "false"),
+                bytes => onOk(JsonHelper.FromJson<List<BackendFileInfo>>(Encoding.UTF8.GetString(bytes))), onError);
         }
 
         public void GetTipsImage(string path, Action<byte[]> onOk, Action<PelberiaHttpError> onError)

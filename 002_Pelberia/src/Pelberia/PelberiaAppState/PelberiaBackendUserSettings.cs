@@ -7,5 +7,6 @@ namespace Pelberia.PelberiaAppState
     /// </summary>
     public class PelberiaBackendUserSettings : StateHolder<PelberiaBackendUserSettings>
     {
+        public StateField<string> UserDisplayName = new StateField<string>();
     }
 }

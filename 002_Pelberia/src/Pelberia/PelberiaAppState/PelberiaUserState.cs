@@ -1,3 +1,4 @@
+using Modules.BackendConnection;
 using Pelberia.StateManager;
 
 namespace Pelberia.PelberiaAppState
@@ -14,7 +15,9 @@ namespace Pelberia.PelberiaAppState
         {
             None,
             ScreenShown,
-            LoggedIn
+            LoggedIn,
+            MainMenu,
+            Lobby
         }
 
         public enum FlowState
@@ -22,7 +25,30 @@ namespace Pelberia.PelberiaAppState
             None,
             OfflineFlow,
             OnlineFlow,
-            EduRoomFlow
+            EduRoomFlow,
+            Standard,
+            MainMenu,
+            InSession,
+            InSpace,
+            ARcademy
+        }
+
+        /// <summary>
+        /// In order: the network from off to connected.
+        /// </summary>
+        public enum NetworkState
+        {
+            Offline,
+            Connecting,
+            Connected
+        }
+
+        public enum PhotonConnectionState
+        {
+            Disconnected,
+            Connected,
+            ConnectingFailed,
+            Cached
         }
 
         /// <summary>
@@ -31,5 +57,12 @@ namespace Pelberia.PelberiaAppState
         public StateField<bool> OfflineMode = new StateField<bool>(true);
         public StateField<LoginState> UserLoginState = new StateField<LoginState>(LoginState.None);
         public StateField<FlowState> UserFlowState = new StateField<FlowState>(FlowState.None);
+        public StateField<NetworkState> ConnectionState = new StateField<NetworkState>(NetworkState.Offline);
+        public StateField<PhotonConnectionState> PhotonState = new StateField<PhotonConnectionState>(PhotonConnectionState.Disconnected);
+        /// <summary>
+        /// The backend's answer to the version check; null until it comes.
+        /// </summary>
+        public StateField<VersionResponse> VersionResponse = new StateField<VersionResponse>();
+        public bool InTrainingMode;
     }
 }

@@ -21,6 +21,11 @@ namespace Pelberia.PelberiaAppState
             Lobby
         }
 
+        /// <summary>
+        /// True once the application quits.
+        /// </summary>
+        public static bool IsQuitting;
+
         public StateField<Type> PlatformType = new StateField<Type>(Type.Unknown);
         public StateField<SubState> PlatformSubState = new StateField<SubState>(SubState.Unknown);
         public StateField<bool> IsVR = new StateField<bool>();

@@ -34,6 +34,14 @@ namespace Pelberia.StateManager
             }
         }
 
+        internal static void UnPublish<T>(T state) where T : StateHolder<T>
+        {
+            if (GetSingleton<T>() == state)
+            {
+                _singletons.Remove(typeof(T));
+            }
+        }
+
         public static T GetSingleton<T>(object owner = null) where T : StateHolder<T>
         {
             return _singletons.TryGetValue(typeof(T), out var state) ? (T)state : null;

@@ -10,5 +10,10 @@ namespace Pelberia.StateManager
         {
             PelberiaStateManager.Publish((T)this);
         }
+
+        public void UnPublish()
+        {
+            PelberiaStateManager.UnPublish((T)this);
+        }
     }
 }

@@ -1,0 +1,12 @@
+namespace Pelberia.Modules.PopupSystem
+{
+    public class PopupSettings
+    {
+        public string Message;
+        public PopupManager.MessageType MessageType;
+        /// <summary>
+        /// Seconds a fading popup stays.
+        /// </summary>
+        public float ActiveTime = 3f;
+    }
+}

@@ -1,0 +1,10 @@
+namespace BelvoTo.Multiplayer
+{
+    public enum ClientState
+    {
+        Disconnected,
+        ConnectedToMaster,
+        Joining,
+        Joined
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using BelvoTo.ContentSystem.PermissionSystem;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using Photon.Realtime;
+
+namespace Pelberia.Common.Multiplayer
+{
+    /// <summary>
+    /// The session's players. On joining, the local user's permission becomes a player property, so
+    /// the others see the local role.
+    /// </summary>
+    public class MultiplayerManager : MonoBehaviourPunCallbacks
+    {
+        public enum UserDataKey
+        {
+            UserPermission
+        }
+
+        public enum SessionDataKey
+        {
+            XrContainer = 5
+        }
+
+        public event Action PlayerPropsChanged;
+        public event Action<string, string> UserLeftSession;
+
+        public static string GetUserMetaDataKey(UserDataKey key) => ((int)key).ToString("D");
+
+        public bool IsHost() => PhotonNetwork.IsMasterClient;
+
+        public bool InSession() => PhotonNetwork.InRoom;
+
+        public override void OnJoinedRoom()
+        {
+            PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable
+            {
+                { GetUserMetaDataKey(UserDataKey.UserPermission), (int)PermissionManager.Permission }
+            });
+        }
+
+        public override void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) => PlayerPropsChanged?.Invoke();
+
+        public override void OnPlayerLeftRoom(Player otherPlayer) => UserLeftSession?.Invoke(otherPlayer.UserId, otherPlayer.NickName);
+    }
+}

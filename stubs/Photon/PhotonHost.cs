@@ -1,0 +1,54 @@
+// The Photon stand-in's own host API, no part of Photon: the example and the tests make the cloud
+// unreachable, open rooms that others occupy, and add, remove and speak for the other players. The
+// local client hears of what they do on the next frame.
+using System;
+using ExitGames.Client.Photon;
+using Photon.Realtime;
+
+namespace Photon.Pun {
+    public static class PhotonHost {
+        /// <summary>False: ConnectUsingSettings ends in OnDisconnected(ExceptionOnConnect).</summary>
+        public static bool Reachable { get; set; } = true;
+
+        /// <summary>A room of the cloud that these players occupy, the first as master; maxPlayers 0: no limit.</summary>
+        public static Room OpenRoom(string name, int maxPlayers, Hashtable properties, params string[] nickNames) {
+            var room = PhotonNetwork._rooms[name] = new Room { Name = name, MaxPlayers = maxPlayers };
+            room.CustomProperties.Merge(properties);
+            foreach (var nickName in nickNames) {
+                room.Add(new Player { NickName = nickName });
+            }
+            return room;
+        }
+
+        /// <summary>A remote player joins the local client's room.</summary>
+        public static Player AddPlayer(string nickName, Hashtable properties = null) {
+            var player = new Player { NickName = nickName };
+            player.CustomProperties.Merge(properties);
+            (PhotonNetwork.CurrentRoom ?? throw new InvalidOperationException("Not in a room")).Add(player);
+            PhotonNetwork.Raise<IInRoomCallbacks>(c => c.OnPlayerEnteredRoom(player));
+            return player;
+        }
+
+        /// <summary>The master's leaving makes the next one master.</summary>
+        public static void RemovePlayer(Player player) => Remote(player)._room.Remove(player);
+
+        public static void SetProperties(Player player, Hashtable properties) => Remote(player).SetCustomProperties(properties);
+
+        /// <summary>Calls the local view's [PunRPC] method on the next frame.</summary>
+        public static void Rpc(Player sender, PhotonView view, string methodName, params object[] args) {
+            Remote(sender);
+            PhotonNetwork.Queue(() => view.Invoke(methodName, args));
+        }
+
+        /// <summary>No rooms, nothing pending, a new local player, disconnected, online; the cloud
+        /// reachable; view and user ids from 1.</summary>
+        public static void Reset() {
+            PhotonNetwork.Reset();
+            Reachable = true;
+            PhotonView._lastViewId = 0;
+        }
+
+        static Player Remote(Player player) =>
+            player?._room != null && !player.IsLocal ? player : throw new ArgumentException("Not a remote player in a room");
+    }
+}
