@@ -34,6 +34,16 @@ static partial class Program {
   hints <camera x,y,z> <look at x,y,z|hide>...    a controller hint label fading with the view angle
   iot-cell [ios] <reading|click|tooltip step>...  an IoT dashboard cell refreshing every second
   tips <data folder> [platform] [activations]     tips and tricks from the backend stand-in
+  session <data folder> space <space id> [option]...      a new session in a saved space (folder e.g. example/spaces)
+  session <data folder> environment <index id> [option]...
+  session <data folder> meeting <space id> <meeting id> <title>
+  session <data folder> join <room name> [option]...       join a live session; lobby properties as <key>=<value>
+                                                  options: name= password= max= minimum=<version> builder quickar
+  jump <data folder> <space id> [voice=on|off] [again] [remote]   a group jump from a room of the first listed space
+  connect [unreachable=<seconds>] [leave-at=<seconds>]   auto connect after login, retries, disconnect on leaving the flow
+  room-events <step>...                           steps: join=<room> join-missing create=<space id> leave=<nick> leave disconnect wait=<s>
+                                                  author|builder|participant=<nick> (a remote player's permission; nick me: the local one)
+  shared-state [remote-master] [allowed=true|false] [json=<text>]   the shared 3D-drawing flag into the wrist menu
   test-runner record <file> <x,y|key>...          TestSequencePlayback records clicks and keys, saves them
   test-runner play <file> [stop=<seconds>]        ... and plays them back against a lobby UI";
 
@@ -42,8 +52,8 @@ static partial class Program {
             Console.WriteLine(Usage);
             return 2;
         }
-        // The tips job reads the backend stand-in, serving the data folder given.
-        using var backend = args[0] == "tips" && args.Length > 1 ? new BackendServer(args[1]) : null;
+        // The tips, session and jump jobs read the backend stand-in, serving the data folder given.
+        using var backend = args[0] is "tips" or "session" or "jump" && args.Length > 1 ? new BackendServer(args[1]) : null;
         UnityHost.LoadComponent<PelberiaAppStart>("App", null,
             backend == null ? new (string, object)[0] : new[] { ("_backendAddress", (object)backend.Address) });
         var rest = args.Skip(1).ToArray();
@@ -62,6 +72,11 @@ static partial class Program {
             case "hints": Hints(rest); break;
             case "iot-cell": IotCell(rest); break;
             case "tips": Tips(rest); break;
+            case "session": Sessions(rest.Skip(1).ToArray()); break;
+            case "jump": Jump(rest); break;
+            case "connect": Connect(rest); break;
+            case "room-events": RoomEvents(rest); break;
+            case "shared-state": SharedState(rest); break;
             case "test-runner": TestRunner(rest); break;
             default:
                 Console.WriteLine(Usage);

@@ -1,9 +1,12 @@
 // The Photon stand-in's own host API, no part of Photon: the example and the tests make the cloud
-// unreachable, open rooms that others occupy, and add, remove and speak for the other players. The
-// local client hears of what they do on the next frame.
+// unreachable, open rooms that others occupy, and add, remove and speak for the other players: their
+// properties, RPCs, views they take over and the streams they send for them. The local client hears
+// of what they do on the next frame.
 using System;
+using System.Linq;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
+using UnityEngine;
 
 namespace Photon.Pun {
     public static class PhotonHost {
@@ -26,6 +29,9 @@ namespace Photon.Pun {
             player.CustomProperties.Merge(properties);
             (PhotonNetwork.CurrentRoom ?? throw new InvalidOperationException("Not in a room")).Add(player);
             PhotonNetwork.Raise<IInRoomCallbacks>(c => c.OnPlayerEnteredRoom(player));
+            foreach (var (view, method) in player._room._buffered.Where(b => b.view)) {
+                Debug.Log($"[Photon] Buffered RPC {method} of view {view.ViewID} to {nickName}");
+            }
             return player;
         }
 
@@ -39,6 +45,29 @@ namespace Photon.Pun {
             Remote(sender);
             PhotonNetwork.Queue(() => view.Invoke(methodName, args));
         }
+
+        /// <summary>The player takes the view over on the next frame (OnOwnerChange on its targets).</summary>
+        public static void SetOwner(Player player, PhotonView view) {
+            Remote(player);
+            PhotonNetwork.Queue(() => view.SetOwner(player));
+        }
+
+        /// <summary>The player's stream for its view, read by the view's observed components on the next
+        /// frame; one from a player who doesn't own the view then is dropped with a warning.</summary>
+        public static void Serialize(Player sender, PhotonView view, params object[] values) {
+            Remote(sender);
+            PhotonNetwork.Queue(() => {
+                if (view.OwnerActorNr != sender.ActorNumber) {
+                    Debug.LogWarning($"[Photon] Stream for view {view.ViewID} from player {sender.ActorNumber}, not its owner, dropped");
+                }
+                else if (view) {
+                    view.Serialize(false, values);
+                }
+            });
+        }
+
+        /// <summary>What the local client's view last wrote; null before its first stream.</summary>
+        public static object[] Serialized(PhotonView view) => view._lastSent;
 
         /// <summary>No rooms, nothing pending, a new local player, disconnected, online; the cloud
         /// reachable; view and user ids from 1.</summary>

@@ -1,7 +1,9 @@
-// Stand-in for Photon.Pun.PhotonNetwork and ServerSettings: the local client of an in-process cloud.
-// An operation changes the cloud and the client's state at once; its callbacks are queued, as a
-// server's answers, for the next frame, when a hidden dispatcher ("PhotonMono", made on first use and
-// after UnityHost.Reset destroyed it with what was pending) runs them.
+// Stand-in for Photon.Pun.PhotonNetwork, ServerSettings and DefaultPool: the local client of an
+// in-process cloud. An operation changes the cloud and the client's state at once; its callbacks are
+// queued, as a server's answers, for the next frame, when a hidden dispatcher ("PhotonMono", made on
+// first use and after UnityHost.Reset destroyed it with what was pending) runs them. In LateUpdate the
+// dispatcher has the local client's views write their streams, SerializationRate times a second.
+// Networked prefabs come from the DefaultPool's ResourceCache (in Unity, a Resources folder).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,16 +16,25 @@ namespace Photon.Pun {
         public AppSettings AppSettings = new AppSettings();
     }
 
+    public class DefaultPool {
+        /// <summary>The prefabs by name; the example and the tests fill it. Keep a prefab inactive, as a
+        /// prefab asset is out of the scene: it then gets no messages, and its clones are active.</summary>
+        public readonly Dictionary<string, GameObject> ResourceCache = new Dictionary<string, GameObject>();
+    }
+
     public static class PhotonNetwork {
         internal static readonly Dictionary<string, Room> _rooms = new Dictionary<string, Room>();
         static readonly List<(int frame, Action action)> _queue = new List<(int, Action)>();
         static Dispatcher _dispatcher;
         static bool _offline;
+        static double _nextSerialization;
 
         public static ServerSettings PhotonServerSettings { get; } = new ServerSettings();
         public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
         public static Player LocalPlayer { get; private set; } = new Player { IsLocal = true };
         public static string GameVersion { get; set; }
+        public static int SerializationRate { get; set; } = 10;
+        public static DefaultPool PrefabPool { get; } = new DefaultPool();
         public static S NetworkClientState { get; private set; }
         public static bool IsConnected => NetworkClientState != S.Disconnected;
         public static bool InRoom => NetworkClientState == S.Joined;
@@ -112,6 +123,55 @@ namespace Photon.Pun {
             return true;
         }
 
+        /// <summary>The prefab's clone, owned by the local client: its views hold the local actor number
+        /// before their Awake. In a room or offline only; null with an error otherwise.</summary>
+        public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation) {
+            if (!InRoom && !_offline) {
+                Debug.LogError($"Failed to Instantiate prefab: {prefabName}. Client should be in a room. Current connectionStateDetailed: {NetworkClientState}");
+                return null;
+            }
+            var prefab = PrefabPool.ResourceCache.GetValueOrDefault(prefabName);
+            if (prefab == null) {
+                Debug.LogError($"DefaultPool failed to load \"{prefabName}\". Make sure it's in a \"Resources\" folder.");
+                return null;
+            }
+            bool active = prefab.activeSelf;
+            prefab.SetActive(false);
+            var go = UnityEngine.Object.Instantiate(prefab);
+            prefab.SetActive(active);
+            go.transform.position = position;
+            go.transform.rotation = rotation;
+            foreach (var view in go.GetComponentsInChildren<PhotonView>(true)) {
+                view.OwnerActorNr = LocalPlayer.ActorNumber;
+            }
+            go.SetActive(true);
+            if (PlayerList.Length > 1) {
+                Debug.Log($"[Photon] Instantiate {prefabName} to Others");
+            }
+            return go;
+        }
+
+        /// <summary>For the view's owner, or the master client; PUN's error otherwise. The room drops the
+        /// view's buffered RPCs; the object goes at the end of the frame.</summary>
+        public static void Destroy(GameObject targetGo) {
+            var view = targetGo ? targetGo.GetComponent<PhotonView>() : null;
+            if (view == null) {
+                Debug.LogError("Failed to 'network-remove' GameObject because has no PhotonView components: " + targetGo?.name);
+                return;
+            }
+            if (InRoom && !view.IsMine && !IsMasterClient) {
+                Debug.LogError($"Failed to 'network-remove' GameObject. Client is neither owner nor MasterClient taking over for owner who left: View {view.ViewID} on {targetGo.name}");
+                return;
+            }
+            if (InRoom) {
+                CurrentRoom._buffered.RemoveAll(b => b.view == view);
+                if (PlayerList.Length > 1) {
+                    Debug.Log($"[Photon] Destroy of view {view.ViewID} to Others");
+                }
+            }
+            UnityEngine.Object.Destroy(targetGo);
+        }
+
         public static void AddCallbackTarget(object target) => NetworkingClient.AddCallbackTarget(target);
 
         public static void RemoveCallbackTarget(object target) => NetworkingClient.RemoveCallbackTarget(target);
@@ -140,6 +200,8 @@ namespace Photon.Pun {
             _queue.Clear();
             _offline = false;
             NetworkClientState = S.Disconnected;
+            SerializationRate = 10;
+            PrefabPool.ResourceCache.Clear();
             Player._lastUser = 0;
             LocalPlayer = new Player { IsLocal = true };
         }
@@ -156,10 +218,14 @@ namespace Photon.Pun {
         });
 
         internal static void Queue(Action action) {
+            Dispatch();
+            _queue.Add((Time.frameCount, action));
+        }
+
+        internal static void Dispatch() {
             if (_dispatcher == null) {
                 _dispatcher = new GameObject("PhotonMono").AddComponent<Dispatcher>();
             }
-            _queue.Add((Time.frameCount, action));
         }
 
         sealed class Dispatcher : MonoBehaviour {
@@ -171,7 +237,22 @@ namespace Photon.Pun {
                 }
             }
 
-            void OnDestroy() => _queue.Clear();
+            void LateUpdate() {
+                if (!InRoom || Time.timeAsDouble < _nextSerialization - 1e-5) {
+                    return;
+                }
+                _nextSerialization = Time.timeAsDouble + 1.0 / SerializationRate;
+                foreach (var view in FindObjectsOfType<PhotonView>()) {
+                    if (view.IsMine) {
+                        view.Serialize(true, null);
+                    }
+                }
+            }
+
+            void OnDestroy() {
+                _queue.Clear();
+                _nextSerialization = 0;
+            }
         }
     }
 }

@@ -1,7 +1,11 @@
-// Stand-in for Photon.Pun's PhotonView, RpcTarget, PunRPC and MonoBehaviourPunCallbacks. An RPC whose
-// targets include the local client calls the [PunRPC] methods of that name on the view's object; one
-// that reaches other players is written to the console.
+// Stand-in for Photon.Pun's PhotonView, RpcTarget, PunRPC, the view callbacks, MonoBehaviourPun and
+// MonoBehaviourPunCallbacks. An RPC whose targets include the local client calls the [PunRPC] methods
+// of that name on the view's object; one that reaches other players is written to the console, and a
+// buffered one is kept by the room for players who join later. A view belongs to the player whose
+// actor number it holds (0: the room's, which the master client controls, as it does a view whose
+// owner has left); ownership changes tell the view's IOnPhotonViewOwnerChange targets.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using ExitGames.Client.Photon;
@@ -14,19 +18,85 @@ namespace Photon.Pun {
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class PunRPC : Attribute { }
 
+    public interface IPhotonViewCallback { }
+
+    public interface IOnPhotonViewOwnerChange : IPhotonViewCallback {
+        void OnOwnerChange(Player newOwner, Player previousOwner);
+    }
+
     public class PhotonView : MonoBehaviour {
         internal static int _lastViewId;
+        readonly List<IPhotonViewCallback> _callbackTargets = new List<IPhotonViewCallback>();
+        internal object[] _lastSent;
 
         public int ViewID { get; private set; }
-        /// <summary>Null: a scene view belongs to the room; the master client controls it.</summary>
-        public Player Owner => null;
-        public bool IsMine => !PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient;
+        /// <summary>0 for a view of the room.</summary>
+        public int OwnerActorNr { get; internal set; }
+        /// <summary>Null for a view of the room and once the owner has left.</summary>
+        public Player Owner => PhotonNetwork.CurrentRoom?._players.FirstOrDefault(p => OwnerActorNr != 0 && p.ActorNumber == OwnerActorNr);
+        /// <summary>Outside a room every view is the local client's.</summary>
+        public bool IsMine => Owner?.IsLocal ?? (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient);
 
-        void Awake() => ViewID = ++_lastViewId;
+        void Awake() {
+            ViewID = ++_lastViewId;
+            PhotonNetwork.Dispatch();
+        }
+
+        public void AddCallbackTarget(IPhotonViewCallback obj) {
+            if (!_callbackTargets.Contains(obj)) {
+                _callbackTargets.Add(obj);
+            }
+        }
+
+        public void RemoveCallbackTarget(IPhotonViewCallback obj) => _callbackTargets.Remove(obj);
+
+        /// <summary>The other players grant every request here (PUN's Takeover option): the local client
+        /// owns the view from the next frame.</summary>
+        public void RequestOwnership() {
+            if (PhotonNetwork.InRoom) {
+                Debug.Log($"[Photon] Ownership of view {ViewID} requested");
+                PhotonNetwork.Queue(() => SetOwner(PhotonNetwork.LocalPlayer));
+            }
+        }
+
+        internal void SetOwner(Player newOwner) {
+            if (!this || newOwner.ActorNumber == OwnerActorNr) {
+                return;
+            }
+            var previous = Owner;
+            OwnerActorNr = newOwner.ActorNumber;
+            foreach (var target in _callbackTargets.OfType<IOnPhotonViewOwnerChange>().ToList()) {
+                try {
+                    target.OnOwnerChange(newOwner, previous);
+                }
+                catch (Exception e) {
+                    Debug.LogException(e);
+                }
+            }
+        }
+
+        /// <summary>The observed components: every IPunObservable on the view's object, in order.</summary>
+        internal void Serialize(bool write, object[] incoming) {
+            var stream = new PhotonStream(write, incoming);
+            foreach (var observed in GetComponentsInChildren<MonoBehaviour>(true).Where(b => b.gameObject == gameObject).OfType<IPunObservable>()) {
+                try {
+                    observed.OnPhotonSerializeView(stream, new PhotonMessageInfo());
+                }
+                catch (Exception e) {
+                    Debug.LogException(e);
+                }
+            }
+            if (write) {
+                _lastSent = stream.ToArray();
+            }
+        }
 
         /// <summary>Runs here at once for All, AllBuffered and MasterClient (when master), on the next
         /// frame for AllViaServer.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters) {
+            if (PhotonNetwork.InRoom && target is RpcTarget.AllBuffered or RpcTarget.OthersBuffered) {
+                PhotonNetwork.CurrentRoom._buffered.Add((this, methodName));
+            }
             bool toMaster = target == RpcTarget.MasterClient, master = PhotonNetwork.IsMasterClient;
             if (Sent(methodName, target, toMaster ? !master : PhotonNetwork.PlayerList.Length > 1)) {
                 if (target == RpcTarget.AllViaServer) {
@@ -76,8 +146,11 @@ namespace Photon.Pun {
         }
     }
 
-    public class MonoBehaviourPunCallbacks : MonoBehaviour, IConnectionCallbacks, IMatchmakingCallbacks, IInRoomCallbacks {
+    public class MonoBehaviourPun : MonoBehaviour {
         public PhotonView photonView => GetComponent<PhotonView>();
+    }
+
+    public class MonoBehaviourPunCallbacks : MonoBehaviourPun, IConnectionCallbacks, IMatchmakingCallbacks, IInRoomCallbacks {
 
         public virtual void OnEnable() => PhotonNetwork.AddCallbackTarget(this);
         public virtual void OnDisable() => PhotonNetwork.RemoveCallbackTarget(this);

@@ -72,6 +72,8 @@ namespace Photon.Realtime {
     /// <summary>MaxPlayers 0: no limit. The first player left (the lowest actor number) is master.</summary>
     public class Room {
         internal readonly List<Player> _players = new List<Player>();
+        /// <summary>The buffered RPCs sent here, in order, for players who join later.</summary>
+        internal readonly List<(PhotonView view, string method)> _buffered = new List<(PhotonView, string)>();
         int _lastActor;
 
         public string Name { get; internal set; }

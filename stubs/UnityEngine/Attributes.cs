@@ -36,4 +36,14 @@ namespace UnityEngine {
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ExecuteInEditMode : Attribute { }
+
+    /// <summary>UnityHost runs behaviours of a lower order first (0 without the attribute).</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DefaultExecutionOrder : Attribute {
+        internal readonly int _order;
+
+        public DefaultExecutionOrder(int order) {
+            _order = order;
+        }
+    }
 }

@@ -39,7 +39,7 @@ namespace UnityEngine {
         }
 
         static GameObject CloneObject(GameObject source, Transform parent, Dictionary<Object, Object> map) {
-            var clone = new GameObject(source.name) { tag = source.tag };
+            var clone = new GameObject(source.name) { tag = source.tag, layer = source.layer };
             clone.SetActive(parent != null && source.activeSelf);
             map[source] = clone;
             if (source.transform is RectTransform) {
@@ -74,15 +74,15 @@ namespace UnityEngine {
             }
         }
 
-        /// <summary>Behaviour's enabled flag and the fields below the engine's base classes. Delegates and
-        /// UnityEvents are left as the fresh instance has them: their listeners are the original's own.</summary>
+        /// <summary>Behaviour's enabled flag and the fields below the engine's base classes. Delegates,
+        /// UnityEvents and [NonSerialized] fields are left as the fresh instance has them.</summary>
         static void CopyFields(Component from, Component to, Dictionary<Object, Object> map) {
             if (from is Behaviour behaviour) {
                 ((Behaviour)to).enabled = behaviour.enabled;
             }
             for (var type = from.GetType(); Array.IndexOf(_engineBases, type) < 0; type = type.BaseType) {
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
-                    if (!typeof(Delegate).IsAssignableFrom(field.FieldType) && !typeof(UnityEventBase).IsAssignableFrom(field.FieldType)) {
+                    if (!field.IsDefined(typeof(NonSerializedAttribute)) && !typeof(Delegate).IsAssignableFrom(field.FieldType) && !typeof(UnityEventBase).IsAssignableFrom(field.FieldType)) {
                         field.SetValue(to, Remap(field.GetValue(from), map));
                     }
                 }

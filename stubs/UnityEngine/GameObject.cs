@@ -29,6 +29,8 @@ namespace UnityEngine {
         /// <summary>A RectTransform once the object has one.</summary>
         public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
+        /// <summary>0..31; LayerMask.NameToLayer names them.</summary>
+        public int layer { get; set; }
         /// <summary>The object itself, as in Unity.</summary>
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;

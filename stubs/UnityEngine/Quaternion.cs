@@ -40,6 +40,18 @@ namespace UnityEngine {
             return dot > 0.999999f ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
         }
 
+        /// <summary>Turns from towards to by at most maxDegreesDelta, along the shorter arc.</summary>
+        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta) {
+            float angle = Angle(from, to);
+            if (angle <= maxDegreesDelta || angle == 0f) {
+                return to;
+            }
+            // Slerp by the fraction of the angle, with to on from's side of the sphere.
+            float t = maxDegreesDelta / angle, half = angle * 0.5f * Mathf.Deg2Rad, sign = Dot(from, to) < 0 ? -1f : 1f;
+            float a = (float)(Math.Sin((1 - t) * half) / Math.Sin(half)), b = sign * (float)(Math.Sin(t * half) / Math.Sin(half));
+            return Normalize(new Quaternion(a * from.x + b * to.x, a * from.y + b * to.y, a * from.z + b * to.z, a * from.w + b * to.w));
+        }
+
         public static Quaternion Normalize(Quaternion q) {
             float m = (float)Math.Sqrt(Dot(q, q));
             return m < 1e-6f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
@@ -87,7 +99,8 @@ namespace UnityEngine {
 
         /// <summary>Z along forward and Y as near to up as possible. A zero forward logs and gives identity,
         /// as in Unity; an up parallel to forward falls back to the shortest turn from Z.</summary>
-        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards) {
+        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards = default) {
+            upwards = upwards == Vector3.zero ? Vector3.up : upwards;
             var f = forward.normalized;
             if (f.sqrMagnitude == 0f) {
                 Debug.Log("Look rotation viewing vector is zero");

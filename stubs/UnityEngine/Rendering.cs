@@ -1,6 +1,6 @@
-// Stand-in for UnityEngine's rendering objects: materials keep their named colours and render
-// queue; renderers (a line's points and widths too) and colliders hold what the scene gives them.
-// Nothing is drawn.
+// Stand-in for UnityEngine's rendering objects: materials keep their named colours, render queue and
+// main texture; renderers (a line's points and widths too) and colliders (a box's centre and size)
+// hold what the scene gives them. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 
@@ -23,11 +23,19 @@ namespace UnityEngine {
             shader = source.shader;
             name = source.name;
             renderQueue = source.renderQueue;
+            mainTexture = source.mainTexture;
             _colors = new Dictionary<string, Color>(source._colors);
         }
 
         public Shader shader { get; }
         public int renderQueue { get; set; } = 2000;
+        public Texture mainTexture { get; set; }
+
+        /// <summary>The "_Color" colour.</summary>
+        public Color color {
+            get => GetColor("_Color");
+            set => SetColor("_Color", value);
+        }
 
         /// <summary>A colour never set reads as (0, 0, 0, 0).</summary>
         public Color GetColor(string name) => _colors.TryGetValue(name, out var color) ? color : default;
@@ -117,7 +125,14 @@ namespace UnityEngine {
 
     public class Collider : Component { }
 
-    public class BoxCollider : Collider { }
+    /// <summary>A box of that size about center, in its transform's space; Physics.Raycast hits it.</summary>
+    public class BoxCollider : Collider {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+    }
+
+    /// <summary>An image; nothing is drawn, so it holds no pixels here.</summary>
+    public class Texture : Object { }
 
     public sealed class Camera : Behaviour {
         /// <summary>The first enabled camera on an active object tagged "MainCamera"; null when none.</summary>

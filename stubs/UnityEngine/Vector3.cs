@@ -18,6 +18,7 @@ namespace UnityEngine {
         public static Vector3 zero => new Vector3(0, 0, 0);
         public static Vector3 one => new Vector3(1, 1, 1);
         public static Vector3 up => new Vector3(0, 1, 0);
+        public static Vector3 down => new Vector3(0, -1, 0);
         public static Vector3 right => new Vector3(1, 0, 0);
         public static Vector3 forward => new Vector3(0, 0, 1);
 
@@ -52,6 +53,15 @@ namespace UnityEngine {
                 return 0f;
             }
             return (float)Math.Acos(Math.Clamp(Dot(from, to) / denominator, -1f, 1f)) * Mathf.Rad2Deg;
+        }
+
+        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+
+        /// <summary>Steps current towards target by at most maxDistanceDelta.</summary>
+        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta) {
+            var toTarget = target - current;
+            float distance = toTarget.magnitude;
+            return distance <= maxDistanceDelta || distance == 0f ? target : current + toTarget / distance * maxDistanceDelta;
         }
 
         /// <summary>t is clamped to 0..1.</summary>

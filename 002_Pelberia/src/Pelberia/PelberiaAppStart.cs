@@ -51,6 +51,8 @@ namespace Pelberia
             MultiplayerStateManager.MultiplayerManager = multiplayerManager;
             gameObject.AddComponent<PelberiaMultiplayerManager>().Init(matchMaker, multiplayerStateManager, multiplayerManager);
             gameObject.AddComponent<SharedSessionStateManager>();
+            gameObject.AddComponent<ObjectSpawner>();
+            gameObject.AddComponent<MultiplayerColorManager>();
         }
 
         private void OnApplicationQuit()

@@ -13,11 +13,11 @@ namespace BelvoTo.InternalBackend
         /// Pipe-delimited, e.g. "|milarex|physical_space".
         /// </summary>
         public string tags = "";
-        public FileMetaData MetaData;
+        public FileMetaData MetaData = new FileMetaData();
 
         public string GetDisplayTitle()
         {
-            return string.IsNullOrEmpty(MetaData?.Title) ? fileName : MetaData.Title;
+            return string.IsNullOrEmpty(MetaData.Title) ? fileName : MetaData.Title;
         }
     }
 }

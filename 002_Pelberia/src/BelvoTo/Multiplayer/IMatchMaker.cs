@@ -17,6 +17,11 @@ namespace BelvoTo.Multiplayer
         event Action<short, string> EventJoinRoomFailed;
         event Action EventCreateRoomSucceeded;
         event Action EventLeftRoom;
+
+        /// <summary>
+        /// Raised with the user id and display name of another player who has left the room.
+        /// </summary>
+        event Action<string, string> EventRemotePlayerLeftRoom;
         event Action<ConnectionState, ConnectionState> ConnectionStateChanged;
 
         string EnterpriseNameServerAdress { set; }

@@ -29,6 +29,7 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
         public event Action<short, string> EventJoinRoomFailed;
         public event Action EventCreateRoomSucceeded;
         public event Action EventLeftRoom;
+        public event Action<string, string> EventRemotePlayerLeftRoom;
         public event Action<ConnectionState, ConnectionState> ConnectionStateChanged;
         public event Action<ConnectionProtocol> OnPhotonConnectedWithProtocol;
 
@@ -151,6 +152,8 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
         }
 
         public override void OnLeftRoom() => EventLeftRoom?.Invoke();
+
+        public override void OnPlayerLeftRoom(Player otherPlayer) => EventRemotePlayerLeftRoom?.Invoke(otherPlayer.UserId, otherPlayer.NickName);
 
         private void JoinedOrJoining(bool started)
         {
