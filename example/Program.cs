@@ -45,7 +45,18 @@ static partial class Program {
                                                   author|builder|participant=<nick> (a remote player's permission; nick me: the local one)
   shared-state [remote-master] [allowed=true|false] [json=<text>]   the shared 3D-drawing flag into the wrist menu
   test-runner record <file> <x,y|key>...          TestSequencePlayback records clicks and keys, saves them
-  test-runner play <file> [stop=<seconds>]        ... and plays them back against a lobby UI";
+  test-runner play <file> [stop=<seconds>]        ... and plays them back against a lobby UI
+  photon-debug <total> <interval> <step>...       RPC stress test; steps: join start press=<label> wait=<s>
+                                                  remote=<nick>:<from-to|index>,... (that player's stress RPCs)
+  video-indicator <step>...                       steps: join start stop late=<nick> remote=<nick>:<r,g,b|hide> wait=<s>
+  attention-ping <head x,y,z>[/x,y,z...] [floor y|none] [clip seconds] [remote=<beacon x,y,z>]
+  transform-sync <owner|remote> <space x,y,z> <yaw> [nested] [environment] [holder=<id>] <x,y,z[@yaw]|unnest>...
+                                                  PhotonTransformController: poses sent (owner) or packets followed (remote)
+  orphan-cleanup [remote-master] <own=<nick|me>|leave=<nick>>...   AutoCleanupPhotonView on a shared object
+  space-converters <space x,y,z> <yaw> <pose x,y,z[@yaw]>   ContentSpaceSpaceSetter on a joining player
+  laser-pointer <origin x,y,z> <target distance|none> [color=r,g,b] [off] [extra] [orphan]
+  networked-tool <step>...                        steps: join spawn despawn destroy lose takeover move=x,y,z scale=x,y,z
+  bounds <center x,y,z> <size x,y,z> <parent scale x,y,z> [parent euler x,y,z]";
 
     static int Main(string[] args) {
         if (args.Length == 0) {
@@ -78,6 +89,15 @@ static partial class Program {
             case "room-events": RoomEvents(rest); break;
             case "shared-state": SharedState(rest); break;
             case "test-runner": TestRunner(rest); break;
+            case "photon-debug": PhotonDebug(rest); break;
+            case "video-indicator": VideoIndicator(rest); break;
+            case "attention-ping": AttentionPing(rest); break;
+            case "laser-pointer": LaserPointer(rest); break;
+            case "networked-tool": NetworkedTool(rest); break;
+            case "bounds": ObjectBounds(rest); break;
+            case "transform-sync": TransformSync(rest); break;
+            case "orphan-cleanup": OrphanCleanup(rest); break;
+            case "space-converters": SpaceConverters(rest); break;
             default:
                 Console.WriteLine(Usage);
                 return 2;

@@ -83,7 +83,7 @@ namespace BelvoTo.Pelberia.Shared.Tools {
             else {
                 distance = 100.0f;
                 reticleUp = _pointerOrigin.forward * -1.0f;
-                reticlePosition = reticleUp * distance;
+                reticlePosition = _pointerOrigin.position + _pointerOrigin.forward * distance;
             }
             _beamPosition = _pointerOrigin.position + (_pointerOrigin.forward * distance);
 
