@@ -46,7 +46,7 @@ namespace Pelberia.Tests {
             Assert.True(Wait(() => State.Tip.Value != null));
             Assert.Equal(4, Count("Discarding tip"));
             for (int i = 0; i < 5; i++) {
-                Wait(() => false, 1);
+                Wait(() => false, 5); // the next image's download, on the real clock
                 var before = State.Image.Value;
                 Activate();
                 Assert.NotSame(before, State.Image.Value);
