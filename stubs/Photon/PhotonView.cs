@@ -78,7 +78,7 @@ namespace Photon.Pun {
         /// <summary>The observed components: every IPunObservable on the view's object, in order.</summary>
         internal void Serialize(bool write, object[] incoming) {
             var stream = new PhotonStream(write, incoming);
-            foreach (var observed in GetComponentsInChildren<MonoBehaviour>(true).Where(b => b.gameObject == gameObject).OfType<IPunObservable>()) {
+            foreach (var observed in GetComponents<IPunObservable>()) {
                 try {
                     observed.OnPhotonSerializeView(stream, new PhotonMessageInfo());
                 }
@@ -128,7 +128,7 @@ namespace Photon.Pun {
         /// arguments, on the behaviours of the view's object.</summary>
         internal void Invoke(string methodName, object[] parameters) {
             parameters ??= new object[0];
-            var calls = GetComponentsInChildren<MonoBehaviour>(true).Where(b => b.gameObject == gameObject)
+            var calls = GetComponents<MonoBehaviour>()
                 .SelectMany(b => b.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                     .Where(m => m.Name == methodName && m.IsDefined(typeof(PunRPC)) && m.GetParameters().Length == parameters.Length)
                     .Select(m => (b, m))).ToList();

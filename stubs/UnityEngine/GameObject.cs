@@ -85,6 +85,8 @@ namespace UnityEngine {
         /// <summary>T may be a base class or an interface.</summary>
         public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
 
+        public T[] GetComponents<T>() => _components.OfType<T>().ToArray();
+
         /// <summary>This object first, then its parents; inactive objects are skipped.</summary>
         public T GetComponentInParent<T>() {
             for (var t = transform; t != null; t = t.parent) {
