@@ -18,26 +18,25 @@ static partial class Program {
     static PelberiaUserState MpUser => PelberiaStateManager.GetSingleton<PelberiaUserState>();
     static PelberiaSessionState MpSession => PelberiaStateManager.GetSingleton<PelberiaSessionState>();
 
-    static string MpOpt(string[] args, string key) => args.FirstOrDefault(a => a.StartsWith(key + "="))?[(key.Length + 1)..];
 
     static string MpNet() => $"ConnectionState={MpUser.ConnectionState.Value} PhotonState={MpUser.PhotonState.Value}";
 
-    // As login does.
-    static void MpLogIn() {
+    // As login does; then the frames that settle it.
+    static void MpLogIn(float settle = 0.1f) {
         MpUser.OfflineMode.Set(false);
         MpUser.UserLoginState.Set(PelberiaUserState.LoginState.MainMenu);
         MpUser.UserFlowState.Set(PelberiaUserState.FlowState.MainMenu);
-        UnityHost.Run(0.1f);
+        UnityHost.Run(settle);
     }
 
     static void Connect(string[] args) {
-        float unreachable = F(MpOpt(args, "unreachable") ?? "0");
+        float unreachable = F(Option(args, "unreachable") ?? "0");
         PhotonHost.Reachable = unreachable <= 0;
         PelberiaStateManager.Subscribe(MpUser, () => Console.WriteLine($"t={Time.time:F2} {MpNet()}"), MpUser.ConnectionState, MpUser.PhotonState);
         MpLogIn();
         UnityHost.Run(unreachable);
         PhotonHost.Reachable = true;
-        if (MpOpt(args, "leave-at") is string leaveAt) {
+        if (Option(args, "leave-at") is string leaveAt) {
             UnityHost.Run(F(leaveAt) - Time.time);
             MpUser.UserFlowState.Set(PelberiaUserState.FlowState.EduRoomFlow);
         }
@@ -110,7 +109,7 @@ static partial class Program {
             shared.BroadcastState();
             send = messages.SendSharedSessionStateChangedMessage;
         }
-        if (MpOpt(args, "json") is string json) {
+        if (Option(args, "json") is string json) {
             send(json);
         }
         UnityHost.Run(0.1f);

@@ -36,7 +36,7 @@ static partial class Program {
 
     static void TransformSync(string[] args) {
         bool owner = args[0] == "owner";
-        var holder = MpOpt(args, "holder");
+        var holder = Option(args, "holder");
         NsRoom(args[1], args[2], !owner);
         var go = new GameObject("Viewer");
         go.SetActive(false);

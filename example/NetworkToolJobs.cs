@@ -35,7 +35,7 @@ static partial class Program {
             NtCube("", null, layer).position = tip.position + new Vector3(0, 0, F(args[1]) + 0.5f);
         }
         laser.SetBeamActive(!args.Contains("off"));
-        if (MpOpt(args, "color") is string c) {
+        if (Option(args, "color") is string c) {
             var v = V(c);
             laser.SetBeamColor(new Color(v.x, v.y, v.z));
         }

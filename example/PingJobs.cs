@@ -74,7 +74,7 @@ static partial class Program {
     static void AttentionPing(string[] args) {
         var heads = args[0].Split('/').Select(h => (Vector3?)V(h)).ToArray();
         float clip = F(args.ElementAtOrDefault(2) ?? "2");
-        string remote = args.FirstOrDefault(a => a.StartsWith("remote="));
+        string remote = Option(args, "remote");
         var camera = MainCamera(V(args[0].Split('/')[0]));
         if (args.ElementAtOrDefault(1) is string y && y != "none") {
             var floor = new GameObject("Floor") { layer = LayerMask.NameToLayer("TeleportSurface") };
@@ -90,7 +90,7 @@ static partial class Program {
         if (remote == null) {
             ping.RunLocalBehaviour(g => Console.WriteLine($"t={Time.time:F2} callback: {g.name}"));
         } else {
-            go.transform.position = V(remote[7..]);
+            go.transform.position = V(remote);
         }
         // Each head held for a share of the clip, then to the end.
         foreach (var head in heads.Append(null)) {

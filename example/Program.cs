@@ -107,6 +107,9 @@ static partial class Program {
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
+    /// <summary>The value of a "key=value" argument; null when none is given.</summary>
+    static string Option(string[] args, string key) => args.FirstOrDefault(a => a.StartsWith(key + "="))?[(key.Length + 1)..];
+
     static Vector3 V(string s) {
         var p = s.Split(',').Select(F).ToArray();
         return new Vector3(p[0], p[1], p[2]);

@@ -22,10 +22,7 @@ static partial class Program {
 
     /// <summary>Online in the main menu, as after login: the manager connects.</summary>
     static void SignIn() {
-        var user = PelberiaStateManager.GetSingleton<PelberiaUserState>();
-        user.OfflineMode.Set(false);
-        user.UserLoginState.Set(PelberiaUserState.LoginState.MainMenu);
-        user.UserFlowState.Set(PelberiaUserState.FlowState.MainMenu);
+        MpLogIn(0);
         string room = null;
         void Print(string what) => Console.WriteLine($"{what} room {room = PhotonNetwork.CurrentRoom?.Name ?? room}");
         var maker = MatchMakerReference.Implementation;

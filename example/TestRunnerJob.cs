@@ -51,7 +51,7 @@ static partial class Program {
         }
         bool done = false;
         runner.PlaybackSequence(file, () => done = true, 0.5f);
-        float stop = args.Length > 2 ? F(args[2].Substring(5)) : float.MaxValue;
+        float stop = Option(args, "stop") is string s ? F(s) : float.MaxValue;
         while (!done && Time.time < Math.Min(stop, 60)) {
             UnityHost.Frame();
         }

@@ -83,9 +83,8 @@ static partial class Program {
     }
 
     static void TooltipBox(string[] args) {
-        string Opt(string key, string or) => args.FirstOrDefault(a => a.StartsWith(key))?.Substring(key.Length) ?? or;
-        var trigger = TipScene(5, Opt("canvas=", "1000,600"), ("_toolTip", args[0]),
-            ("Pivot", V2(Opt("pivot=", "1,1"))), ("WordWrap", !args.Contains("nowrap")), ("TriggerImmediately", true));
+        var trigger = TipScene(5, Option(args, "canvas") ?? "1000,600", ("_toolTip", args[0]),
+            ("Pivot", V2(Option(args, "pivot") ?? "1,1")), ("WordWrap", !args.Contains("nowrap")), ("TriggerImmediately", true));
         var rect = (RectTransform)trigger.transform;
         rect.anchorMin = rect.anchorMax = Vector2.zero;
         rect.anchoredPosition = V2(args[1]);

@@ -20,7 +20,6 @@ namespace Pelberia.Tests {
         PelberiaSessionState Session => PelberiaStateManager.GetSingleton<PelberiaSessionState>();
 
         public MultiplayerSessionTests() {
-            PhotonHost.Reset();
             PermissionManager.SetPermission(UserPermission.Conference_Participant);
             _app = StartApp();
         }

@@ -13,7 +13,6 @@ namespace Pelberia.Tests {
 
         // The active space at (2,0,0), turned 90° about y: local (a,b,c) is world (2+c, b, -a).
         public NetworkSyncTests() {
-            PhotonHost.Reset();
             StartApp();
             var space = new GameObject("Space").AddComponent<ContentSpace>();
             _space = space.transform;

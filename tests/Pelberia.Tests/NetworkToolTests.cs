@@ -12,7 +12,6 @@ namespace Pelberia.Tests {
         int _spawns;
 
         public NetworkToolTests() {
-            PhotonHost.Reset();
             StartApp();
             (PhotonNetwork.PrefabPool.ResourceCache["Pen"] = new GameObject("Pen", typeof(PhotonView))).SetActive(false);
         }

@@ -8,7 +8,6 @@ using Xunit;
 namespace Pelberia.Tests {
     public class PingTests : Scene {
         public PingTests() {
-            PhotonHost.Reset();
             StartApp();
         }
 

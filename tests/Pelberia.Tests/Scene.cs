@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Photon.Pun;
 using UnityEngine;
 using Xunit;
 
@@ -7,13 +8,14 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Pelberia.Tests {
-    /// <summary>A fresh scene for each test, with the console captured.</summary>
+    /// <summary>A fresh scene and Photon cloud for each test, with the console captured.</summary>
     public abstract class Scene : IDisposable {
         readonly TextWriter _console = Console.Out;
         protected readonly StringWriter Log = new StringWriter();
 
         protected Scene() {
             UnityHost.Reset();
+            PhotonHost.Reset();
             Console.SetOut(Log);
         }
 
