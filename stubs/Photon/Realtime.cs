@@ -60,6 +60,9 @@ namespace Photon.Realtime {
         public bool IsMasterClient => _room?._players[0] == this;
         public Hashtable CustomProperties { get; } = new Hashtable();
 
+        /// <summary>The player of that actor number in this player's room; null when none.</summary>
+        public Player Get(int actorNumber) => _room?._players.Find(p => p.ActorNumber == actorNumber);
+
         public bool SetCustomProperties(Hashtable propertiesToSet) {
             CustomProperties.Merge(propertiesToSet);
             if (_room != null && _room == PhotonNetwork.CurrentRoom) {

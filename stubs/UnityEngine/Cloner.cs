@@ -14,8 +14,9 @@ namespace UnityEngine {
             typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform)
         };
 
-        /// <summary>The clone is built inactive, then parented and given the original's activeSelf.</summary>
-        internal static T Clone<T>(T original, Transform parent, bool worldPositionStays) where T : Object {
+        /// <summary>The clone is built inactive (at pose when given, else where the original is), then
+        /// parented and given the original's activeSelf.</summary>
+        internal static T Clone<T>(T original, Transform parent, bool worldPositionStays, (Vector3 position, Quaternion rotation)? pose = null) where T : Object {
             var source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null) {
                 throw new ArgumentException("The Object you want to instantiate is null or not a GameObject or Component.");
@@ -24,8 +25,8 @@ namespace UnityEngine {
             var root = CloneObject(source, null, map);
             root.name = source.name + "(Clone)";
             if (worldPositionStays) {
-                root.transform.position = source.transform.position;
-                root.transform.rotation = source.transform.rotation;
+                root.transform.position = pose?.position ?? source.transform.position;
+                root.transform.rotation = pose?.rotation ?? source.transform.rotation;
                 root.transform.localScale = source.transform.lossyScale;
             }
             foreach (var (from, to) in map) {

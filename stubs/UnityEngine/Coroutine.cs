@@ -1,6 +1,7 @@
 // Stand-in for Unity's coroutines and time: a routine runs at StartCoroutine up to its first yield,
 // then resumes in UnityHost's frame loop when what it yielded is over (the next frame for null, the
-// simulated seconds for WaitForSeconds, another routine's end, a nested IEnumerator at once).
+// simulated seconds for WaitForSeconds, after LateUpdate for WaitForEndOfFrame, another routine's
+// end, a nested IEnumerator at once).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,6 +16,9 @@ namespace UnityEngine {
             _seconds = seconds;
         }
     }
+
+    /// <summary>Resumes after LateUpdate and the frame's Destroy calls, in the frame it was yielded in.</summary>
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public sealed class Coroutine : YieldInstruction {
         readonly Stack<IEnumerator> _routines = new Stack<IEnumerator>();
@@ -35,8 +39,11 @@ namespace UnityEngine {
         internal bool Ready => !Done && Time.frameCount > _yieldFrame && (_waitingFor switch {
             WaitForSeconds _ => Time.timeAsDouble >= _resumeAt - 1e-5,
             Coroutine other => other.Done,
+            WaitForEndOfFrame _ => false,
             _ => true
         });
+
+        internal bool AtEndOfFrame => !Done && _waitingFor is WaitForEndOfFrame;
 
         /// <summary>Runs the routine until it yields something to wait for, or ends.</summary>
         internal void Advance() {

@@ -10,6 +10,7 @@ namespace UnityEngine {
         public static float Max(float a, float b) => a > b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
 
         /// <summary>Where value lies between a and b, clamped to 0..1; 0 when a equals b.</summary>
@@ -21,5 +22,6 @@ namespace UnityEngine {
 
         /// <summary>Rounds halves to even, as Unity's Math.Round does.</summary>
         public static float Round(float f) => (float)Math.Round(f);
+        public static int FloorToInt(float f) => (int)Math.Floor(f);
     }
 }

@@ -19,6 +19,13 @@ namespace UnityEngine {
             }
         }
 
+        /// <summary>Destroys it now rather than at the end of the frame.</summary>
+        public static void DestroyImmediate(Object obj) {
+            if (obj) {
+                obj.DestroyNow();
+            }
+        }
+
         /// <summary>Clones the original's object with its children (see Cloner); the clone stays where the
         /// original is in the world.</summary>
         public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, true);
@@ -26,6 +33,12 @@ namespace UnityEngine {
         /// <summary>The clone's behaviours get Awake and OnEnable before this returns when parent is active.</summary>
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             Cloner.Clone(original, parent, worldPositionStays);
+
+        /// <summary>The clone keeps the original's local pose, now under parent.</summary>
+        public static GameObject Instantiate(GameObject original, Transform parent) => Cloner.Clone(original, parent, false);
+
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
+            Cloner.Clone(original, null, true, (position, rotation));
 
         /// <summary>The first of type T on an active object; null when none.</summary>
         public static T FindObjectOfType<T>() where T : Object => UnityHost.FindObjectsOfType<T>().FirstOrDefault();

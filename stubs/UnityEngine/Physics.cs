@@ -13,6 +13,18 @@ namespace UnityEngine {
 
         public Vector3 center { get; set; }
         public Vector3 size { get; set; }
+        public Vector3 extents => size / 2;
+        public Vector3 min => center - extents;
+        public Vector3 max => center + extents;
+
+        /// <summary>Grows to hold other too.</summary>
+        public void Encapsulate(Bounds other) {
+            Vector3 a = min, b = max, c = other.min, d = other.max;
+            var lo = new Vector3(Math.Min(a.x, c.x), Math.Min(a.y, c.y), Math.Min(a.z, c.z));
+            var hi = new Vector3(Math.Max(b.x, d.x), Math.Max(b.y, d.y), Math.Max(b.z, d.z));
+            center = (lo + hi) / 2;
+            size = hi - lo;
+        }
     }
 
     public struct LayerMask {

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's rendering objects: materials keep their named colours, render queue and
 // main texture; renderers (a line's points and widths too) and colliders (a box's centre and size)
-// hold what the scene gives them. Nothing is drawn.
+// hold what the scene gives them. Nothing is drawn: a camera's render clears to its background colour.
 using System;
 using System.Collections.Generic;
 
@@ -80,6 +80,9 @@ namespace UnityEngine {
             set => SetFirst(value, false);
         }
 
+        /// <summary>A point at the transform's position: no mesh is drawn.</summary>
+        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
+
         void Own(int slot) {
             if (!_owned[slot] && _materials[slot] != null) {
                 _materials[slot] = new Material(_materials[slot]) { name = _materials[slot].name + " (Instance)" };
@@ -123,12 +126,26 @@ namespace UnityEngine {
         public Vector3 GetPosition(int index) => _positions[index];
     }
 
-    public class Collider : Component { }
+    public class Collider : Component {
+        /// <summary>The world-space axis-aligned box around it; a point at the transform's position here.</summary>
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+    }
 
     /// <summary>A box of that size about center, in its transform's space; Physics.Raycast hits it.</summary>
     public class BoxCollider : Collider {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
+
+        public override Bounds bounds {
+            get {
+                var bounds = new Bounds(transform.TransformPoint(center), Vector3.zero);
+                for (int i = 0; i < 8; i++) {
+                    var corner = new Vector3((i & 1) - 0.5f, (i >> 1 & 1) - 0.5f, (i >> 2) - 0.5f);
+                    bounds.Encapsulate(new Bounds(transform.TransformPoint(center + Vector3.Scale(size, corner)), Vector3.zero));
+                }
+                return bounds;
+            }
+        }
     }
 
     /// <summary>An image; nothing is drawn, so it holds no pixels here.</summary>
@@ -137,5 +154,34 @@ namespace UnityEngine {
     public sealed class Camera : Behaviour {
         /// <summary>The first enabled camera on an active object tagged "MainCamera"; null when none.</summary>
         public static Camera main => UnityHost.FindMainCamera();
+
+        public RenderTexture targetTexture { get; set; }
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+
+        /// <summary>Clears targetTexture to backgroundColor, opaque: the scene draws nothing.</summary>
+        public void Render() {
+            if (targetTexture) {
+                RenderTexture.Clear(targetTexture._faces[0], backgroundColor);
+            }
+        }
+
+        /// <summary>Clears each face whose bit is set, as Render does; false unless a cube texture.</summary>
+        public bool RenderToCubemap(RenderTexture cubemap, int faceMask) {
+            if (!cubemap || cubemap.dimension != Rendering.TextureDimension.Cube) {
+                return false;
+            }
+            for (int face = 0; face < 6; face++) {
+                if ((faceMask & 1 << face) != 0) {
+                    RenderTexture.Clear(cubemap._faces[face], backgroundColor);
+                }
+            }
+            return true;
+        }
+
+        public enum MonoOrStereoscopicEye { Left, Right, Mono }
     }
+}
+
+namespace UnityEngine.Rendering {
+    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
 }

@@ -36,6 +36,20 @@ namespace UnityEngine {
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
 
+        /// <summary>Turns forward at the target, up towards world up; a null target does nothing.</summary>
+        public void LookAt(Transform target) {
+            if (target != null) {
+                LookAt(target.position);
+            }
+        }
+
+        /// <summary>Left as it is when the point is at the position.</summary>
+        public void LookAt(Vector3 worldPosition) {
+            if (worldPosition != position) {
+                rotation = Quaternion.LookRotation(worldPosition - position, Vector3.up);
+            }
+        }
+
         public Vector3 TransformPoint(Vector3 point) => position + TransformVector(point);
 
         public Vector3 InverseTransformPoint(Vector3 point) => InverseTransformVector(point - position);
@@ -70,6 +84,9 @@ namespace UnityEngine {
         public int childCount => _children.Count;
 
         public Transform GetChild(int index) => _children[index];
+
+        /// <summary>The direct child of that name; null when none.</summary>
+        public Transform Find(string name) => _children.Find(child => child.name == name);
 
         /// <summary>A root's index is among the scene's roots.</summary>
         public int GetSiblingIndex() => parent != null ? parent._children.IndexOf(this) : UnityHost.Roots().IndexOf(gameObject);

@@ -1,9 +1,12 @@
 using BelvoTo.ContentSystem;
+using BelvoTo.ContentSystem.DataManagement;
+using BelvoTo.ContentSystem.MenuSystem;
 using BelvoTo.InternalBackend;
 using BelvoTo.Multiplayer;
 using BelvoTo.Multiplayer.PhotonImplementation;
 using BelvoTo.Pelberia.Shared.TipsAndTricks;
 using BelvoTo.Utilities;
+using BelvoTo.XRCore;
 using Pelberia.Common.Multiplayer;
 using Pelberia.Modules.PopupSystem;
 using Pelberia.PelberiaAppState;
@@ -35,6 +38,16 @@ namespace Pelberia
             var contentSpaceManager = gameObject.AddComponent<ContentSpaceManager>();
             contentSpaceManager.ContentSystemManager = new ContentSystemManager();
             contentSpaceManager.StorageManager = new StorageManager(_backendAddress);
+            contentSpaceManager.Loader = new LoadingSystem(contentSpaceManager.StorageManager);
+            var downloadClockState = new DownloadClockState();
+            downloadClockState.CallbackHandler = new DownloadClock(downloadClockState, contentSpaceManager.StorageManager);
+            downloadClockState.Publish();
+            // The loading panel waits, hidden, under the content space manager.
+            var loadingPanel = new GameObject("Content Loader UI");
+            loadingPanel.SetActive(false);
+            loadingPanel.transform.SetParent(transform, false);
+            loadingPanel.AddComponent<ContentLoaderUI>();
+            gameObject.AddComponent<BaseXRDeviceManager>();
             _ = gameObject.AddComponent<TipsManager>().Init(contentSpaceManager.StorageManager);
 
             ApplicationInformationUtility.Instance = new ApplicationInformationUtility(_version);

@@ -4,6 +4,8 @@ namespace BelvoTo.ContentSystem
     {
         SelectCashed,
         IoT,
-        BuildingLink
+        BuildingLink,
+        Environment,
+        Plane
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace BelvoTo.ContentSystem
 {
     /// <summary>
@@ -6,5 +8,13 @@ namespace BelvoTo.ContentSystem
     public class ContentSystemManager
     {
         public AppSettings AppSettings { get; set; }
+
+        /// <summary>
+        /// Frees what closed content left behind.
+        /// </summary>
+        public static void DoGarbageCollect()
+        {
+            GC.Collect();
+        }
     }
 }

@@ -9,6 +9,7 @@ namespace BelvoTo.InternalBackend
     {
         public string id;
         public string fileName;
+        public long revision;
         /// <summary>
         /// Pipe-delimited, e.g. "|milarex|physical_space".
         /// </summary>

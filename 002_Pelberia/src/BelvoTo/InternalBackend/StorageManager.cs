@@ -15,6 +15,11 @@ namespace BelvoTo.InternalBackend
         static readonly HttpClient _client = new HttpClient();
         readonly Uri _backendAddress;
 
+        /// <summary>
+        /// The bytes of all the answers so far.
+        /// </summary>
+        public long TotalBytesDownloaded { get; private set; }
+
         public StorageManager(string backendAddress)
         {
             _backendAddress = new Uri(backendAddress);
@@ -41,6 +46,23 @@ namespace BelvoTo.InternalBackend
                 bytes => onOk(JsonHelper.FromJson<List<BackendFileInfo>>(Encoding.UTF8.GetString(bytes))), onError);
         }
 
+        /// <summary>
+        /// The file's info at its newest revision. Requests start at once, whatever their priority.
+        /// </summary>
+        public void GetNewestFileInfo(string fileId, OperationPriority priority, Action<BackendFileInfo> onOk, Action<string> onError)
+        {
+            Get("info/" + Uri.EscapeDataString(fileId),
+                bytes => onOk(JsonHelper.FromJson<BackendFileInfo>(Encoding.UTF8.GetString(bytes))), error => onError(error.ToString()));
+        }
+
+        /// <summary>
+        /// The content of the file's revision.
+        /// </summary>
+        public void DownloadFile(BackendFileInfo file, Action<byte[]> onOk, Action<PelberiaHttpError> onError)
+        {
+            Get("files/" + Uri.EscapeDataString(file.id) + "/" + file.revision, onOk, onError);
+        }
+
         public void GetTipsImage(string path, Action<byte[]> onOk, Action<PelberiaHttpError> onError)
         {
             Get(path, onOk, onError);
@@ -58,6 +80,7 @@ namespace BelvoTo.InternalBackend
                     return;
                 }
                 bytes = await response.Content.ReadAsByteArrayAsync();
+                TotalBytesDownloaded += bytes.Length;
             }
             catch (HttpRequestException e)
             {

@@ -22,5 +22,10 @@ namespace Pelberia.PelberiaAppState
 
         public StateField<EAlignmentState> AlignmentState = new StateField<EAlignmentState>(EAlignmentState.None);
         public StateField<EGuidanceFlow> GuidanceFlow = new StateField<EGuidanceFlow>(EGuidanceFlow.None);
+
+        /// <summary>
+        /// True when the user lets the program use the camera to read QR anchors.
+        /// </summary>
+        public bool QrCamAccess;
     }
 }

@@ -32,5 +32,19 @@ namespace Pelberia.PelberiaAppState
         public StateField<bool> IsIOS = new StateField<bool>();
         public StateField<bool> IsVisionOS = new StateField<bool>();
         public StateField<bool> IsARSupported = new StateField<bool>();
+
+        /// <summary>
+        /// The platform's name as users know it.
+        /// </summary>
+        public string UserFormattedPlatformName()
+        {
+            switch (PlatformType.Value)
+            {
+                case Type.VrTrainerClient: return "VR Trainer";
+                case Type.StandaloneVR: return "standalone VR headsets";
+                case Type.StandaloneWindows: return "Windows";
+                default: return "this platform";
+            }
+        }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using BelvoTo.ContentSystem;
+using BelvoTo.Utilities;
 using Photon.Pun;
 using UnityEngine;
 
@@ -6,7 +8,8 @@ namespace Pelberia.Common.Multiplayer
 {
     /// <summary>
     /// The session's messages: each goes to every player, the sender included, and raises its event
-    /// where it arrives.
+    /// where it arrives; a request for the content space goes to the master, which answers the
+    /// requester alone.
     /// </summary>
     [RequireComponent(typeof(PhotonView))]
     public class MultiplayerStateManager : MonoBehaviour
@@ -16,6 +19,9 @@ namespace Pelberia.Common.Multiplayer
         public event Action<string> PrepareToJumpToRoomEvent;
         public event Action<string> SharedSessionStateChangedEvent;
         public event Action SharedSessionStateRequestedEvent;
+        public event Action<string> ContentSpaceStateReceivedEvent;
+        public event Action ContentSpaceStateErrorEvent;
+        public event Action<string> ContentSpaceNameChangedEvent;
 
         /// <summary>
         /// The scene's one unless set; null while there is none.
@@ -34,6 +40,38 @@ namespace Pelberia.Common.Multiplayer
 
         public void SendSharedSessionStateRequestedMessage() =>
             GetComponent<PhotonView>().RPC(nameof(RpcSharedSessionStateRequested), RpcTarget.All);
+
+        public void RequestContentSpaceState() =>
+            GetComponent<PhotonView>().RPC(nameof(RpcContentSpaceStateRequested), RpcTarget.MasterClient, PhotonNetwork.LocalPlayer.ActorNumber);
+
+        public void SendContentSpaceNameChanged(string name) =>
+            GetComponent<PhotonView>().RPC(nameof(RpcContentSpaceNameChanged), RpcTarget.All, name);
+
+        /// <summary>
+        /// The master answers with its space as a file, or with an error while it has none loaded.
+        /// </summary>
+        [PunRPC]
+        private void RpcContentSpaceStateRequested(int actorNumber)
+        {
+            var manager = MonoSingleton<ContentSpaceManager>.SafeInstance;
+            var requester = PhotonNetwork.LocalPlayer.Get(actorNumber);
+            if (manager == null || manager.ActiveContentSpace == null
+                || manager.State.LoadState.Value != ContentSpaceManagerState.SpaceLoadState.Loaded)
+            {
+                GetComponent<PhotonView>().RPC(nameof(RpcContentSpaceStateError), requester);
+                return;
+            }
+            GetComponent<PhotonView>().RPC(nameof(RpcContentSpaceState), requester, manager.ActiveContentSpace.ToJson());
+        }
+
+        [PunRPC]
+        private void RpcContentSpaceState(string json) => ContentSpaceStateReceivedEvent?.Invoke(json);
+
+        [PunRPC]
+        private void RpcContentSpaceStateError() => ContentSpaceStateErrorEvent?.Invoke();
+
+        [PunRPC]
+        private void RpcContentSpaceNameChanged(string name) => ContentSpaceNameChangedEvent?.Invoke(name);
 
         [PunRPC]
         private void RpcPrepareToJumpToRoom(string sessionSpaceId) => PrepareToJumpToRoomEvent?.Invoke(sessionSpaceId);

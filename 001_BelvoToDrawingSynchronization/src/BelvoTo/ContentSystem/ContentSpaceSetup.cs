@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace BelvoTo.ContentSystem
+{
+    /// <summary>
+    /// A space file: the space's flags, its environment file and its viewers.
+    /// </summary>
+    public class ContentSpaceSetup
+    {
+        public string Title;
+        public bool IsARSpace;
+        public bool IsOldARSpace;
+        public bool IsQrSpace;
+        public bool IsPhysicalSpace;
+        public bool UsingInches;
+        public Vector3 StartPosition;
+        public string EnvironmentId;
+        public List<ContentViewerSetup> Viewers = new List<ContentViewerSetup>();
+    }
+}

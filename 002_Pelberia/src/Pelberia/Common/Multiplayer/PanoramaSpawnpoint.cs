@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Pelberia.Common.Multiplayer
+{
+    /// <summary>
+    /// Where a space's panorama is taken from.
+    /// </summary>
+    public class PanoramaSpawnpoint : MonoBehaviour
+    {
+    }
+}
