@@ -56,15 +56,21 @@ static partial class Program {
   space-converters <space x,y,z> <yaw> <pose x,y,z[@yaw]>   ContentSpaceSpaceSetter on a joining player
   laser-pointer <origin x,y,z> <target distance|none> [color=r,g,b] [off] [extra] [orphan]
   networked-tool <step>...                        steps: join spawn despawn destroy lose takeover move=x,y,z scale=x,y,z
-  bounds <center x,y,z> <size x,y,z> <parent scale x,y,z> [parent euler x,y,z]";
+  bounds <center x,y,z> <size x,y,z> <parent scale x,y,z> [parent euler x,y,z]
+  space-load <data folder> <space id> [environment=<id>] [remote-master] [platform=<type>] [ask=<nick>] [rename=<title>] [leave]
+                                                  ContentSystemLoaderBase loads the space of a room it joins (folder e.g. example/spaces)
+  spawn <data folder> <space id> <step>...        ContentNetworkSpawner in a loaded space; steps: spawn=<file id>@x,y,z
+                                                  remote=<file id>@x,y,z duplicate=<viewer id> budget=<MB>
+  thumbnail [point=x,y,z] [look=x,y,z] [named] [room=x,y,z]          SpawnVRPanorama.TakeThumbnail
+  panorama [point=x,y,z] [named] [room=x,y,z] [size=<w>x<h>] [nocamera]   SpawnVRPanorama.TakePanorama";
 
     static int Main(string[] args) {
         if (args.Length == 0) {
             Console.WriteLine(Usage);
             return 2;
         }
-        // The tips, session and jump jobs read the backend stand-in, serving the data folder given.
-        using var backend = args[0] is "tips" or "session" or "jump" && args.Length > 1 ? new BackendServer(args[1]) : null;
+        // The tips, session, jump, space-load and spawn jobs read the backend stand-in, serving the data folder given.
+        using var backend = args[0] is "tips" or "session" or "jump" or "space-load" or "spawn" && args.Length > 1 ? new BackendServer(args[1]) : null;
         UnityHost.LoadComponent<PelberiaAppStart>("App", null,
             backend == null ? new (string, object)[0] : new[] { ("_backendAddress", (object)backend.Address) });
         var rest = args.Skip(1).ToArray();
@@ -98,6 +104,10 @@ static partial class Program {
             case "transform-sync": TransformSync(rest); break;
             case "orphan-cleanup": OrphanCleanup(rest); break;
             case "space-converters": SpaceConverters(rest); break;
+            case "space-load": SpaceLoad(args[1], rest.Skip(1).ToArray()); break;
+            case "spawn": Spawn(args[1], rest.Skip(1).ToArray()); break;
+            case "thumbnail": Thumbnail(rest); break;
+            case "panorama": Panorama(rest); break;
             default:
                 Console.WriteLine(Usage);
                 return 2;

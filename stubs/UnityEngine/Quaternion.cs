@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Quaternion: rotations with Unity's conventions (Euler order Z, X, Y;
 // LookRotation with Z forward and Y up).
 using System;
+using System.Linq;
 
 namespace UnityEngine {
     public struct Quaternion {
@@ -138,5 +139,8 @@ namespace UnityEngine {
             }
             return Normalize(q);
         }
+
+        public override string ToString() =>
+            "(" + string.Join(", ", new[] { x, y, z, w }.Select(c => c.ToString("F5", System.Globalization.CultureInfo.InvariantCulture))) + ")";
     }
 }

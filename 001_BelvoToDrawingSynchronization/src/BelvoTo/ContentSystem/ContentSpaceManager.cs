@@ -195,6 +195,7 @@ namespace BelvoTo.ContentSystem
             _environmentFile = null;
             HealthyEnvironment = true;
             MissingPlatformAdressable = false;
+            State.LoadState.Set(ContentSpaceManagerState.SpaceLoadState.None);
             onClosed?.Invoke();
         }
 

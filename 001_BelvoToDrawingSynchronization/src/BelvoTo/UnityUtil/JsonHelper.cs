@@ -1,18 +1,34 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace BelvoTo.UnityUtil {
     /// <summary>
-    /// JSON through Newtonsoft.Json: public fields and properties; byte arrays as base64. The byte
-    /// forms are the UTF-8 of the text.
+    /// JSON through Newtonsoft.Json: public fields and properties; byte arrays as base64; the engine's
+    /// structs (vectors, rotations) by their fields alone, as the engine writes them. The byte forms
+    /// are the UTF-8 of the text.
     /// </summary>
     public static class JsonHelper {
+        static readonly IContractResolver _resolver = new EngineStructResolver();
+
+        class EngineStructResolver : DefaultContractResolver {
+            protected override List<MemberInfo> GetSerializableMembers(Type objectType) =>
+                objectType.IsValueType && objectType.Namespace == "UnityEngine"
+                    ? objectType.GetFields(BindingFlags.Public | BindingFlags.Instance).Cast<MemberInfo>().ToList()
+                    : base.GetSerializableMembers(objectType);
+        }
+
         public static string ToJson(object obj, bool prettyPrint = false,
             TypeNameHandling typeNameHandling = TypeNameHandling.None,
             NullValueHandling nullValueHandling = NullValueHandling.Include) {
             var settings = new JsonSerializerSettings {
                 TypeNameHandling = typeNameHandling,
-                NullValueHandling = nullValueHandling
+                NullValueHandling = nullValueHandling,
+                ContractResolver = _resolver
             };
             return JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, settings);
         }
