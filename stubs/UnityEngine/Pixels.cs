@@ -91,12 +91,6 @@ namespace UnityEngine {
                 }
             }
         }
-
-        /// <summary>Coordinates are clamped to the texture.</summary>
-        public Color GetPixel(int x, int y) {
-            int i = (Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)) * 4;
-            return new Color(_pixels[i] / 255f, _pixels[i + 1] / 255f, _pixels[i + 2] / 255f, _pixels[i + 3] / 255f);
-        }
     }
 
     /// <summary>Image files' rows go top-down, so rows are flipped both ways.</summary>

@@ -80,9 +80,6 @@ namespace UnityEngine {
             set => SetFirst(value, false);
         }
 
-        /// <summary>A point at the transform's position: no mesh is drawn.</summary>
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
-
         void Own(int slot) {
             if (!_owned[slot] && _materials[slot] != null) {
                 _materials[slot] = new Material(_materials[slot]) { name = _materials[slot].name + " (Instance)" };

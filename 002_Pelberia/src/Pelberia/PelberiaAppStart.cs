@@ -47,7 +47,7 @@ namespace Pelberia
             loadingPanel.SetActive(false);
             loadingPanel.transform.SetParent(transform, false);
             loadingPanel.AddComponent<ContentLoaderUI>();
-            gameObject.AddComponent<BaseXRDeviceManager>();
+            new GameObject("XR Rig").AddComponent<BaseXRDeviceManager>();
             _ = gameObject.AddComponent<TipsManager>().Init(contentSpaceManager.StorageManager);
 
             ApplicationInformationUtility.Instance = new ApplicationInformationUtility(_version);
