@@ -1,6 +1,6 @@
 using Microsoft.MixedReality.Toolkit;
 using Pelberia.Common.Multiplayer.Avatars;
-using Pelberia.ScreenReader.StudiosDesign;
+using Pelberia.Common.Multiplayer;
 using Pelberia.StateManager;
 using UnityEngine;
 

@@ -1,7 +1,7 @@
 // The Photon stand-in's own host API, no part of Photon: the example and the tests make the cloud
 // unreachable, open rooms that others occupy, and add, remove and speak for the other players: their
 // properties, RPCs, views they take over and the streams they send for them. The local client hears
-// of what they do on the next frame.
+// of what they do on the next frame. The microphone's level is theirs to set too.
 using System;
 using System.Linq;
 using ExitGames.Client.Photon;
@@ -12,6 +12,9 @@ namespace Photon.Pun {
     public static class PhotonHost {
         /// <summary>False: ConnectUsingSettings ends in OnDisconnected(ExceptionOnConnect).</summary>
         public static bool Reachable { get; set; } = true;
+
+        /// <summary>The local microphone's peak level (0 to 1) that every Recorder's LevelMeter reads.</summary>
+        public static float MicrophoneLevel { get; set; }
 
         /// <summary>A room of the cloud that these players occupy, the first as master; maxPlayers 0: no limit.</summary>
         public static Room OpenRoom(string name, int maxPlayers, Hashtable properties, params string[] nickNames) {
@@ -70,10 +73,11 @@ namespace Photon.Pun {
         public static object[] Serialized(PhotonView view) => view._lastSent;
 
         /// <summary>No rooms, nothing pending, a new local player, disconnected, online; the cloud
-        /// reachable; view and user ids from 1.</summary>
+        /// reachable, the microphone silent; view and user ids from 1.</summary>
         public static void Reset() {
             PhotonNetwork.Reset();
             Reachable = true;
+            MicrophoneLevel = 0f;
             PhotonView._lastViewId = 0;
         }
 

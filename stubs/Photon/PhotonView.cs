@@ -34,6 +34,8 @@ namespace Photon.Pun {
         public int OwnerActorNr { get; internal set; }
         /// <summary>Null for a view of the room and once the owner has left.</summary>
         public Player Owner => PhotonNetwork.CurrentRoom?._players.FirstOrDefault(p => OwnerActorNr != 0 && p.ActorNumber == OwnerActorNr);
+        /// <summary>The owner; else the master client in a room, the local player outside one.</summary>
+        public Player Controller => Owner ?? (PhotonNetwork.InRoom ? PhotonNetwork.MasterClient : PhotonNetwork.LocalPlayer);
         /// <summary>Outside a room every view is the local client's.</summary>
         public bool IsMine => Owner?.IsLocal ?? (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient);
 

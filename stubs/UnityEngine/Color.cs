@@ -15,7 +15,11 @@ namespace UnityEngine {
             this.a = a;
         }
 
+        public static Color clear => new Color(0, 0, 0, 0);
         public static Color white => new Color(1, 1, 1, 1);
+        public static Color red => new Color(1, 0, 0, 1);
+        public static Color blue => new Color(0, 0, 1, 1);
+        public static Color cyan => new Color(0, 1, 1, 1);
 
         /// <summary>Hue, saturation and value in 0..1 to an opaque colour.</summary>
         public static Color HSVToRGB(float H, float S, float V) {

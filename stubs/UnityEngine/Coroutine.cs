@@ -82,6 +82,9 @@ namespace UnityEngine {
         public static int frameCount { get; internal set; }
         public static float deltaTime { get; internal set; }
 
+        /// <summary>deltaTime: nothing scales time here.</summary>
+        public static float unscaledDeltaTime => deltaTime;
+
         /// <summary>The simulated clock, as time.</summary>
         public static float realtimeSinceStartup => time;
     }

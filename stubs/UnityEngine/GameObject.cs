@@ -31,6 +31,9 @@ namespace UnityEngine {
         public string tag { get; set; } = "Untagged";
         /// <summary>0..31; LayerMask.NameToLayer names them.</summary>
         public int layer { get; set; }
+
+        /// <summary>The one scene the host runs.</summary>
+        public SceneManagement.Scene scene => new SceneManagement.Scene("Main");
         /// <summary>The object itself, as in Unity.</summary>
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;

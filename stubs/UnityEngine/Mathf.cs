@@ -12,6 +12,10 @@ namespace UnityEngine {
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
+        public static float Abs(float f) => Math.Abs(f);
+
+        /// <summary>t is clamped to 0..1.</summary>
+        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
 
         /// <summary>Where value lies between a and b, clamped to 0..1; 0 when a equals b.</summary>
         public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;

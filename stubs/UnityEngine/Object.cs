@@ -35,7 +35,7 @@ namespace UnityEngine {
             Cloner.Clone(original, parent, worldPositionStays);
 
         /// <summary>The clone keeps the original's local pose, now under parent.</summary>
-        public static GameObject Instantiate(GameObject original, Transform parent) => Cloner.Clone(original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent, false);
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
             Cloner.Clone(original, null, true, (position, rotation));

@@ -17,6 +17,8 @@ namespace UnityEngine {
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
+        public void Encapsulate(Vector3 point) => Encapsulate(new Bounds(point, Vector3.zero));
+
         /// <summary>Grows to hold other too.</summary>
         public void Encapsulate(Bounds other) {
             Vector3 a = min, b = max, c = other.min, d = other.max;

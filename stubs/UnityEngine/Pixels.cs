@@ -1,11 +1,22 @@
-// Stand-in for UnityEngine's RenderTexture, Texture2D and ImageConversion: RGBA bytes, rows bottom-up
-// as in Unity, black and opaque when new; JPEG coding is StbImageWriteSharp's, decoding StbImageSharp's.
+// Stand-in for UnityEngine's RenderTexture, Texture2D, ImageConversion and SystemInfo: RGBA bytes,
+// rows bottom-up as in Unity, black and opaque when new, whatever the format asked for; JPEG coding is StbImageWriteSharp's, decoding StbImageSharp's.
 using System;
 using System.IO;
 using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine {
+    public enum RenderTextureFormat { ARGB32 = 0, ARGBHalf = 2, Default = 7 }
+
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+
+    /// <summary>No GPU sets limits here: every format is supported.</summary>
+    public static class SystemInfo {
+        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
+
+        public static bool SupportsBlendingOnRenderTextureFormat(RenderTextureFormat format) => true;
+    }
+
     public class RenderTexture : Texture {
         TextureDimension _dimension;
         internal byte[][] _faces;
@@ -15,6 +26,10 @@ namespace UnityEngine {
             this.height = height;
             dimension = TextureDimension.Tex2D;
         }
+
+        /// <summary>The pixels are RGBA bytes whatever the format and colour space.</summary>
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
+            : this(width, height, depth) { }
 
         public int width { get; }
         public int height { get; }
@@ -29,6 +44,9 @@ namespace UnityEngine {
         }
 
         public static RenderTexture active { get; set; }
+
+        /// <summary>Blanks the pixels, as Unity frees them and recreates them blank on next use.</summary>
+        public void Release() => dimension = _dimension;
 
         public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
 

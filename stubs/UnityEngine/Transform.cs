@@ -66,6 +66,11 @@ namespace UnityEngine {
         }
 
         /// <summary>With worldPositionStays, the world pose and scale are kept; otherwise the local ones.</summary>
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) {
+            this.localPosition = localPosition;
+            this.localRotation = localRotation;
+        }
+
         public void SetParent(Transform newParent, bool worldPositionStays = true) {
             var pos = position;
             var rot = rotation;

@@ -9,7 +9,9 @@ namespace UnityEngine.UI {
         public bool raycastTarget { get; set; } = true;
     }
 
-    public class Image : Graphic { }
+    public class Image : Graphic {
+        public Sprite sprite { get; set; }
+    }
 
     [RequireComponent(typeof(RectTransform))]
     public class Selectable : MonoBehaviour {

@@ -41,10 +41,10 @@ namespace Pelberia.Tests {
         }
 
         /// <summary>The space "sp" listed, with its file, and its environment "env" (unless null) of these nodes.</summary>
-        void Data(string nodes = Floor + "," + SpawnPoints, string viewers = Poster, string envTags = "|StandaloneWindows", string flags = "") {
+        void Data(string nodes = Floor + "," + SpawnPoints, string viewers = Poster, string envTags = "'|StandaloneWindows'", string flags = "") {
             Put("spaces", "[{'id':'sp','fileName':'sp.space','revision':1}]");
             Put("files/sp/1", $"{{{flags}'Title':'Sp','StartPosition':{{'z':-3}},'EnvironmentId':'env','Viewers':[{viewers}]}}");
-            Put("info/env", $"{{'id':'env','fileName':'env.model','revision':1,'tags':'{envTags}'}}");
+            Put("info/env", $"{{'id':'env','fileName':'env.model','revision':1,'tags':[{envTags}]}}");
             Put("files/env/1", $"{{'name':'Env','children':[{nodes}]}}");
             Put("files/poster/1", "poster");
         }
@@ -131,11 +131,11 @@ namespace Pelberia.Tests {
         [InlineData("unlisted", "Error \"Space not found\"", false)]
         [InlineData("offline", "Error \"Connection error\"", false)]
         [InlineData("deleted", "Info \"Environment has been deleted\"", true)]
-        [InlineData("|StandaloneVR", "Error \"Environment not built for Windows\"", true)]
-        [InlineData("|StandaloneWindows|scanned", "Info \"Scanned AR space detected\"", true)]
+        [InlineData("'|StandaloneVR'", "Error \"Environment not built for Windows\"", true)]
+        [InlineData("'|StandaloneWindows','|scanned'", "Info \"Scanned AR space detected\"", true)]
         [InlineData("content", "Error \"Download timed out\"", true)]
         public void FailedLoads_Disconnect_AndBrokenEnvironmentsOrContent_Load_WithTheirPopups(string fault, string popup, bool loads) {
-            Data(envTags: fault.StartsWith("|") ? fault : "|StandaloneWindows", viewers: fault == "content" ? Poster.Replace("poster", "lost") : Poster);
+            Data(envTags: fault.StartsWith("'") ? fault : "'|StandaloneWindows'", viewers: fault == "content" ? Poster.Replace("poster", "lost") : Poster);
             if (fault == "missing") {
                 File.Delete(Path.Combine(_data, "files/sp/1"));
             }

@@ -22,7 +22,7 @@ namespace Pelberia.Tests {
         static string P(string key) => (string)PhotonNetwork.CurrentRoom?.CustomProperties[key];
         static string Room => PhotonNetwork.CurrentRoom?.Name;
         static int Max => PhotonNetwork.CurrentRoom.MaxPlayers;
-        static BackendFileInfo Space(string id) => new BackendFileInfo { id = id, tags = "|milarex|physical_space" };
+        static BackendFileInfo Space(string id) => new BackendFileInfo { id = id, tags = new List<string> { "|milarex|physical_space" } };
         static bool Wait(Func<bool> done) => UnityHost.RunUntil(done, 60);
         static void Go(string space) => M.JumpToNewContentSpace(Space(space));
         static string Popups => string.Join<PelberiaPopup>(";", PopupManager.Instance.GetComponentsInChildren<PelberiaPopup>());

@@ -8,6 +8,7 @@ using BelvoTo.Pelberia.Shared.TipsAndTricks;
 using BelvoTo.Utilities;
 using BelvoTo.XRCore;
 using Pelberia.Common.Multiplayer;
+using Pelberia.Common.Multiplayer.Avatars;
 using Pelberia.Modules.PopupSystem;
 using Pelberia.PelberiaAppState;
 using UnityEngine;
@@ -34,6 +35,7 @@ namespace Pelberia
             new LiveProcedureState().Publish();
             new AnchorAlignmentState().Publish();
             new LmsStateHolder().Publish();
+            new AvatarState().Publish();
 
             var contentSpaceManager = gameObject.AddComponent<ContentSpaceManager>();
             contentSpaceManager.ContentSystemManager = new ContentSystemManager();
@@ -48,6 +50,7 @@ namespace Pelberia
             loadingPanel.transform.SetParent(transform, false);
             loadingPanel.AddComponent<ContentLoaderUI>();
             new GameObject("XR Rig").AddComponent<BaseXRDeviceManager>();
+            gameObject.AddComponent<PelberiaAvatarManager>().Loader = contentSpaceManager.Loader;
             _ = gameObject.AddComponent<TipsManager>().Init(contentSpaceManager.StorageManager);
 
             ApplicationInformationUtility.Instance = new ApplicationInformationUtility(_version);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BelvoTo.ContentSystem.ContentSpaceHandle;
 
 namespace BelvoTo.InternalBackend
@@ -11,9 +12,13 @@ namespace BelvoTo.InternalBackend
         public string fileName;
         public long revision;
         /// <summary>
-        /// Pipe-delimited, e.g. "|milarex|physical_space".
+        /// Each tag pipe-delimited, e.g. "|milarex|physical_space".
         /// </summary>
-        public string tags = "";
+        public List<string> tags = new List<string>();
+        /// <summary>
+        /// An item a procedure supplies, not a file of the backend's.
+        /// </summary>
+        public bool IsSpecialProcedureInfo;
         public FileMetaData MetaData = new FileMetaData();
 
         public string GetDisplayTitle()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using BelvoTo.UnityUtil;
 
 namespace BelvoTo.InternalBackend
@@ -53,6 +54,32 @@ namespace BelvoTo.InternalBackend
         {
             Get("info/" + Uri.EscapeDataString(fileId),
                 bytes => onOk(JsonHelper.FromJson<BackendFileInfo>(Encoding.UTF8.GetString(bytes))), error => onError(error.ToString()));
+        }
+
+        /// <summary>
+        /// The newest infos of the files, one request each; a failed request fails the whole, but
+        /// with skipMissing a file the backend does not have is only left out.
+        /// </summary>
+        public async Task<(List<BackendFileInfo>, PelberiaHttpError)> RunRefreshMultipleInfoRequest(List<string> ids,
+            OperationPriority priority, Action<float> onProgress, bool skipMissing)
+        {
+            var infos = new List<BackendFileInfo>();
+            foreach (var id in ids)
+            {
+                var done = new TaskCompletionSource<PelberiaHttpError>();
+                Get("info/" + Uri.EscapeDataString(id), bytes =>
+                {
+                    infos.Add(JsonHelper.FromJson<BackendFileInfo>(Encoding.UTF8.GetString(bytes)));
+                    done.SetResult(null);
+                }, done.SetResult);
+                var error = await done.Task;
+                if (error != null && !(skipMissing && error.ToString().Contains(": 404")))
+                {
+                    return (null, error);
+                }
+                onProgress?.Invoke((float)infos.Count / ids.Count);
+            }
+            return (infos, null);
         }
 
         /// <summary>

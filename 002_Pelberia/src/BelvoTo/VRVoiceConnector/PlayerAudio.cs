@@ -1,11 +1,20 @@
+using Photon.Voice.Unity;
+using UnityEngine;
+
 namespace BelvoTo.VRVoiceConnector
 {
     /// <summary>
-    /// Whether the local microphone is sent to the others.
+    /// Whether the local microphone is sent to the others: the user's choice, applied to the
+    /// recorders unless changes are held back.
     /// </summary>
     public static class PlayerAudio
     {
         static bool _voiceEnabled = true;
+
+        /// <summary>
+        /// While true, the choice is kept but not applied.
+        /// </summary>
+        public static bool SuppressChanges { get; set; }
 
         public static bool GetIsVoiceEnabled()
         {
@@ -15,6 +24,19 @@ namespace BelvoTo.VRVoiceConnector
         public static void SetIsVoiceEnabled(bool enabled)
         {
             _voiceEnabled = enabled;
+            UpdateVoiceEnabledState();
+        }
+
+        public static void UpdateVoiceEnabledState()
+        {
+            if (SuppressChanges)
+            {
+                return;
+            }
+            foreach (var recorder in Object.FindObjectsOfType<Recorder>())
+            {
+                recorder.TransmitEnabled = _voiceEnabled;
+            }
         }
     }
 }

@@ -11,7 +11,8 @@ namespace Common.CVI
         {
             Primary,
             Secondary,
-            Blue
+            Blue,
+            BrightGreen
         }
     }
 }

@@ -11,7 +11,14 @@ namespace Pelberia.PelberiaAppState
         {
             None,
             PreInitiating,
-            Starting
+            Starting,
+            Aligning
+        }
+
+        public enum EAlignmentSystem
+        {
+            Static,
+            ARCore
         }
 
         public enum EGuidanceFlow
@@ -22,6 +29,7 @@ namespace Pelberia.PelberiaAppState
 
         public StateField<EAlignmentState> AlignmentState = new StateField<EAlignmentState>(EAlignmentState.None);
         public StateField<EGuidanceFlow> GuidanceFlow = new StateField<EGuidanceFlow>(EGuidanceFlow.None);
+        public StateField<EAlignmentSystem> AlignmentSystem = new StateField<EAlignmentSystem>(EAlignmentSystem.Static);
 
         /// <summary>
         /// True when the user lets the program use the camera to read QR anchors.

@@ -34,5 +34,10 @@ namespace Pelberia.PelberiaAppState
         /// The file the last session was started from, and whether it is an environment (index) file.
         /// </summary>
         public StateField<(string id, bool isIndex)> QuickLauncherSpaceState = new StateField<(string id, bool isIndex)>();
+        /// <summary>
+        /// The distance at which the others' voices fall silent; 100 or more means no falloff.
+        /// </summary>
+        public StateField<float> SpatialFalloff = new StateField<float>(100);
+        public StateField<bool> SpatialFalloffEnabled = new StateField<bool>();
     }
 }

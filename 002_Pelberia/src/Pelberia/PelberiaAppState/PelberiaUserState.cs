@@ -43,6 +43,12 @@ namespace Pelberia.PelberiaAppState
             Connected
         }
 
+        public enum LoadingBoxState
+        {
+            None,
+            Waiting
+        }
+
         public enum PhotonConnectionState
         {
             Disconnected,
@@ -64,5 +70,9 @@ namespace Pelberia.PelberiaAppState
         /// </summary>
         public StateField<VersionResponse> VersionResponse = new StateField<VersionResponse>();
         public bool InTrainingMode;
+        /// <summary>
+        /// Waiting while the user is in the loading box.
+        /// </summary>
+        public StateField<LoadingBoxState> UserLoadingBoxState = new StateField<LoadingBoxState>(LoadingBoxState.None);
     }
 }

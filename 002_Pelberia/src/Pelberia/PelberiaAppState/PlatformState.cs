@@ -12,7 +12,11 @@ namespace Pelberia.PelberiaAppState
             Unknown,
             VrTrainerClient,
             StandaloneVR,
-            StandaloneWindows
+            StandaloneWindows,
+            ArDevice,
+            DesktopClient,
+            Spectator,
+            Tablet
         }
 
         public enum SubState

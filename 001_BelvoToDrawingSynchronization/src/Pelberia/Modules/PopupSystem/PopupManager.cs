@@ -14,7 +14,8 @@ namespace Pelberia.Modules.PopupSystem
         {
             Info,
             Warning,
-            Error
+            Error,
+            Normal
         }
 
         /// <summary>
@@ -22,7 +23,7 @@ namespace Pelberia.Modules.PopupSystem
         /// </summary>
         public PelberiaPopup CallFadePopup(PopupSettings settings)
         {
-            var popup = Open(settings, null, null);
+            var popup = Open(settings, null, settings.Buttons);
             popup.StartCoroutine(popup.CloseAfter(settings.ActiveTime));
             return popup;
         }

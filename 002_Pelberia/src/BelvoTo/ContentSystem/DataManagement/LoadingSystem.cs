@@ -37,8 +37,9 @@ namespace BelvoTo.ContentSystem.DataManagement
         }
 
         /// <param name="useCache">Takes the cached copy of the file's revision, when there is one, without downloading.</param>
+        /// <param name="modelParent">Where a model built from the file is placed; at the root when null.</param>
         public void GetContent(ContentSetup setup, OperationPriority priority, bool useCache, Action<ContentSetup> onLoaded,
-            Action<PelberiaHttpError> onError, Action onProcessStarted = null)
+            Action<PelberiaHttpError> onError, Action onProcessStarted = null, Transform modelParent = null)
         {
             onProcessStarted?.Invoke();
             string path = Path.Combine(_cacheFolder, setup.File.id, setup.File.revision.ToString());
@@ -50,6 +51,7 @@ namespace BelvoTo.ContentSystem.DataManagement
                 if (setup.File.fileName.EndsWith(".model"))
                 {
                     setup.Model = ModelViewer.Build(File.ReadAllText(path));
+                    setup.Model.transform.SetParent(modelParent, false);
                 }
                 onLoaded(setup);
             }

@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 
 namespace BelvoTo.Multiplayer.PlayerHandling
@@ -7,6 +8,19 @@ namespace BelvoTo.Multiplayer.PlayerHandling
     /// </summary>
     public class TransformPackage
     {
+        /// <summary>
+        /// The parts whose pose is not known.
+        /// </summary>
+        [Flags]
+        public enum InvalidFlagsEnum
+        {
+            None = 0,
+            Head = 1,
+            LeftHand = 2,
+            RightHand = 4
+        }
+
+        public InvalidFlagsEnum InvalidFlags { get; set; }
         public Vector3 HeadPosition { get; set; }
         public Quaternion HeadRotation { get; set; } = Quaternion.identity;
         public Vector3 LeftHandPosition { get; set; }

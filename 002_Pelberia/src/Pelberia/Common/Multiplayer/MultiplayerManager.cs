@@ -14,7 +14,12 @@ namespace Pelberia.Common.Multiplayer
     {
         public enum UserDataKey
         {
-            UserPermission
+            UserPermission,
+            Platform,
+            PlatformMode,
+            AnchorAlignmentState,
+            AnchorAlignmentSystem,
+            AvatarEquipment
         }
 
         public enum SessionDataKey

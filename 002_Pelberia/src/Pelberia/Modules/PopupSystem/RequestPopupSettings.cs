@@ -1,10 +1,7 @@
-using System.Collections.Generic;
-
 namespace Pelberia.Modules.PopupSystem
 {
     public class RequestPopupSettings : PopupSettings
     {
         public string Header;
-        public List<PopupButton> Buttons;
     }
 }

@@ -1145,7 +1145,7 @@ namespace Pelberia.Common.Multiplayer.Avatars
                     comp.Parent = root;
                     // This is null when no renderer name matches. UpdateComponentModel then
                     // records the component with an empty object list.
-                    comp.RootGo = root.Model?.transform?.GetComponentsInChildren<Renderer>().FirstOrDefault(r=>r.name.ToLower().Contains(category))?.gameObject;
+                    comp.RootGo = root.Model?.transform?.GetComponentsInChildren<Renderer>(true).FirstOrDefault(r=>r.name.ToLower().Contains(category))?.gameObject;
                     // Once a second category exists, the root's RootGo is cleared. From then on
                     // the model is placed only through the sub-components, and the root is added
                     // with no objects.
@@ -1332,7 +1332,7 @@ namespace Pelberia.Common.Multiplayer.Avatars
             DisableOldRendererersByName(transform, comp.Entry.BlockedRenderers);
             var asset = sourceGo;
 
-            var renderers = sourceRoot.GetComponentsInChildren<Renderer>();
+            var renderers = sourceRoot.GetComponentsInChildren<Renderer>(true);
 
             List<GameObject> addedObjects = new List<GameObject>();
             foreach (var renderer in renderers)

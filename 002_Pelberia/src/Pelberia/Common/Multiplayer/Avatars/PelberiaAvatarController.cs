@@ -351,8 +351,8 @@ namespace Pelberia.Common.Multiplayer.Avatars
 
             Avatar.SetTabletVisibility(IsRemotePlayerTabletEnabled() && !ShouldHideAvatar());
             Avatar.SetVisibility(ShouldHideAvatar()
-                                     ? PelberiaAvatar.VisibilityState.HideAvatar
-                                     : PelberiaAvatar.VisibilityState.ShowAvatar);
+                                     ? PelberiaAvatar.VisibilityState.OnlyInfoVisible
+                                     : PelberiaAvatar.VisibilityState.FullyVisible);
             Avatar.EnableUI(!ShouldHideAvatar());
             Avatar.UpdateEquipment(GetRemotePlayerEquipmentIds());
         }

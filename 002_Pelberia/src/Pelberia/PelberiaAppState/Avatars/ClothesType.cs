@@ -1,0 +1,8 @@
+namespace Pelberia.PelberiaAppState.Avatars
+{
+    public enum ClothesType
+    {
+        Casual,
+        Work
+    }
+}

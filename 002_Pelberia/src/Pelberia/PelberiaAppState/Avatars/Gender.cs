@@ -1,0 +1,9 @@
+namespace Pelberia.PelberiaAppState.Avatars
+{
+    public enum Gender
+    {
+        Unspecified,
+        Female,
+        Male
+    }
+}
