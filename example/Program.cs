@@ -70,7 +70,7 @@ static partial class Program {
             return 2;
         }
         // The tips, session, jump, space-load and spawn jobs read the backend stand-in, serving the data folder given.
-        using var backend = args[0] is "tips" or "session" or "jump" or "space-load" or "spawn" && args.Length > 1 ? new BackendServer(args[1]) : null;
+        using var backend = args[0] is "tips" or "session" or "jump" or "space-load" or "spawn" or "avatar-look" or "avatar-controller" && args.Length > 1 ? new BackendServer(args[1]) : null;
         UnityHost.LoadComponent<PelberiaAppStart>("App", null,
             backend == null ? new (string, object)[0] : new[] { ("_backendAddress", (object)backend.Address) });
         var rest = args.Skip(1).ToArray();
@@ -108,6 +108,12 @@ static partial class Program {
             case "spawn": Spawn(args[1], rest.Skip(1).ToArray()); break;
             case "thumbnail": Thumbnail(rest); break;
             case "panorama": Panorama(rest); break;
+            case "avatar-look": AvatarLook(rest); break;
+            case "avatar-rig": AvatarRig(rest); break;
+            case "avatar-state": AvatarState(rest); break;
+            case "avatar-controller": AvatarController(rest.Skip(1).ToArray()); break;
+            case "camera-box": CameraBox(rest); break;
+            case "voice": Voice(rest); break;
             default:
                 Console.WriteLine(Usage);
                 return 2;

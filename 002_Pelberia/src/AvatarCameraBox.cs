@@ -114,9 +114,9 @@ public class AvatarCameraBox : MonoBehaviour
             avatar.ShoeParent.transform.localPosition += settings.LocalShoesOffset;
 
         avatar.RightHandTrackerObject.SetActive(settings.ShowHands);
-        avatar.RightHandTrackerObject.GetComponentInChildren<AvatarHand>().SetHandVisibility(settings.ShowHands, false);
+        avatar.RightHandTrackerObject.GetComponentInChildren<AvatarHand>(true).SetHandVisibility(settings.ShowHands, false);
         avatar.LeftHandTrackerObject.SetActive(settings.ShowHands);
-        avatar.LeftHandTrackerObject.GetComponentInChildren<AvatarHand>().SetHandVisibility(settings.ShowHands, false);
+        avatar.LeftHandTrackerObject.GetComponentInChildren<AvatarHand>(true).SetHandVisibility(settings.ShowHands, false);
         gameObject.SetActive(true);
 
         // With an external parent the box model and halo are left as they are.
