@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 /// <summary>The avatar prefab a scene holds, for the example and the tests.</summary>
 static partial class Program {
-    static Transform Node(string name, Transform parent, float x = 0, float y = 0, float z = 0) {
+    internal static Transform Node(string name, Transform parent, float x = 0, float y = 0, float z = 0) {
         var node = new GameObject(name).transform;
         node.SetParent(parent, false);
         node.localPosition = new Vector3(x, y, z);
@@ -36,7 +36,7 @@ static partial class Program {
 
     /// <summary>A rig of named bones (Hips, Spine, Neck, Head with two eyes, Foot), skinned clothing, head, eye, hair
     /// and beard meshes, two hands with their trackers, and the name tag; loaded as a scene loads it.</summary>
-    static PelberiaAvatar BuildAvatar(string name = "Avatar", Transform parent = null) {
+    internal static PelberiaAvatar BuildAvatar(string name = "Avatar", Transform parent = null) {
         var root = new GameObject(name);
         root.SetActive(false);
         root.transform.SetParent(parent, false);

@@ -19,7 +19,7 @@ namespace Pelberia.Tests {
             Console.SetOut(Log);
         }
 
-        public void Dispose() => Console.SetOut(_console);
+        public virtual void Dispose() => Console.SetOut(_console);
 
         /// <summary>The program's start on the scene's root, as the example puts it there.</summary>
         protected static PelberiaAppStart StartApp(params (string field, object value)[] fields) =>
