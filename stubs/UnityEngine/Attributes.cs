@@ -11,6 +11,13 @@ namespace UnityEngine {
         public HeaderAttribute(string header) { }
     }
 
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+    public class SpaceAttribute : Attribute {
+        public SpaceAttribute() { }
+
+        public SpaceAttribute(float height) { }
+    }
+
     [AttributeUsage(AttributeTargets.Field)]
     public class TooltipAttribute : Attribute {
         public TooltipAttribute(string tooltip) { }

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Input: no device is read and no touch comes. The host feeds the mouse and
-// keys (SetMouse, PressKey; mouse button n is KeyCode.Mouse0 + n), down for the next Frame only.
+// keys (SetMouse, PressKey; mouse button n is KeyCode.Mouse0 + n) and axes (SetAxis, e.g. "Mouse ScrollWheel"),
+// for the next Frame only.
 using System.Collections.Generic;
 
 namespace UnityEngine {
@@ -33,6 +34,7 @@ namespace UnityEngine {
     public static class Input {
         internal static readonly List<Touch> _touches = new List<Touch>();
         static readonly HashSet<KeyCode> _down = new HashSet<KeyCode>();
+        static readonly Dictionary<string, float> _axes = new Dictionary<string, float>();
 
         public static int touchCount => _touches.Count;
         public static Vector3 mousePosition { get; private set; }
@@ -43,6 +45,9 @@ namespace UnityEngine {
 
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
 
+        /// <summary>What SetAxis gave for this frame; 0 otherwise.</summary>
+        public static float GetAxis(string axisName) => _axes.GetValueOrDefault(axisName);
+
         public static void SetMouse(Vector3 position, bool leftDown) {
             mousePosition = position;
             if (leftDown) {
@@ -52,6 +57,11 @@ namespace UnityEngine {
 
         public static void PressKey(KeyCode key) => _down.Add(key);
 
-        internal static void EndFrame() => _down.Clear();
+        public static void SetAxis(string axisName, float value) => _axes[axisName] = value;
+
+        internal static void EndFrame() {
+            _down.Clear();
+            _axes.Clear();
+        }
     }
 }

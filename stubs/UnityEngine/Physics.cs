@@ -60,7 +60,7 @@ namespace UnityEngine {
             var dir = direction.normalized;
             float nearest = maxDistance;
             foreach (var box in UnityHost.FindObjectsOfType<BoxCollider>()) {
-                if ((layerMask & (1 << box.gameObject.layer)) == 0) {
+                if (!box.enabled || (layerMask & (1 << box.gameObject.layer)) == 0) {
                     continue;
                 }
                 // In the box's space the ray stays straight and t still counts world units along dir.

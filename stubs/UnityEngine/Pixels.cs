@@ -3,10 +3,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using Unity.Collections;
+using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
 
 namespace UnityEngine {
-    public enum RenderTextureFormat { ARGB32 = 0, ARGBHalf = 2, Default = 7 }
+    public enum RenderTextureFormat { ARGB32 = 0, ARGBHalf = 2, Default = 7, BGRA32 = 20 }
 
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
 
@@ -24,15 +27,18 @@ namespace UnityEngine {
         public RenderTexture(int width, int height, int depth) {
             this.width = width;
             this.height = height;
+            graphicsFormat = GraphicsFormat.R8G8B8A8_SRGB;
             dimension = TextureDimension.Tex2D;
         }
 
-        /// <summary>The pixels are RGBA bytes whatever the format and colour space.</summary>
+        /// <summary>The pixels are 4 bytes each whatever the format and colour space; only graphicsFormat tells.</summary>
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
-            : this(width, height, depth) { }
-
-        public int width { get; }
-        public int height { get; }
+            : this(width, height, depth) {
+            bool linear = readWrite == RenderTextureReadWrite.Linear;
+            graphicsFormat = format == RenderTextureFormat.BGRA32
+                ? linear ? GraphicsFormat.B8G8R8A8_UNorm : GraphicsFormat.B8G8R8A8_SRGB
+                : linear ? GraphicsFormat.R8G8B8A8_UNorm : GraphicsFormat.R8G8B8A8_SRGB;
+        }
 
         /// <summary>Cube gives six faces (+X, -X, +Y, -Y, +Z, -Z); setting it clears the pixels.</summary>
         public TextureDimension dimension {
@@ -90,11 +96,38 @@ namespace UnityEngine {
         public Texture2D(int width, int height) {
             this.width = width;
             this.height = height;
+            format = TextureFormat.RGBA32;
+            graphicsFormat = GraphicsFormat.R8G8B8A8_SRGB;
             _pixels = RenderTexture.Blank(width, height);
         }
 
-        public int width { get; internal set; }
-        public int height { get; internal set; }
+        /// <summary>Every format keeps 4 bytes a pixel in the order given: BGRA32 bytes are not reordered.</summary>
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height) {
+            format = textureFormat;
+            graphicsFormat = textureFormat == TextureFormat.BGRA32 ? GraphicsFormat.B8G8R8A8_SRGB : GraphicsFormat.R8G8B8A8_SRGB;
+        }
+
+        public Texture2D(int width, int height, GraphicsFormat format, TextureCreationFlags flags) : this(width, height) {
+            graphicsFormat = format;
+            this.format = format is GraphicsFormat.B8G8R8A8_SRGB or GraphicsFormat.B8G8R8A8_UNorm ? TextureFormat.BGRA32 : TextureFormat.RGBA32;
+        }
+
+        public TextureFormat format { get; }
+
+        /// <summary>Does nothing: there is no GPU copy to update.</summary>
+        public void Apply() { }
+
+        /// <summary>Copies the bytes in; there must be exactly width * height * 4.</summary>
+        public void LoadRawTextureData(byte[] data) {
+            if (data.Length != _pixels.Length) {
+                throw new ArgumentException($"LoadRawTextureData needs {_pixels.Length} bytes for {width}x{height}, got {data.Length}.");
+            }
+            Array.Copy(data, _pixels, data.Length);
+        }
+
+        /// <summary>For byte, the texture's own bytes (writes change it, as in Unity); other types get a copy.</summary>
+        public NativeArray<T> GetRawTextureData<T>() where T : struct =>
+            new NativeArray<T>((object)_pixels as T[] ?? MemoryMarshal.Cast<byte, T>(_pixels).ToArray());
 
         /// <summary>Copies that rectangle of RenderTexture.active to (destX, destY), skipping pixels
         /// outside either texture.</summary>

@@ -13,6 +13,34 @@ namespace UnityEngine {
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
 
+        public Vector3 anchoredPosition3D {
+            get => new Vector3(anchoredPosition.x, anchoredPosition.y, _z);
+            set {
+                anchoredPosition = value;
+                _z = value.z;
+            }
+        }
+
+        /// <summary>The lower-left corner's offset from its anchor; setting it keeps the upper-right corner.</summary>
+        public Vector2 offsetMin {
+            get => anchoredPosition - Scale(sizeDelta, pivot);
+            set {
+                var offset = value - offsetMin;
+                sizeDelta -= offset;
+                anchoredPosition += Scale(offset, Vector2.one - pivot);
+            }
+        }
+
+        /// <summary>The upper-right corner's offset from its anchor; setting it keeps the lower-left corner.</summary>
+        public Vector2 offsetMax {
+            get => anchoredPosition + Scale(sizeDelta, Vector2.one - pivot);
+            set {
+                var offset = value - offsetMax;
+                sizeDelta += offset;
+                anchoredPosition += Scale(offset, pivot);
+            }
+        }
+
         /// <summary>In local space, around the pivot. A parent that is no RectTransform counts as a zero rect.</summary>
         public Rect rect {
             get {
@@ -34,6 +62,8 @@ namespace UnityEngine {
                 _z = value.z;
             }
         }
+
+        static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
 
         Rect ParentRect => parent is RectTransform p ? p.rect : default;
 

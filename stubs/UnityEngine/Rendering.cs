@@ -4,6 +4,7 @@
 // them. Nothing is drawn: a camera's render clears to its background colour.
 using System;
 using System.Collections.Generic;
+using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine {
     public class Shader : Object {
@@ -188,6 +189,9 @@ namespace UnityEngine {
     }
 
     public class Collider : Component {
+        /// <summary>Physics.Raycast skips a disabled collider.</summary>
+        public bool enabled { get; set; } = true;
+
         /// <summary>The world-space axis-aligned box around it; a point at the transform's position here.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
@@ -209,8 +213,11 @@ namespace UnityEngine {
         }
     }
 
-    /// <summary>An image; nothing is drawn, so it holds no pixels here.</summary>
+    /// <summary>An image; Texture2D and RenderTexture hold its pixels (see Pixels.cs), nothing is drawn.</summary>
     public class Texture : Object {
+        public int width { get; internal set; }
+        public int height { get; internal set; }
+        public GraphicsFormat graphicsFormat { get; internal set; }
         public float mipMapBias { get; set; }
     }
 

@@ -10,7 +10,14 @@ namespace UnityEngine {
 
         internal Transform() { }
 
-        public Transform parent { get; private set; }
+        Transform _parent;
+
+        /// <summary>Setting it keeps the world pose, as SetParent(value) does.</summary>
+        public Transform parent {
+            get => _parent;
+            set => SetParent(value);
+        }
+
         public virtual Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
 
@@ -75,8 +82,8 @@ namespace UnityEngine {
             var pos = position;
             var rot = rotation;
             var scale = lossyScale;
-            parent?._children.Remove(this);
-            parent = newParent;
+            _parent?._children.Remove(this);
+            _parent = newParent;
             newParent?._children.Add(this);
             if (worldPositionStays) {
                 position = pos;
@@ -98,16 +105,16 @@ namespace UnityEngine {
 
         /// <summary>Puts replacement in this transform's place: same parent, sibling index, children and local pose.</summary>
         internal void ReplaceWith(Transform replacement) {
-            replacement.parent = parent;
+            replacement._parent = _parent;
             if (parent != null) {
                 parent._children[parent._children.IndexOf(this)] = replacement;
             }
             foreach (var child in _children) {
-                child.parent = replacement;
+                child._parent = replacement;
             }
             replacement._children.AddRange(_children);
             _children.Clear();
-            parent = null;
+            _parent = null;
             replacement.localPosition = localPosition;
             replacement.localRotation = localRotation;
             replacement.localScale = localScale;

@@ -5,12 +5,16 @@ using BelvoTo.InternalBackend;
 using BelvoTo.Multiplayer;
 using BelvoTo.Multiplayer.PhotonImplementation;
 using BelvoTo.Pelberia.Shared.TipsAndTricks;
+using BelvoTo.UiKeyboard;
 using BelvoTo.Utilities;
 using BelvoTo.XRCore;
+using BelvoTo.XRCore.Teleport;
+using Modules.StreamingConnectionManager;
 using Pelberia.Common.Multiplayer;
 using Pelberia.Common.Multiplayer.Avatars;
 using Pelberia.Modules.PopupSystem;
 using Pelberia.PelberiaAppState;
+using Pelberia.PelberiaAppState.Browser;
 using UnityEngine;
 
 namespace Pelberia
@@ -30,7 +34,11 @@ namespace Pelberia
             new PlatformState().Publish();
             var userState = new PelberiaUserState();
             userState.Publish();
-            new PelberiaBackendUserSettings().Publish();
+            var userSettings = new PelberiaBackendUserSettings();
+            userSettings.CallbackHandler = new BookmarkSettings(userSettings);
+            userSettings.Publish();
+            new SsoAuthBrowserState().Publish();
+            new NavigationInputState().Publish();
             new ProcedureActiveState().Publish();
             new LiveProcedureState().Publish();
             new AnchorAlignmentState().Publish();
@@ -49,7 +57,10 @@ namespace Pelberia
             loadingPanel.SetActive(false);
             loadingPanel.transform.SetParent(transform, false);
             loadingPanel.AddComponent<ContentLoaderUI>();
-            new GameObject("XR Rig").AddComponent<BaseXRDeviceManager>();
+            var rig = new GameObject("XR Rig");
+            rig.AddComponent<BaseXRDeviceManager>();
+            rig.AddComponent<TeleportManager>();
+            gameObject.AddComponent<KeyboardManager>();
             gameObject.AddComponent<PelberiaAvatarManager>().Loader = contentSpaceManager.Loader;
             _ = gameObject.AddComponent<TipsManager>().Init(contentSpaceManager.StorageManager);
 
@@ -69,6 +80,13 @@ namespace Pelberia
             gameObject.AddComponent<SharedSessionStateManager>();
             gameObject.AddComponent<ObjectSpawner>();
             gameObject.AddComponent<MultiplayerColorManager>();
+            var streaming = gameObject.AddComponent<AgoraConnectionManager>();
+            streaming.Init(multiplayerStateManager);
+            streaming.RegisterNotifiable(new AgoraPeerConnector(streaming));
+            // The browser manager finds the streaming engine on its own object.
+            var browsers = new GameObject("Internet Browser Manager");
+            browsers.AddComponent<AgoraStreamingEngine>();
+            browsers.AddComponent<InternetBrowserManager>();
         }
 
         private void OnApplicationQuit()

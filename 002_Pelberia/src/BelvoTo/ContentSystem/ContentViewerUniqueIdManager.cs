@@ -1,4 +1,6 @@
+using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.Utilities;
+using UnityEngine;
 
 namespace BelvoTo.ContentSystem
 {
@@ -21,6 +23,14 @@ namespace BelvoTo.ContentSystem
             }
             while (MonoSingleton<ContentSpaceManager>.Instance.GetViewer(id).contentObject != null);
             return id;
+        }
+
+        /// <summary>
+        /// The id of the viewer whose root this is.
+        /// </summary>
+        public static string GetUniqueId(GameObject viewerRoot)
+        {
+            return viewerRoot.GetComponent<ViewerRoot>().UniqueID;
         }
     }
 }

@@ -12,7 +12,8 @@ namespace Common.CVI
             Primary,
             Secondary,
             Blue,
-            BrightGreen
+            BrightGreen,
+            PelberiaGray
         }
     }
 }

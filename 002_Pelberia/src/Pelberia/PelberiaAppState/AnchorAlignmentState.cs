@@ -12,7 +12,8 @@ namespace Pelberia.PelberiaAppState
             None,
             PreInitiating,
             Starting,
-            Aligning
+            Aligning,
+            InProgress
         }
 
         public enum EAlignmentSystem

@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using BelvoTo.InternalBackend;
+using Pelberia.StateManager;
 using UnityEngine;
 
 namespace BelvoTo.ContentSystem.Viewers
@@ -10,12 +12,104 @@ namespace BelvoTo.ContentSystem.Viewers
     /// </summary>
     public class ViewerRoot : CommonViewerRoot, IContentViewer
     {
-        private ContentViewerSetup _setup;
+        /// <summary>
+        /// The viewer's name as shown to the users.
+        /// </summary>
+        public class DisplayState
+        {
+            public StateField<string> FormattedDisplayName = new StateField<string>("");
+        }
+
+        private GameObject _uiRoot;
 
         public event Action<ContentType> OnMediaContentLoaded;
 
-        public string UniqueID => _setup.UniqueId;
+        public string UniqueID => ContentViewerSetup.UniqueId;
         public bool MediaReady { get; private set; }
+        public ContentViewerSetup ContentViewerSetup { get; set; }
+        public DisplayState FormattedDisplayState { get; } = new DisplayState();
+
+        /// <summary>
+        /// The user who holds the viewer while working in it; null when no one does.
+        /// </summary>
+        public string OwnerId { get; private set; }
+
+        /// <summary>
+        /// A toggle-locked viewer stays where it is.
+        /// </summary>
+        public bool IsToggleLocked { get; private set; }
+
+        /// <summary>
+        /// Where the viewer's user interface hangs.
+        /// </summary>
+        public GameObject UIRoot
+        {
+            get
+            {
+                if (_uiRoot == null)
+                {
+                    _uiRoot = new GameObject("UI");
+                    _uiRoot.transform.SetParent(transform, false);
+                }
+                return _uiRoot;
+            }
+        }
+
+        /// <summary>
+        /// Control characters and runs of white space become single spaces, trimmed; null becomes empty.
+        /// </summary>
+        public static string SanitizeDisplayName(string name)
+        {
+            return string.Join(" ", (name ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
+                .Select(word => new string(word.Where(c => !char.IsControl(c)).ToArray())).Where(word => word.Length > 0));
+        }
+
+        public GameObject AddCustomContentUiObject(GameObject prefab)
+        {
+            return Instantiate(prefab, UIRoot.transform);
+        }
+
+        /// <summary>
+        /// The owner's lock replaces the toggle lock.
+        /// </summary>
+        public void SetOwnerLock(string userId)
+        {
+            OwnerId = userId;
+            IsToggleLocked = false;
+        }
+
+        /// <summary>
+        /// Only the owner, or anyone when no user is named, releases the lock.
+        /// </summary>
+        public void ReleaseOwnerLock(string userId = null)
+        {
+            if (userId == null || userId == OwnerId)
+            {
+                OwnerId = null;
+            }
+        }
+
+        public void SetToggleLock(bool locked)
+        {
+            IsToggleLocked = locked;
+        }
+
+        /// <summary>
+        /// Fits the viewer's grab box to its content's colliders after the content changed size.
+        /// </summary>
+        public void OnContentResized()
+        {
+            var box = GetComponent<BoxCollider>() ?? gameObject.AddComponent<BoxCollider>();
+            var colliders = GetComponentsInChildren<Collider>().Where(c => c != box).ToList();
+            if (colliders.Count == 0)
+            {
+                return;
+            }
+            var bounds = colliders[0].bounds;
+            colliders.ForEach(c => bounds.Encapsulate(c.bounds));
+            box.center = transform.InverseTransformPoint(bounds.center);
+            box.size = Vector3.Scale(bounds.size, new Vector3(1 / transform.lossyScale.x, 1 / transform.lossyScale.y, 1 / transform.lossyScale.z));
+        }
 
         /// <summary>
         /// Loads each piece of content; the viewer is ready once all of them have loaded, and
@@ -23,7 +117,7 @@ namespace BelvoTo.ContentSystem.Viewers
         /// </summary>
         public void Setup(ContentViewerSetup setup, Action onSettled = null)
         {
-            _setup = setup;
+            ContentViewerSetup = setup;
             int remaining = setup.ContentSetups.Count;
             bool failed = false;
             void Settle(ContentType type)
@@ -65,7 +159,7 @@ namespace BelvoTo.ContentSystem.Viewers
 
         public ContentViewerSetup GenerateSetupBasedOnInputFields()
         {
-            var setup = ContentViewerSetup.GetCopy(_setup);
+            var setup = ContentViewerSetup.GetCopy(ContentViewerSetup);
             setup.Position = transform.localPosition;
             setup.Rotation = transform.localRotation;
             setup.Scale = transform.localScale.x;

@@ -15,7 +15,10 @@ namespace Pelberia.Modules.PopupSystem
             Info,
             Warning,
             Error,
-            Normal
+            Normal,
+            Notification,
+            Confirmation,
+            None
         }
 
         /// <summary>

@@ -90,16 +90,16 @@ namespace BelvoTo.Common.Multiplayer
 		
 		private bool _wasToggleLocked;
 
-		private Pelberia.PelberiaAppState.PelberiaBackendUserSettings _userData;
-		private Pelberia.PelberiaAppState.PelberiaUserState _userState;
-		private Pelberia.PelberiaAppState.SsoAuthBrowserState _ssoAuthBrowserState;
+		private global::Pelberia.PelberiaAppState.PelberiaBackendUserSettings _userData;
+		private global::Pelberia.PelberiaAppState.PelberiaUserState _userState;
+		private global::Pelberia.PelberiaAppState.SsoAuthBrowserState _ssoAuthBrowserState;
 
 		private Coroutine _setVideoSurfaceCoroutine;
 		private Coroutine _loadingSpinnerTimeoutCoroutine;
 
-		private Pelberia.PelberiaAppState.NavigationInputState _navigationInputState;
-		private Pelberia.PelberiaAppState.PlatformState _platformState;
-		private Pelberia.PelberiaAppState.AnchorAlignmentState _alignmentState;
+		private global::Pelberia.PelberiaAppState.NavigationInputState _navigationInputState;
+		private global::Pelberia.PelberiaAppState.PlatformState _platformState;
+		private global::Pelberia.PelberiaAppState.AnchorAlignmentState _alignmentState;
 
 		public event Action<WebBrowserRole, WebBrowserRole> WebBrowserRoleChanged;
 		#endregion Properties
@@ -123,7 +123,7 @@ namespace BelvoTo.Common.Multiplayer
 		/// </summary>
 		private void OnDestroy()
 		{
-			Pelberia.StateManager.PelberiaStateManager.ClearAllSubscriptions(this);
+			global::Pelberia.StateManager.PelberiaStateManager.ClearAllSubscriptions(this);
 
             // The movement lock is keyed by this instance, so it is released here in case the
             // viewer is destroyed during ActiveBrowsing.
@@ -229,10 +229,10 @@ namespace BelvoTo.Common.Multiplayer
 		{
 			base.Setup(contentParent, viewerRoot, contentSetup, out setupError);
 
-			_navigationInputState = Pelberia.StateManager.PelberiaStateManager.GetSingleton<Pelberia.PelberiaAppState.NavigationInputState>(this);
-			_platformState = Pelberia.StateManager.PelberiaStateManager.GetSingleton<Pelberia.PelberiaAppState.PlatformState>(this);
-			_ssoAuthBrowserState = Pelberia.StateManager.PelberiaStateManager.GetSingleton<Pelberia.PelberiaAppState.SsoAuthBrowserState>(this);
-			_alignmentState = Pelberia.StateManager.PelberiaStateManager.GetSingleton<Pelberia.PelberiaAppState.AnchorAlignmentState>(this);
+			_navigationInputState = global::Pelberia.StateManager.PelberiaStateManager.GetSingleton<global::Pelberia.PelberiaAppState.NavigationInputState>(this);
+			_platformState = global::Pelberia.StateManager.PelberiaStateManager.GetSingleton<global::Pelberia.PelberiaAppState.PlatformState>(this);
+			_ssoAuthBrowserState = global::Pelberia.StateManager.PelberiaStateManager.GetSingleton<global::Pelberia.PelberiaAppState.SsoAuthBrowserState>(this);
+			_alignmentState = global::Pelberia.StateManager.PelberiaStateManager.GetSingleton<global::Pelberia.PelberiaAppState.AnchorAlignmentState>(this);
 
 			if (!string.IsNullOrEmpty(WebBrowserViewerSetup.Url))
 			{
@@ -248,7 +248,7 @@ namespace BelvoTo.Common.Multiplayer
 
 			if (_alignmentState != null)
 			{
-				Pelberia.StateManager.PelberiaStateManager.Subscribe(this, OnAlignmentStateChange, _alignmentState.AlignmentState);
+				global::Pelberia.StateManager.PelberiaStateManager.Subscribe(this, OnAlignmentStateChange, _alignmentState.AlignmentState);
 			}
 		}
 
@@ -273,10 +273,10 @@ namespace BelvoTo.Common.Multiplayer
                 _contentMenu.WebBrowserReleaseButtonPressedEvent += OnWebBrowserReleaseButtonPressedEvent;
             }
 
-            _userData = Pelberia.StateManager.PelberiaStateManager.GetSingleton<Pelberia.PelberiaAppState.PelberiaBackendUserSettings>();
-            _userState = Pelberia.StateManager.PelberiaStateManager.GetSingleton<Pelberia.PelberiaAppState.PelberiaUserState>();
+            _userData = global::Pelberia.StateManager.PelberiaStateManager.GetSingleton<global::Pelberia.PelberiaAppState.PelberiaBackendUserSettings>();
+            _userState = global::Pelberia.StateManager.PelberiaStateManager.GetSingleton<global::Pelberia.PelberiaAppState.PelberiaUserState>();
 
-            Pelberia.StateManager.PelberiaStateManager.Subscribe(this, OnBookmarkSettingsChanged, _userData.BookMarks);
+            global::Pelberia.StateManager.PelberiaStateManager.Subscribe(this, OnBookmarkSettingsChanged, _userData.BookMarks);
 
             _webBrowserUI = webBrowserUIPrefabContent.GetComponent<WebBrowserUI>();
             _webBrowserUI.BuildBookmarkListFromPlayerPrefs(_userData.BookMarks.Value);
@@ -325,7 +325,7 @@ namespace BelvoTo.Common.Multiplayer
             // While anchors are being aligned, browsing is ended and this viewer's UI stops taking
             // raycasts. Any other alignment state restores only the targets that were disabled
             // here.
-            if (_alignmentState.AlignmentState.Value == Pelberia.PelberiaAppState.AnchorAlignmentState.EAlignmentState.InProgress)
+            if (_alignmentState.AlignmentState.Value == global::Pelberia.PelberiaAppState.AnchorAlignmentState.EAlignmentState.InProgress)
             {
                 if (_role == WebBrowserRole.ActiveBrowsing)
                 {
@@ -392,9 +392,9 @@ namespace BelvoTo.Common.Multiplayer
 			}
 		}
 
-		private void OnBookmarkDeletedEvent(Pelberia.PelberiaAppState.Browser.Bookmark bookmark)
+		private void OnBookmarkDeletedEvent(global::Pelberia.PelberiaAppState.Browser.Bookmark bookmark)
 		{
-			Pelberia.PelberiaAppState.Browser.Bookmark bookmarkForDelete = null;
+			global::Pelberia.PelberiaAppState.Browser.Bookmark bookmarkForDelete = null;
 
 			// Every stored bookmark with the same address matches, but only the last one found is
 			// removed.
@@ -421,7 +421,7 @@ namespace BelvoTo.Common.Multiplayer
 
 		private void OnBookmarkAddedEvent(string bookmarkUrl, string bookmarkTitle)
 		{
-			var newBookmark = new Pelberia.PelberiaAppState.Browser.Bookmark(bookmarkUrl, bookmarkTitle);
+			var newBookmark = new global::Pelberia.PelberiaAppState.Browser.Bookmark(bookmarkUrl, bookmarkTitle);
 			
 			// Contains uses the equality of Bookmark, so whether a duplicate is detected depends
 			// on how that type defines equality.
@@ -548,13 +548,13 @@ namespace BelvoTo.Common.Multiplayer
 					// Show toast when we switch from another state to active or active browsing
 					if (role == WebBrowserRole.Active || role == WebBrowserRole.ActiveBrowsing)
 					{
-						var popupSettings = new Pelberia.Modules.PopupSystem.PopupSettings()
+						var popupSettings = new global::Pelberia.Modules.PopupSystem.PopupSettings()
 						{
-							MessageType = Pelberia.Modules.PopupSystem.PopupManager.MessageType.None,
+							MessageType = global::Pelberia.Modules.PopupSystem.PopupManager.MessageType.None,
 							Message = _audioOnlyLocalMessage,
 							ActiveTime = 3.0f
 						};
-						Pelberia.Modules.PopupSystem.PopupManager.Instance.CallFadePopup(popupSettings);
+						global::Pelberia.Modules.PopupSystem.PopupManager.Instance.CallFadePopup(popupSettings);
 					}
 				} break;
 			}

@@ -2,7 +2,7 @@ using System;
 using Agora.Rtc;
 using Modules.StreamingConnectionManager;
 using Photon.Pun;
-using BelvoTo.Common.Multiplayer.WebBrowserViewer;
+using static BelvoTo.Common.Multiplayer.WebBrowserViewer;
 using BelvoTo.Multiplayer.Utilities;
 using BelvoTo.Utilities;
 using UnityEngine;
@@ -96,7 +96,7 @@ namespace Pelberia.Common.Multiplayer
             {
                 return;
             }
-            CLIENT_ROLE_TYPE roleType = role == WebBrowserRole.Broadcaster? 
+            CLIENT_ROLE_TYPE roleType = role == WebBrowserRole.Active? 
                 CLIENT_ROLE_TYPE.CLIENT_ROLE_BROADCASTER :
                 CLIENT_ROLE_TYPE.CLIENT_ROLE_AUDIENCE;
             // Joining again first leaves the current channel, so one client never holds two
@@ -113,7 +113,7 @@ namespace Pelberia.Common.Multiplayer
                 channelId, (uint) PhotonNetwork.LocalPlayer.ActorNumber));
             
             ChannelMediaOptions channelMediaOptions = new ChannelMediaOptions();
-            if (role == WebBrowserRole.Broadcaster)
+            if (role == WebBrowserRole.Active)
             {
                 // The track is created before the options are built because its id has to be
                 // published through customVideoTrackId.

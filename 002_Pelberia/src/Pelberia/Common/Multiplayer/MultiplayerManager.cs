@@ -8,7 +8,7 @@ namespace Pelberia.Common.Multiplayer
 {
     /// <summary>
     /// The session's players. On joining, the local user's permission becomes a player property, so
-    /// the others see the local role.
+    /// the others see the local role. Players are told by actor number and nickname.
     /// </summary>
     public class MultiplayerManager : MonoBehaviourPunCallbacks
     {
@@ -29,6 +29,10 @@ namespace Pelberia.Common.Multiplayer
 
         public event Action PlayerPropsChanged;
         public event Action<string, string> UserLeftSession;
+        public event Action<string, string> UserJoinedSession;
+        public event Action JoinedSession;
+        public event Action LeftSession;
+        public event Action Connected;
 
         public static string GetUserMetaDataKey(UserDataKey key) => ((int)key).ToString("D");
 
@@ -42,10 +46,17 @@ namespace Pelberia.Common.Multiplayer
             {
                 { GetUserMetaDataKey(UserDataKey.UserPermission), (int)PermissionManager.Permission }
             });
+            JoinedSession?.Invoke();
         }
+
+        public override void OnLeftRoom() => LeftSession?.Invoke();
+
+        public override void OnConnectedToMaster() => Connected?.Invoke();
+
+        public override void OnPlayerEnteredRoom(Player newPlayer) => UserJoinedSession?.Invoke(newPlayer.ActorNumber.ToString(), newPlayer.NickName);
 
         public override void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) => PlayerPropsChanged?.Invoke();
 
-        public override void OnPlayerLeftRoom(Player otherPlayer) => UserLeftSession?.Invoke(otherPlayer.UserId, otherPlayer.NickName);
+        public override void OnPlayerLeftRoom(Player otherPlayer) => UserLeftSession?.Invoke(otherPlayer.ActorNumber.ToString(), otherPlayer.NickName);
     }
 }

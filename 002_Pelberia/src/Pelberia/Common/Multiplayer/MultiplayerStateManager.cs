@@ -15,6 +15,7 @@ namespace Pelberia.Common.Multiplayer
     public class MultiplayerStateManager : MonoBehaviour
     {
         private static MultiplayerManager _multiplayerManager;
+        private static MultiplayerStateManager _instance;
 
         public event Action<string> PrepareToJumpToRoomEvent;
         public event Action<string> SharedSessionStateChangedEvent;
@@ -22,6 +23,20 @@ namespace Pelberia.Common.Multiplayer
         public event Action<string> ContentSpaceStateReceivedEvent;
         public event Action ContentSpaceStateErrorEvent;
         public event Action<string> ContentSpaceNameChangedEvent;
+        public event Action<byte[]> AgoraConnectionUpdatedEvent;
+        /// <summary>
+        /// On the master: the browser's root, the role asked for, the asking player, the address.
+        /// </summary>
+        public event Action<GameObject, int, int, string> RequestActiveBrowserRoleEvent;
+        public event Action<int> RequestGetActiveBrowserStateEvent;
+        public event Action<string, int, int, string, string> UpdateActiveBrowserEvent;
+        public event Action<string, string, string> SynchronizeBrowserDataEvent;
+        public event Action SetActiveBrowserIdleEvent;
+
+        /// <summary>
+        /// The scene's one; null while there is none.
+        /// </summary>
+        public static MultiplayerStateManager Instance => _instance != null ? _instance : _instance = FindObjectOfType<MultiplayerStateManager>();
 
         /// <summary>
         /// The scene's one unless set; null while there is none.
@@ -40,6 +55,64 @@ namespace Pelberia.Common.Multiplayer
 
         public void SendSharedSessionStateRequestedMessage() =>
             GetComponent<PhotonView>().RPC(nameof(RpcSharedSessionStateRequested), RpcTarget.All);
+
+        private PhotonView View => GetComponent<PhotonView>();
+
+        public void RequestActiveBrowser(string viewerId, int role, string url) =>
+            View.RPC(nameof(RpcRequestActiveBrowser), RpcTarget.MasterClient, viewerId, role, PhotonNetwork.LocalPlayer.ActorNumber, url);
+
+        /// <summary>
+        /// To every player, or to the target player alone (0: everyone).
+        /// </summary>
+        public void UpdateActiveBrowserState(string browserId, int role, int activePlayer, int targetPlayer, string url, string title)
+        {
+            var arguments = new object[] { browserId, role, activePlayer, url, title };
+            if (targetPlayer == 0)
+            {
+                View.RPC(nameof(RpcUpdateActiveBrowser), RpcTarget.All, arguments);
+            }
+            else
+            {
+                View.RPC(nameof(RpcUpdateActiveBrowser), PhotonNetwork.LocalPlayer.Get(targetPlayer), arguments);
+            }
+        }
+
+        public void GetActiveBrowser() =>
+            View.RPC(nameof(RpcGetActiveBrowser), RpcTarget.MasterClient, PhotonNetwork.LocalPlayer.ActorNumber);
+
+        public void SynchronizeBrowserData(string browserId, string url, string title) =>
+            View.RPC(nameof(RpcSynchronizeBrowserData), RpcTarget.All, browserId, url, title);
+
+        /// <summary>
+        /// Tells the others that no browser is active any more.
+        /// </summary>
+        public void SetActiveBrowserIdle() => View.RPC(nameof(RpcSetActiveBrowserIdle), RpcTarget.Others);
+
+        [PunRPC]
+        private void RpcRequestActiveBrowser(string viewerId, int role, int player, string url)
+        {
+            var browserRoot = MonoSingleton<ContentSpaceManager>.Instance.GetViewer(viewerId).contentObject;
+            if (browserRoot != null)
+            {
+                RequestActiveBrowserRoleEvent?.Invoke(browserRoot, role, player, url);
+            }
+        }
+
+        [PunRPC]
+        private void RpcUpdateActiveBrowser(string browserId, int role, int activePlayer, string url, string title) =>
+            UpdateActiveBrowserEvent?.Invoke(browserId, role, activePlayer, url, title);
+
+        [PunRPC]
+        private void RpcGetActiveBrowser(int player) => RequestGetActiveBrowserStateEvent?.Invoke(player);
+
+        [PunRPC]
+        private void RpcSynchronizeBrowserData(string browserId, string url, string title) => SynchronizeBrowserDataEvent?.Invoke(browserId, url, title);
+
+        [PunRPC]
+        private void RpcSetActiveBrowserIdle() => SetActiveBrowserIdleEvent?.Invoke();
+
+        public void UpdateAgoraConnection(byte[] connectionPackage) =>
+            GetComponent<PhotonView>().RPC(nameof(RpcAgoraConnectionUpdated), RpcTarget.All, connectionPackage);
 
         public void RequestContentSpaceState() =>
             GetComponent<PhotonView>().RPC(nameof(RpcContentSpaceStateRequested), RpcTarget.MasterClient, PhotonNetwork.LocalPlayer.ActorNumber);
@@ -63,6 +136,9 @@ namespace Pelberia.Common.Multiplayer
             }
             GetComponent<PhotonView>().RPC(nameof(RpcContentSpaceState), requester, manager.ActiveContentSpace.ToJson());
         }
+
+        [PunRPC]
+        private void RpcAgoraConnectionUpdated(byte[] connectionPackage) => AgoraConnectionUpdatedEvent?.Invoke(connectionPackage);
 
         [PunRPC]
         private void RpcContentSpaceState(string json) => ContentSpaceStateReceivedEvent?.Invoke(json);

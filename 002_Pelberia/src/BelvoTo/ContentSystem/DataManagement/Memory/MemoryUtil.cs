@@ -13,6 +13,8 @@ namespace BelvoTo.ContentSystem.DataManagement.Memory
 
         public static long UsedMegabytes => Process.GetCurrentProcess().WorkingSet64 / Megabyte;
 
+        public static long ConvertMegabytesToBytes(long megabytes) => megabytes * Megabyte;
+
         public static Dictionary<string, object> AsDictionary()
         {
             return new Dictionary<string, object>

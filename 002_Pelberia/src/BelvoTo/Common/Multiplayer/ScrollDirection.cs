@@ -1,0 +1,8 @@
+namespace BelvoTo.Common.Multiplayer
+{
+    public enum ScrollDirection
+    {
+        Down,
+        Up
+    }
+}

@@ -1,0 +1,8 @@
+namespace Modules.StreamingConnectionManager
+{
+    public enum AgoraConnectionAction
+    {
+        Connect,
+        Disconnect
+    }
+}
