@@ -114,6 +114,7 @@ static partial class Program {
             case "avatar-controller": AvatarController(rest.Skip(1).ToArray()); break;
             case "camera-box": CameraBox(rest); break;
             case "voice": Voice(rest); break;
+            case "streaming": Streaming(rest); break;
             default:
                 Console.WriteLine(Usage);
                 return 2;
