@@ -115,6 +115,10 @@ static partial class Program {
             case "camera-box": CameraBox(rest); break;
             case "voice": Voice(rest); break;
             case "streaming": Streaming(rest); break;
+            case "browser": BrowserViewer(rest); break;
+            case "browser-page": BrowserViewer(rest); break;
+            case "browser-share": BrowserShare(rest); break;
+            case "browser-stream": BrowserStream(rest); break;
             default:
                 Console.WriteLine(Usage);
                 return 2;

@@ -70,6 +70,10 @@ namespace BelvoTo.ContentSystem
         /// </summary>
         public bool MissingPlatformAdressable { get; private set; }
 
+        /// <summary>
+        /// The viewer that shows web browser content.
+        /// </summary>
+        public Base2DViewer WebBrowserViewerPrefab;
         public Material ScanMaterial;
         public Material ScanLineMaterial;
         public bool FlattenScanTriangles;

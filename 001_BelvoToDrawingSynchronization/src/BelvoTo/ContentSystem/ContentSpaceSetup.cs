@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json;
 using UnityEngine;
 
 namespace BelvoTo.ContentSystem
@@ -16,6 +17,10 @@ namespace BelvoTo.ContentSystem
         public bool UsingInches;
         public Vector3 StartPosition;
         public string EnvironmentId;
+        /// <summary>
+        /// A viewer with a setup of its own kind (a web browser's) is written with its type.
+        /// </summary>
+        [JsonProperty(ItemTypeNameHandling = TypeNameHandling.Auto)]
         public List<ContentViewerSetup> Viewers = new List<ContentViewerSetup>();
     }
 }

@@ -6,6 +6,7 @@ namespace BelvoTo.ContentSystem
         IoT,
         BuildingLink,
         Environment,
-        Plane
+        Plane,
+        WebBrowser
     }
 }

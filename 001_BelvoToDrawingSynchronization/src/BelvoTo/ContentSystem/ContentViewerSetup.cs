@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using BelvoTo.UnityUtil;
+using Newtonsoft.Json;
 using UnityEngine;
 
 namespace BelvoTo.ContentSystem
@@ -19,9 +20,12 @@ namespace BelvoTo.ContentSystem
         public Quaternion Rotation = Quaternion.identity;
         public float Scale = 1f;
 
+        /// <summary>
+        /// A deep copy of the same kind of setup.
+        /// </summary>
         public static ContentViewerSetup GetCopy(ContentViewerSetup setup)
         {
-            return JsonHelper.FromJson<ContentViewerSetup>(JsonHelper.ToJson(setup));
+            return DecodeFromJson(JsonHelper.ToJson(new[] { setup }, false, TypeNameHandling.Auto));
         }
 
         /// <summary>

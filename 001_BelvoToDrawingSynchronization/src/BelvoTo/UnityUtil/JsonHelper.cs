@@ -9,8 +9,8 @@ using Newtonsoft.Json.Serialization;
 namespace BelvoTo.UnityUtil {
     /// <summary>
     /// JSON through Newtonsoft.Json: public fields and properties; byte arrays as base64; the engine's
-    /// structs (vectors, rotations) by their fields alone, as the engine writes them. The byte forms
-    /// are the UTF-8 of the text.
+    /// structs (vectors, rotations) by their fields alone, as the engine writes them. Type names
+    /// written with TypeNameHandling are read back. The byte forms are the UTF-8 of the text.
     /// </summary>
     public static class JsonHelper {
         static readonly IContractResolver _resolver = new EngineStructResolver();
@@ -34,7 +34,7 @@ namespace BelvoTo.UnityUtil {
         }
 
         public static T FromJson<T>(string json) {
-            return JsonConvert.DeserializeObject<T>(json);
+            return JsonConvert.DeserializeObject<T>(json, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
         }
 
         public static byte[] ToJsonBytes(object obj) {

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using BelvoTo.ContentSystem.UI;
 using BelvoTo.InternalBackend;
 using Pelberia.StateManager;
 using UnityEngine;
@@ -40,7 +41,7 @@ namespace BelvoTo.ContentSystem.Viewers
         public bool IsToggleLocked { get; private set; }
 
         /// <summary>
-        /// Where the viewer's user interface hangs.
+        /// Where the viewer's user interface hangs, with its edit menu.
         /// </summary>
         public GameObject UIRoot
         {
@@ -50,6 +51,7 @@ namespace BelvoTo.ContentSystem.Viewers
                 {
                     _uiRoot = new GameObject("UI");
                     _uiRoot.transform.SetParent(transform, false);
+                    _uiRoot.AddComponent<ContentEditMenu>();
                 }
                 return _uiRoot;
             }
@@ -137,6 +139,19 @@ namespace BelvoTo.ContentSystem.Viewers
             foreach (var contentSetup in setup.ContentSetups)
             {
                 IsEnvironmentViewer |= contentSetup.ContentType == ContentType.Environment;
+                if (contentSetup.ContentType == ContentType.WebBrowser)
+                {
+                    // A browser loads nothing from the backend: its viewer builds it.
+                    var viewer = Instantiate(ContentSpaceManager.Instance.WebBrowserViewerPrefab, transform);
+                    viewer.gameObject.SetActive(true);
+                    viewer.Setup(transform, this, contentSetup, out _);
+                    viewer.LoadContent(contentSetup, () => Settle(ContentType.WebBrowser), error =>
+                    {
+                        failed = true;
+                        Settle(ContentType.WebBrowser);
+                    });
+                    continue;
+                }
                 ContentSpaceManager.Instance.Loader.GetContent(contentSetup, OperationPriority.BlockingLoad, true, loaded =>
                 {
                     if (loaded.Model != null)
