@@ -81,7 +81,8 @@ static partial class Program {
                     break;
                 case "destroy": viewer.DestroyViewer(); break;
             }
-            UnityHost.Run(key == "wait" ? F(value) : 0.2f);
+            // A wheel's turn lasts one frame.
+            UnityHost.Run(key == "wait" ? F(value) : key == "wheel" ? UnityHost.TimeStep : 0.2f);
             PrintBrowser(viewer, step, ref popups);
         }
     }
@@ -111,4 +112,42 @@ static partial class Program {
     static void BrowserViewer(string[] args) => BrowserRun(args);
     static void BrowserShare(string[] args) => BrowserRun(args, "Bob", "Cara");
     static void BrowserStream(string[] args) => BrowserRun(args, "Bob");
+
+    /// <summary>Reads the handler's delta after the frame's updates, as the browser does.</summary>
+    sealed class DeltaProbe : MonoBehaviour {
+        public WebBrowserMouseWheelScrollHandler Handler;
+        public float Delta;
+
+        void LateUpdate() => Delta = Handler.Delta;
+    }
+
+    /// <summary>WebBrowserMouseWheelScrollHandler: a wheel turn per step, <delta>@over|@out; options up, sensitivity=.</summary>
+    static void Wheel(string[] args) {
+        var handler = UnityHost.LoadComponent<WebBrowserMouseWheelScrollHandler>("Browser", null,
+            ("_scrollSensitivity", F(Option(args, "sensitivity") ?? "1")), ("_scrollDirection", args.Contains("up") ? ScrollDirection.Up : ScrollDirection.Down));
+        var probe = handler.gameObject.AddComponent<DeltaProbe>();
+        probe.Handler = handler;
+        foreach (var step in args.Where(a => a.Contains('@'))) {
+            var (delta, where) = (F(step.Split('@')[0]), step.Split('@')[1]);
+            var pointer = new PointerEventData(EventSystem.current);
+            if (where == "over") {
+                handler.OnPointerEnter(pointer);
+            }
+            else {
+                handler.OnPointerExit(pointer);
+            }
+            Input.SetAxis("Mouse ScrollWheel", delta);
+            UnityHost.Frame();
+            Console.WriteLine($"{step}: delta {probe.Delta:F2}");
+        }
+    }
+
+    /// <summary>WebBrowserOculusQuestAudioWorkaround on a Quest scene object.</summary>
+    static void QuestAudio(string[] args) {
+        UnityHost.LoadComponent<WebBrowserOculusQuestAudioWorkaround>("Quest Audio");
+        UnityHost.Run(0.1f);
+        Console.WriteLine($"camera and microphone {WebHost.CameraAndMicrophoneEnabled}, off-screen web views {WebHost.WebViews.Count(w => w.IsInitialized)} initialized");
+    }
+
+    static void AddressCompare(string[] args) => Console.WriteLine($"same page: {WebBrowserViewer.WebAddressCompare(args[0], args[1])}");
 }

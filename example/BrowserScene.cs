@@ -14,7 +14,12 @@ static partial class Program {
     internal static WebBrowserViewer BrowserPrefab(float scrollSensitivity = 1, ScrollDirection direction = ScrollDirection.Down) {
         var prefab = new GameObject("Web Browser");
         prefab.SetActive(false);
-        var states = BrowserRoles.Select(role => Node(role + " State", prefab.transform).gameObject).ToArray();
+        // Each role's canvas is 160 by 96 units; the page is drawn at one pixel a unit.
+        var states = BrowserRoles.Select(role => {
+            var state = Node(role + " State", prefab.transform).gameObject;
+            state.AddComponent<RectTransform>().sizeDelta = new Vector2(160, 96);
+            return state;
+        }).ToArray();
         var ui = new GameObject("Web Browser UI");
         ui.SetActive(false);
         var surface = Node("Receiving Surface", ui.transform).gameObject;

@@ -119,6 +119,9 @@ static partial class Program {
             case "browser-page": BrowserViewer(rest); break;
             case "browser-share": BrowserShare(rest); break;
             case "browser-stream": BrowserStream(rest); break;
+            case "wheel": Wheel(rest); break;
+            case "quest-audio": QuestAudio(rest); break;
+            case "address-compare": AddressCompare(rest); break;
             default:
                 Console.WriteLine(Usage);
                 return 2;

@@ -37,8 +37,13 @@ namespace Vuplex.WebView {
     }
 
     public class CanvasWebViewPrefab : BaseWebViewPrefab {
-        /// <summary>On a new root object with a RectTransform; the caller parents it under a canvas.</summary>
-        public static CanvasWebViewPrefab Instantiate() =>
-            new GameObject("CanvasWebViewPrefab", typeof(RectTransform)).AddComponent<CanvasWebViewPrefab>();
+        /// <summary>On a new root object with a RectTransform stretched over its parent, as the prefab is;
+        /// the caller parents it under a canvas.</summary>
+        public static CanvasWebViewPrefab Instantiate() {
+            var gameObject = new GameObject("CanvasWebViewPrefab", typeof(RectTransform));
+            var rect = (RectTransform)gameObject.transform;
+            (rect.anchorMin, rect.anchorMax) = (Vector2.zero, Vector2.one);
+            return gameObject.AddComponent<CanvasWebViewPrefab>();
+        }
     }
 }

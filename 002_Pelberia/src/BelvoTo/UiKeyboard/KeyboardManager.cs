@@ -16,6 +16,7 @@ namespace BelvoTo.UiKeyboard
             Action<string> onSubmit, bool multiline, string startText, Action onBackspace, bool numbersOnly, bool password)
         {
             var keyboardObject = Instantiate(prefab, parent != null ? parent : transform);
+            keyboardObject.SetActive(true);
             var keyboard = keyboardObject.GetComponent<BelvoTo.Common.UiKeyboard>() ?? keyboardObject.AddComponent<BelvoTo.Common.UiKeyboard>();
             keyboard.Open(onInputUpdated, onKeyPressed, onSubmit, onBackspace);
             return keyboard;
