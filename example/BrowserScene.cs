@@ -17,6 +17,7 @@ static partial class Program {
         // Each role's canvas is 160 by 96 units; the page is drawn at one pixel a unit.
         var states = BrowserRoles.Select(role => {
             var state = Node(role + " State", prefab.transform).gameObject;
+            state.SetActive(false);
             state.AddComponent<RectTransform>().sizeDelta = new Vector2(160, 96);
             return state;
         }).ToArray();
