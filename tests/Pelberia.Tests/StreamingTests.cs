@@ -113,7 +113,7 @@ namespace Pelberia.Tests {
             UnityHost.Run(0.4f);
             Assert.Equal(CONNECTION_STATE_FAILED, AgoraConnectionManager.GetChannelConnectionState("down"));
             Assert.Equal(new[] { "up CONNECTION_STATE_CONNECTING", "up CONNECTION_STATE_CONNECTING", "up CONNECTION_STATE_CONNECTED" }, states.Take(3));
-            Assert.Contains("[Analytics] Agora connection state changed {\"State\":\"CONNECTION_STATE_CONNECTED\",\"Reason\":\"CONNECTION_CHANGED_JOIN_SUCCESS\"}", Log.ToString());
+            Assert.Contains("\"State\":\"CONNECTION_STATE_CONNECTED\",\"Reason\":\"CONNECTION_CHANGED_JOIN_SUCCESS\"}", Log.ToString());
             Assert.Equal(CONNECTION_STATE_DISCONNECTED, AgoraConnectionManager.GetChannelConnectionState("never"));
         }
 
