@@ -42,6 +42,11 @@ namespace UnityEngine.EventSystems {
         /// <summary>The last one enabled; null once it is disabled.</summary>
         public static EventSystem current { get; set; }
 
+        /// <summary>The UI object the user has selected; null when none.</summary>
+        public GameObject currentSelectedGameObject { get; private set; }
+
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+
         void OnEnable() => current = this;
 
         void OnDisable() {

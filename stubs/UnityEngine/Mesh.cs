@@ -109,4 +109,10 @@ namespace UnityEngine {
 
         static byte Byte(float value) => (byte)Math.Round(Math.Clamp(value, 0f, 1f) * 255);
     }
+
+    /// <summary>Holds the mesh a MeshRenderer shows; mesh and sharedMesh are the same one here.</summary>
+    public class MeshFilter : Component {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
 }

@@ -97,6 +97,16 @@ namespace UnityEngine {
 
         public Transform GetChild(int index) => _children[index];
 
+        /// <summary>True for the transform itself and its descendants.</summary>
+        public bool IsChildOf(Transform parent) {
+            for (var t = this; t != null; t = t.parent) {
+                if (t == parent) {
+                    return true;
+                }
+            }
+            return false;
+        }
+
         /// <summary>The direct child of that name; null when none.</summary>
         public Transform Find(string name) => _children.Find(child => child.name == name);
 

@@ -16,6 +16,12 @@ namespace BelvoTo.ContentSystem
         public string CachePath;
 
         /// <summary>
+        /// Local changes not yet saved, and the revision they are at.
+        /// </summary>
+        public byte[] UnsavedBytes;
+        public long UnsavedRevision;
+
+        /// <summary>
         /// The model the loader built from a model file; the caller owns it.
         /// </summary>
         [JsonIgnore] public GameObject Model;

@@ -41,7 +41,7 @@ namespace BelvoTo.ContentSystem
         {
             var setup = new ContentViewerSetup { Position = position, Rotation = rotation };
             setup.ContentSetups.Add(new ContentSetup { ContentType = ContentType.Environment, File = info });
-            return IntroduceContentViewer(setup, onSettled);
+            return (ViewerRoot)IntroduceContentViewer(setup, onSettled);
         }
 
         /// <summary>
@@ -64,16 +64,24 @@ namespace BelvoTo.ContentSystem
 
         /// <summary>
         /// Places a viewer at its setup's pose in its parent viewer, or in the space, and loads its
-        /// content; onSettled runs when the loads have ended either way.
+        /// content; onSettled runs when the loads have ended either way. A drawing gets a light
+        /// viewer root.
         /// </summary>
-        public ViewerRoot IntroduceContentViewer(ContentViewerSetup setup, Action onSettled = null)
+        public MonoBehaviour IntroduceContentViewer(ContentViewerSetup setup, Action onSettled = null)
         {
             var parent = string.IsNullOrEmpty(setup.ParentId) ? null : ContentSpaceManager.Instance.GetViewer(setup.ParentId).contentObject;
-            var viewer = new GameObject("Viewer " + setup.UniqueId).AddComponent<ViewerRoot>();
-            viewer.transform.SetParent(parent != null ? parent.transform : transform, false);
-            viewer.transform.localPosition = setup.Position;
-            viewer.transform.localRotation = setup.Rotation;
-            viewer.transform.localScale = Vector3.one * setup.Scale;
+            var viewerObject = new GameObject("Viewer " + setup.UniqueId);
+            viewerObject.transform.SetParent(parent != null ? parent.transform : transform, false);
+            viewerObject.transform.localPosition = setup.Position;
+            viewerObject.transform.localRotation = setup.Rotation;
+            viewerObject.transform.localScale = Vector3.one * setup.Scale;
+            if (setup.ContentSetups.Any(content => content.ContentType == ContentType.Drawing))
+            {
+                var drawing = viewerObject.AddComponent<SimpleViewerRoot>();
+                drawing.Setup(setup, onSettled);
+                return drawing;
+            }
+            var viewer = viewerObject.AddComponent<ViewerRoot>();
             viewer.Setup(setup, onSettled);
             return viewer;
         }
@@ -83,7 +91,8 @@ namespace BelvoTo.ContentSystem
         /// </summary>
         public string ToJson()
         {
-            var viewers = GetComponentsInChildren<ViewerRoot>();
+            var viewers = GetComponentsInChildren<IContentViewer>();
+            var environment = viewers.OfType<ViewerRoot>().FirstOrDefault(viewer => viewer.IsEnvironmentViewer);
             return JsonHelper.ToJson(new ContentSpaceSetup
             {
                 Title = Title,
@@ -93,8 +102,8 @@ namespace BelvoTo.ContentSystem
                 IsPhysicalSpace = IsPhysicalSpace,
                 UsingInches = UsingInches,
                 StartPosition = StartPosition,
-                EnvironmentId = viewers.FirstOrDefault(viewer => viewer.IsEnvironmentViewer)?.GenerateSetupBasedOnInputFields().ContentSetups[0].File.id,
-                Viewers = viewers.Where(viewer => !viewer.IsEnvironmentViewer).Select(viewer => viewer.GenerateSetupBasedOnInputFields()).ToList()
+                EnvironmentId = environment?.GenerateSetupBasedOnInputFields().ContentSetups[0].File.id,
+                Viewers = viewers.Where(viewer => viewer != (IContentViewer)environment).Select(viewer => viewer.GenerateSetupBasedOnInputFields()).ToList()
             });
         }
     }

@@ -74,6 +74,11 @@ namespace BelvoTo.ContentSystem
         /// The viewer that shows web browser content.
         /// </summary>
         public Base2DViewer WebBrowserViewerPrefab;
+
+        /// <summary>
+        /// The viewer that shows a drawing.
+        /// </summary>
+        public MonoBehaviour DrawingViewerPrefab;
         public Material ScanMaterial;
         public Material ScanLineMaterial;
         public bool FlattenScanTriangles;
@@ -221,8 +226,8 @@ namespace BelvoTo.ContentSystem
         public (GameObject contentObject, IContentViewer viewer) GetViewer(string uniqueId)
         {
             var viewer = CurrentContentSpace == null ? null
-                : CurrentContentSpace.GetComponentsInChildren<ViewerRoot>().FirstOrDefault(root => root.UniqueID == uniqueId);
-            return viewer == null ? (null, null) : (viewer.gameObject, viewer);
+                : CurrentContentSpace.GetComponentsInChildren<IContentViewer>().FirstOrDefault(root => root.UniqueID == uniqueId);
+            return viewer == null ? (null, null) : (((MonoBehaviour)viewer).gameObject, viewer);
         }
 
         /// <summary>
@@ -319,6 +324,14 @@ namespace BelvoTo.ContentSystem
                 RightHandPosition = position(t, package.RightHandPosition),
                 RightHandRotation = rotation(t, package.RightHandRotation)
             };
+        }
+
+        /// <summary>
+        /// The scene's manager of that kind; null when there is none.
+        /// </summary>
+        public static T GetManager<T>() where T : Component
+        {
+            return FindObjectOfType<T>();
         }
 
         public void SetUsingInches(bool usingInches)

@@ -7,6 +7,10 @@ namespace BelvoTo.ContentSystem
         BuildingLink,
         Environment,
         Plane,
-        WebBrowser
+        WebBrowser,
+        Drawing,
+        IOT,
+        UNITY_MODEL,
+        GOOGLE_MAP_TILE
     }
 }

@@ -14,6 +14,14 @@ namespace BelvoTo.InternalBackend
             _message = message;
         }
 
+        /// <param name="local">The failure happened on this device, not at the backend.</param>
+        public PelberiaHttpError(PelberiaErrorStatus status, string message, bool local) : this(status, message)
+        {
+            IsLocal = local;
+        }
+
+        public bool IsLocal { get; }
+
         public override string ToString()
         {
             return _status + ": " + _message;

@@ -28,6 +28,21 @@ namespace BelvoTo.ContentSystem.Viewers
         public string UniqueID => ContentViewerSetup.UniqueId;
         public bool MediaReady { get; private set; }
         public ContentViewerSetup ContentViewerSetup { get; set; }
+
+        /// <summary>
+        /// The kind of content the viewer shows: that of its first piece.
+        /// </summary>
+        public ContentType MediaType => ContentViewerSetup.ContentSetups.Count > 0 ? ContentViewerSetup.ContentSetups[0].ContentType : ContentType.Plane;
+
+        /// <summary>
+        /// Whether the viewer's bounds are shown; a drawing on it hides them.
+        /// </summary>
+        public bool BoundsVisible { get; private set; } = true;
+
+        public void BoundsVisibilityUpdated(bool visible)
+        {
+            BoundsVisible = visible;
+        }
         public DisplayState FormattedDisplayState { get; } = new DisplayState();
 
         /// <summary>

@@ -18,7 +18,8 @@ namespace Pelberia.Modules.PopupSystem
             Normal,
             Notification,
             Confirmation,
-            None
+            None,
+            ACTION
         }
 
         /// <summary>

@@ -42,6 +42,12 @@ namespace BelvoTo.ContentSystem.DataManagement
             Action<PelberiaHttpError> onError, Action onProcessStarted = null, Transform modelParent = null)
         {
             onProcessStarted?.Invoke();
+            if (setup.File == null)
+            {
+                // New content has no file yet: there is nothing to get.
+                onLoaded(setup);
+                return;
+            }
             string path = Path.Combine(_cacheFolder, setup.File.id, setup.File.revision.ToString());
             int generation = _generation;
             void Loaded()

@@ -111,6 +111,28 @@ namespace Pelberia.Common.Multiplayer
         [PunRPC]
         private void RpcSetActiveBrowserIdle() => SetActiveBrowserIdleEvent?.Invoke();
 
+        /// <summary>
+        /// The viewer's owner lock, on every client: held by that user, or released (null).
+        /// </summary>
+        public void SendViewerOwnerLock(string viewerId, string userId) =>
+            View.RPC(nameof(RpcViewerOwnerLock), RpcTarget.AllBuffered, viewerId, userId);
+
+        [PunRPC]
+        private void RpcViewerOwnerLock(string viewerId, string userId)
+        {
+            if (MonoSingleton<ContentSpaceManager>.Instance.GetViewer(viewerId).viewer is BelvoTo.ContentSystem.Viewers.ViewerRoot root)
+            {
+                if (userId == null)
+                {
+                    root.ReleaseOwnerLock();
+                }
+                else
+                {
+                    root.SetOwnerLock(userId);
+                }
+            }
+        }
+
         public void UpdateAgoraConnection(byte[] connectionPackage) =>
             GetComponent<PhotonView>().RPC(nameof(RpcAgoraConnectionUpdated), RpcTarget.All, connectionPackage);
 

@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using System.Linq;
+using BelvoTo.DrawingSynchronization;
+using UnityEngine;
+
+namespace BelvoTo.ContentSystem.Drawing
+{
+    /// <summary>
+    /// The strokes of a drawing viewer, and the revision that counts their changes.
+    /// </summary>
+    public class DrawingState : MonoBehaviour
+    {
+        private List<DrawingItem> _items = new List<DrawingItem>();
+
+        public DisplayColorModifier displayColorModifier;
+        public long Revision { get; private set; }
+        public IReadOnlyList<DrawingItem> Items => _items;
+
+        public void AddItem(DrawingItem item)
+        {
+            _items.Add(item);
+            Revision++;
+        }
+
+        /// <summary>
+        /// The colour a stroke is shown in.
+        /// </summary>
+        public Color DisplayColor(DrawingItem item)
+        {
+            return displayColorModifier != null ? displayColorModifier.Modify(item.Color) : item.Color;
+        }
+
+        public byte[] GetStateAsBytes()
+        {
+            return SavedDrawingState.Serialize(_items, Revision);
+        }
+
+        /// <summary>
+        /// Takes the saved strokes in place of these, at the saved revision.
+        /// </summary>
+        public void SetState(SavedDrawingState state)
+        {
+            _items = state.GetState().ToList();
+            Revision = state.Revision;
+        }
+    }
+}
