@@ -122,6 +122,9 @@ static partial class Program {
             case "wheel": Wheel(rest); break;
             case "quest-audio": QuestAudio(rest); break;
             case "address-compare": AddressCompare(rest); break;
+            case "drawing-viewer": DrawingViewerJob(rest); break;
+            case "drawing-state": DrawingStateJob(rest); break;
+            case "pen": PenJob(rest); break;
             default:
                 Console.WriteLine(Usage);
                 return 2;

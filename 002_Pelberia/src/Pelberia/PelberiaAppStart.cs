@@ -1,6 +1,7 @@
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.DataManagement;
 using BelvoTo.ContentSystem.MenuSystem;
+using BelvoTo.DrawingSynchronization;
 using BelvoTo.InternalBackend;
 using BelvoTo.Multiplayer;
 using BelvoTo.Multiplayer.PhotonImplementation;
@@ -61,6 +62,7 @@ namespace Pelberia
             rig.AddComponent<BaseXRDeviceManager>();
             rig.AddComponent<TeleportManager>();
             gameObject.AddComponent<KeyboardManager>();
+            gameObject.AddComponent<DrawingSystem>();
             gameObject.AddComponent<PelberiaAvatarManager>().Loader = contentSpaceManager.Loader;
             _ = gameObject.AddComponent<TipsManager>().Init(contentSpaceManager.StorageManager);
 

@@ -5,12 +5,14 @@ using BelvoTo.ContentSystem.DataManagement.Memory;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.InternalBackend;
 using BelvoTo.UnityUtil;
+using Pelberia.Common.Multiplayer;
 using UnityEngine;
 
 namespace BelvoTo.ContentSystem
 {
     /// <summary>
-    /// A space of content the users meet in, with the flags its file sets and the viewers in it.
+    /// A space of content the users meet in, with the flags its file sets and the viewers in it, each
+    /// with its owner lock.
     /// </summary>
     public class ContentSpace : MonoBehaviour
     {
@@ -82,6 +84,7 @@ namespace BelvoTo.ContentSystem
                 return drawing;
             }
             var viewer = viewerObject.AddComponent<ViewerRoot>();
+            viewerObject.AddComponent<NetworkedViewerController>();
             viewer.Setup(setup, onSettled);
             return viewer;
         }

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+using BelvoTo.ContentSystem.Drawing;
 using BelvoTo.DrawingSystem;
 using Pelberia.PelberiaAppState;
 using Pelberia.StateManager;
@@ -6,8 +9,8 @@ using UnityEngine;
 namespace BelvoTo.DrawingSynchronization
 {
     /// <summary>
-    /// A pen: builds the drawer at its tip, draws while active, and colours the strokes, the pen
-    /// and the tip's indicator.
+    /// A pen: builds the drawer at its tip, draws while active, colours the strokes, the pen and the
+    /// tip's indicator, and hands each finished stroke to the drawing it ended up in.
     /// </summary>
     public abstract class BaseSynchronizedDrawer : MonoBehaviour
     {
@@ -21,6 +24,7 @@ namespace BelvoTo.DrawingSynchronization
         [SerializeField] private Color _color = Color.red;
 
         protected PelberiaHybridProjectionDrawer _drawer;
+        private readonly List<PointExtruder> _strokes = new List<PointExtruder>();
 
         public bool IsActive { get; private set; }
 
@@ -36,6 +40,7 @@ namespace BelvoTo.DrawingSynchronization
             // 3D strokes need a tracked pen; a desktop draws on 2D viewers only.
             _drawer.SetAllow3D(PelberiaStateManager.GetSingleton<PlatformState>().IsVR.Value);
             _drawer.SetMaterial(_material2D, _material3D);
+            _drawer.OnNewExtruderCreated += _strokes.Add;
             SetColor(_color);
         }
 
@@ -59,6 +64,19 @@ namespace BelvoTo.DrawingSynchronization
             IsActive = false;
             _drawer.StopTracing();
             _drawer.SetDrawingIndicatorTracing(false);
+            foreach (var stroke in _strokes.Where(stroke => stroke.GameObject != null && stroke.Points.Count > 0))
+            {
+                var state = stroke.GameObject.GetComponentInParent<DrawingState>();
+                state?.AddItem(new DrawingItem
+                {
+                    Points = stroke.Points.Select(point => state.transform.InverseTransformPoint(point.Position)).ToList(),
+                    Rotations = stroke.Points.Select(point => Quaternion.Inverse(state.transform.rotation) * point.Rotation).ToList(),
+                    Circle = stroke.Shape.Type == DrawShapeType.Circle,
+                    Thickness = stroke.Shape.Thickness,
+                    Color = _color
+                });
+            }
+            _strokes.Clear();
         }
 
         public void SetColor(Color color)

@@ -13,6 +13,7 @@ namespace BelvoTo.DrawingSystem.Implementations
     {
         private const float SurfaceDistanceThreshold = 0.02f;
         private const float SurfacePadding = 0.05f;
+        private const float SurfaceReach = 0.1f;
         private const float SurfaceOffset = 0.001f;
 
         protected Transform _tracer;
@@ -70,12 +71,18 @@ namespace BelvoTo.DrawingSystem.Implementations
         }
 
         /// <summary>
-        /// Whether the position is over a surface, near enough to draw on it; the nearest such
-        /// surface, else null.
+        /// Whether the position is over a surface, near enough to draw on it. The surface is the
+        /// nearest one the position is over within reach, drawn on or not; null when there is none.
         /// </summary>
         public bool IsPositionValid(Vector3 position, out Projection2DSurface surface, bool usePadding)
         {
-            return FindSurface(position, usePadding ? SurfacePadding : 0f, out surface, out _);
+            var padding = usePadding ? SurfacePadding : 0f;
+            if (FindSurface(position, padding, SurfaceDistanceThreshold, out surface, out _))
+            {
+                return true;
+            }
+            FindSurface(position, padding, SurfaceReach, out surface, out _);
+            return false;
         }
 
         /// <summary>
@@ -220,7 +227,7 @@ namespace BelvoTo.DrawingSystem.Implementations
         protected virtual bool ValidatePosition(Vector3 position, out Vector3 currentPosition)
         {
             currentPosition = position;
-            if (!FindSurface(position, 0f, out var surface, out var projected))
+            if (!FindSurface(position, 0f, SurfaceDistanceThreshold, out var surface, out var projected))
             {
                 return false;
             }
@@ -261,14 +268,14 @@ namespace BelvoTo.DrawingSystem.Implementations
         {
         }
 
-        private bool FindSurface(Vector3 position, float padding, out Projection2DSurface surface, out Vector3 projected)
+        private bool FindSurface(Vector3 position, float padding, float distance, out Projection2DSurface surface, out Vector3 projected)
         {
             surface = null;
             projected = position;
             var nearest = float.MaxValue;
             foreach (var candidate in UnityEngine.Object.FindObjectsOfType<Projection2DSurface>())
             {
-                if (candidate.Project(position, SurfaceDistanceThreshold, padding, out var point) && Vector3.Distance(position, point) < nearest)
+                if (candidate.Project(position, distance, padding, out var point) && Vector3.Distance(position, point) < nearest)
                 {
                     nearest = Vector3.Distance(position, point);
                     surface = candidate;
