@@ -135,18 +135,7 @@ namespace Pelberia.Tests {
             Assert.Equal(("Ann", 0f), (avatar.GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text, avatar.GetComponentInChildren<CanvasGroup>(true).alpha));
         }
 
-        /// <summary>Signed in, in a room with its host and Alice.</summary>
-        Photon.Realtime.Player Join() {
-            var user = GetSingleton<PelberiaUserState>();
-            user.OfflineMode.Set(false);
-            user.UserLoginState.Set(PelberiaUserState.LoginState.MainMenu);
-            user.UserFlowState.Set(PelberiaUserState.FlowState.MainMenu);
-            UnityHost.Run(0.1f);
-            PhotonHost.OpenRoom("Room", 8, null, "Host");
-            PhotonNetwork.JoinRoom("Room");
-            UnityHost.Run(0.1f);
-            return PhotonHost.AddPlayer("Alice");
-        }
+        static Photon.Realtime.Player Join() => JoinRoom("Alice")[0];
 
         PelberiaAvatarController Remote(out Photon.Realtime.Player alice) {
             Start();

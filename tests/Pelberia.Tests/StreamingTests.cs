@@ -43,19 +43,7 @@ namespace Pelberia.Tests {
             }
         }
 
-        void Join() {
-            {
-                var user = GetSingleton<PelberiaUserState>();
-                user.OfflineMode.Set(false);
-                user.UserLoginState.Set(PelberiaUserState.LoginState.MainMenu);
-                user.UserFlowState.Set(PelberiaUserState.FlowState.MainMenu);
-                UnityHost.Run(0.1f);
-                PhotonHost.OpenRoom("Room", 8, null, "Host");
-                PhotonNetwork.JoinRoom("Room");
-                UnityHost.Run(0.2f);
-                _bob = PhotonHost.AddPlayer("Bob");
-            }
-        }
+        void Join() => _bob = JoinRoom("Bob")[0];
 
         void FromBob(AgoraSyncOptions sync, string player, string domain, AgoraConnectionAction action, string channel) {
             var package = new AgoraConnectionPackage(sync, player, domain, action) { ChannelName = channel, SendingPlayerId = "3", SendingPlayerNickname = "Bob" };
