@@ -288,13 +288,15 @@ namespace BelvoTo.ContentSystem
             ListAllContentSpaces(spaces => found(spaces.FirstOrDefault(space => space.id == id)), includeSharedWorkSpace, error);
         }
 
+        private delegate void PoseMap(Vector3 position, Quaternion rotation, float scale,
+            out Vector3 mappedPosition, out Quaternion mappedRotation, out float mappedScale);
+
         /// <summary>
         /// A world pose made local to the active space, for sending; unchanged without one.
         /// </summary>
         public static TransformPackage AvatarToContentSpaceSpace(TransformPackage package)
         {
-            return ConvertAvatar(package, (space, position) => space.InverseTransformPoint(position),
-                (space, rotation) => Quaternion.Inverse(space.rotation) * rotation);
+            return ConvertAvatar(package, ToContentSpaceSpace);
         }
 
         /// <summary>
@@ -302,27 +304,27 @@ namespace BelvoTo.ContentSystem
         /// </summary>
         public static TransformPackage AvatarFromContentSpaceSpace(TransformPackage package)
         {
-            return ConvertAvatar(package, (space, position) => space.TransformPoint(position),
-                (space, rotation) => space.rotation * rotation);
+            return ConvertAvatar(package, FromContentSpaceSpace);
         }
 
-        private static TransformPackage ConvertAvatar(TransformPackage package, Func<Transform, Vector3, Vector3> position,
-            Func<Transform, Quaternion, Quaternion> rotation)
+        private static TransformPackage ConvertAvatar(TransformPackage package, PoseMap map)
         {
-            var space = SafeInstance?.ActiveContentSpace;
-            if (space == null)
+            if (SafeInstance?.ActiveContentSpace == null)
             {
                 return package;
             }
-            var t = space.transform;
+            map(package.HeadPosition, package.HeadRotation, 1, out var headPosition, out var headRotation, out _);
+            map(package.LeftHandPosition, package.LeftHandRotation, 1, out var leftPosition, out var leftRotation, out _);
+            map(package.RightHandPosition, package.RightHandRotation, 1, out var rightPosition, out var rightRotation, out _);
             return new TransformPackage
             {
-                HeadPosition = position(t, package.HeadPosition),
-                HeadRotation = rotation(t, package.HeadRotation),
-                LeftHandPosition = position(t, package.LeftHandPosition),
-                LeftHandRotation = rotation(t, package.LeftHandRotation),
-                RightHandPosition = position(t, package.RightHandPosition),
-                RightHandRotation = rotation(t, package.RightHandRotation)
+                HeadPosition = headPosition,
+                HeadRotation = headRotation,
+                LeftHandPosition = leftPosition,
+                LeftHandRotation = leftRotation,
+                RightHandPosition = rightPosition,
+                RightHandRotation = rightRotation,
+                InvalidFlags = package.InvalidFlags
             };
         }
 
