@@ -48,13 +48,13 @@ namespace Pelberia.Common.Multiplayer
         }
 
         public void SendPrepareToJumpToRoom(string sessionSpaceId) =>
-            GetComponent<PhotonView>().RPC(nameof(RpcPrepareToJumpToRoom), RpcTarget.All, sessionSpaceId);
+            View.RPC(nameof(RpcPrepareToJumpToRoom), RpcTarget.All, sessionSpaceId);
 
         public void SendSharedSessionStateChangedMessage(string json) =>
-            GetComponent<PhotonView>().RPC(nameof(RpcSharedSessionStateChanged), RpcTarget.All, json);
+            View.RPC(nameof(RpcSharedSessionStateChanged), RpcTarget.All, json);
 
         public void SendSharedSessionStateRequestedMessage() =>
-            GetComponent<PhotonView>().RPC(nameof(RpcSharedSessionStateRequested), RpcTarget.All);
+            View.RPC(nameof(RpcSharedSessionStateRequested), RpcTarget.All);
 
         private PhotonView View => GetComponent<PhotonView>();
 
@@ -134,13 +134,13 @@ namespace Pelberia.Common.Multiplayer
         }
 
         public void UpdateAgoraConnection(byte[] connectionPackage) =>
-            GetComponent<PhotonView>().RPC(nameof(RpcAgoraConnectionUpdated), RpcTarget.All, connectionPackage);
+            View.RPC(nameof(RpcAgoraConnectionUpdated), RpcTarget.All, connectionPackage);
 
         public void RequestContentSpaceState() =>
-            GetComponent<PhotonView>().RPC(nameof(RpcContentSpaceStateRequested), RpcTarget.MasterClient, PhotonNetwork.LocalPlayer.ActorNumber);
+            View.RPC(nameof(RpcContentSpaceStateRequested), RpcTarget.MasterClient, PhotonNetwork.LocalPlayer.ActorNumber);
 
         public void SendContentSpaceNameChanged(string name) =>
-            GetComponent<PhotonView>().RPC(nameof(RpcContentSpaceNameChanged), RpcTarget.All, name);
+            View.RPC(nameof(RpcContentSpaceNameChanged), RpcTarget.All, name);
 
         /// <summary>
         /// The master answers with its space as a file, or with an error while it has none loaded.
@@ -153,10 +153,10 @@ namespace Pelberia.Common.Multiplayer
             if (manager == null || manager.ActiveContentSpace == null
                 || manager.State.LoadState.Value != ContentSpaceManagerState.SpaceLoadState.Loaded)
             {
-                GetComponent<PhotonView>().RPC(nameof(RpcContentSpaceStateError), requester);
+                View.RPC(nameof(RpcContentSpaceStateError), requester);
                 return;
             }
-            GetComponent<PhotonView>().RPC(nameof(RpcContentSpaceState), requester, manager.ActiveContentSpace.ToJson());
+            View.RPC(nameof(RpcContentSpaceState), requester, manager.ActiveContentSpace.ToJson());
         }
 
         [PunRPC]
