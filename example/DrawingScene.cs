@@ -12,14 +12,19 @@ using UnityEngine.EventSystems;
 
 /// <summary>The drawing parts a scene holds, for the example and the tests.</summary>
 static partial class Program {
-    /// <summary>A room this client opened, an active space, the content spawner, an event system, and the
-    /// drawing viewer prefab the content system uses for drawings.</summary>
-    internal static void DrawingScene() {
+    /// <summary>As login does, to the main menu, so the multiplayer manager connects; then the frames that settle it.</summary>
+    internal static void MpLogIn(float settle = 0.1f) {
         var user = Pelberia.StateManager.PelberiaStateManager.GetSingleton<Pelberia.PelberiaAppState.PelberiaUserState>();
         user.OfflineMode.Set(false);
         user.UserLoginState.Set(Pelberia.PelberiaAppState.PelberiaUserState.LoginState.MainMenu);
         user.UserFlowState.Set(Pelberia.PelberiaAppState.PelberiaUserState.FlowState.MainMenu);
-        UnityHost.Run(0.1f);
+        UnityHost.Run(settle);
+    }
+
+    /// <summary>A room this client opened, an active space, the content spawner, an event system, and the
+    /// drawing viewer prefab the content system uses for drawings.</summary>
+    internal static void DrawingScene() {
+        MpLogIn();
         MatchMakerReference.Implementation.CreateRoom("Room", "", 8, new Dictionary<string, string>(), null, true, false);
         UnityHost.Run(0.2f);
         ContentSpaceManager.Instance.ActivateContentSpace(new GameObject("Space").AddComponent<ContentSpace>());

@@ -21,14 +21,6 @@ static partial class Program {
 
     static string MpNet() => $"ConnectionState={MpUser.ConnectionState.Value} PhotonState={MpUser.PhotonState.Value}";
 
-    // As login does; then the frames that settle it.
-    static void MpLogIn(float settle = 0.1f) {
-        MpUser.OfflineMode.Set(false);
-        MpUser.UserLoginState.Set(PelberiaUserState.LoginState.MainMenu);
-        MpUser.UserFlowState.Set(PelberiaUserState.FlowState.MainMenu);
-        UnityHost.Run(settle);
-    }
-
     static void Connect(string[] args) {
         float unreachable = F(Option(args, "unreachable") ?? "0");
         PhotonHost.Reachable = unreachable <= 0;

@@ -57,11 +57,7 @@ namespace Pelberia.Tests {
             StartApp();
             Program.BrowserPrefab(2);
             UnityHost.Serialize(AgoraConnectionManager.Instance, ("_agoraAppId", "0123456789abcdef0123456789abcdef"));
-            var user = GetSingleton<PelberiaUserState>();
-            user.OfflineMode.Set(false);
-            user.UserLoginState.Set(PelberiaUserState.LoginState.MainMenu);
-            user.UserFlowState.Set(PelberiaUserState.FlowState.MainMenu);
-            UnityHost.Run(0.1f);
+            Program.MpLogIn();
             MatchMakerReference.Implementation.CreateRoom("Room", "", 8, new Dictionary<string, string>(), null, true, false);
             UnityHost.Run(0.2f);
             foreach (var nick in others) {

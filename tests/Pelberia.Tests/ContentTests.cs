@@ -59,10 +59,7 @@ namespace Pelberia.Tests {
             _loader = UnityHost.LoadComponent<ContentSystemLoaderBase>("Content Loader");
             _loader.OnLoadingProcessComplete += () => _done = true;
             Manager.ContentSpaceLoadFailed += (reason, title, message) => _done = true;
-            var user = GetSingleton<PelberiaUserState>();
-            user.OfflineMode.Set(false);
-            user.UserLoginState.Set(PelberiaUserState.LoginState.MainMenu);
-            user.UserFlowState.Set(PelberiaUserState.FlowState.MainMenu);
+            Program.MpLogIn(0);
             Wait(() => PhotonNetwork.IsConnected);
             return server;
         }

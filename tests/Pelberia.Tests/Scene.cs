@@ -28,11 +28,7 @@ namespace Pelberia.Tests {
         /// <summary>Signed in to the main menu, so the multiplayer manager connects; then in the room
         /// Host opened, with the players given.</summary>
         protected static Photon.Realtime.Player[] JoinRoom(params string[] players) {
-            var user = Pelberia.StateManager.PelberiaStateManager.GetSingleton<Pelberia.PelberiaAppState.PelberiaUserState>();
-            user.OfflineMode.Set(false);
-            user.UserLoginState.Set(Pelberia.PelberiaAppState.PelberiaUserState.LoginState.MainMenu);
-            user.UserFlowState.Set(Pelberia.PelberiaAppState.PelberiaUserState.FlowState.MainMenu);
-            UnityHost.Run(0.1f);
+            Program.MpLogIn();
             PhotonHost.OpenRoom("Room", 8, null, "Host");
             PhotonNetwork.JoinRoom("Room");
             UnityHost.Run(0.2f);
