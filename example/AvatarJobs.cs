@@ -129,19 +129,19 @@ static partial class Program {
     /// (invalid parts as nan), send (the local pose GetTransformValues gives).</summary>
     static void AvatarController(string[] args) {
         MpLogIn();
+        PlayerPrefabs();
         PhotonHost.OpenRoom("Room", 8, null, "Host");
         PhotonNetwork.JoinRoom("Room");
         UnityHost.Run(0.2f);
-        var alice = PhotonHost.AddPlayer("Alice");
-        var controller = UnityHost.LoadComponent<PelberiaAvatarController>("Alice's player", null,
-            ("_voiceIndicatorPrefab", new GameObject("Voice Indicator").AddComponent<UserVoiceIndicator2D>()));
-        controller.PhotonPlayer = alice;
-        UnityHost.Run(0.1f);
-        var avatar = BuildAvatar();
-        avatar.Initialize(PelberiaAvatarManager.Instance);
-        controller.SetPlayerName("Alice");
-        controller.SetAvatar(avatar);
         string Key(MultiplayerManager.UserDataKey key) => MultiplayerManager.GetUserMetaDataKey(key);
+        var alice = PhotonHost.AddPlayer("Alice");
+        UnityHost.Run(0.1f);
+        // Her client publishes her role on joining, as this program does.
+        PhotonHost.SetProperties(alice, new Hashtable { [Key(MultiplayerManager.UserDataKey.UserPermission)] = (int)BelvoTo.ContentSystem.PermissionSystem.UserPermission.Conference_Participant });
+        UnityHost.Run(0.1f);
+        var controller = PlayerObject(alice);
+        var avatar = controller.Avatar;
+        var local = PlayerObject(PhotonNetwork.LocalPlayer).GetComponent<PhotonView>();
         foreach (var step in args) {
             var (key, value) = (step.Split('=')[0], step.Split('=', 2)[^1]);
             switch (key) {
@@ -159,6 +159,7 @@ static partial class Program {
                     BelvoTo.ContentSystem.ContentSpaceManager.Instance.ActivateContentSpace(BelvoTo.ContentSystem.ContentSpaceManager.Instance.CurrentContentSpace);
                     break;
                 case "pose":
+                    // Alice's pose arrives on her view's stream: head, its rotation, each hand and its rotation, the invalid parts.
                     var parts = value.Split('/');
                     var invalid = TransformPackage.InvalidFlagsEnum.None;
                     Vector3 P(string s, TransformPackage.InvalidFlagsEnum flag) {
@@ -168,19 +169,20 @@ static partial class Program {
                         }
                         return V(s);
                     }
-                    var package = new TransformPackage {
-                        HeadPosition = P(parts[0].Split('@')[0], TransformPackage.InvalidFlagsEnum.Head),
-                        HeadRotation = Quaternion.Euler(V(parts[0].Split('@')[1])),
-                        LeftHandPosition = P(parts[1], TransformPackage.InvalidFlagsEnum.LeftHand),
-                        RightHandPosition = P(parts[2], TransformPackage.InvalidFlagsEnum.RightHand)
-                    };
-                    package.InvalidFlags = invalid;
-                    controller.UpdateTransformValues(package);
+                    var head = P(parts[0].Split('@')[0], TransformPackage.InvalidFlagsEnum.Head);
+                    var (left, right) = (P(parts[1], TransformPackage.InvalidFlagsEnum.LeftHand), P(parts[2], TransformPackage.InvalidFlagsEnum.RightHand));
+                    PhotonHost.Serialize(alice, controller.GetComponent<PhotonView>(), head, Quaternion.Euler(V(parts[0].Split('@')[1])),
+                        left, Quaternion.identity, right, Quaternion.identity, (int)invalid);
                     break;
                 case "send":
-                    var sent = controller.GetTransformValues();
-                    Console.WriteLine($"  sent head {sent.HeadPosition.ToString("F3")} {sent.HeadRotation.eulerAngles.ToString("F1")}, left {sent.LeftHandPosition.ToString("F3")}, right {sent.RightHandPosition.ToString("F3")}");
+                    var sent = PhotonHost.Serialized(local);
+                    Console.WriteLine($"  sent head {((Vector3)sent[0]).ToString("F3")} {((Quaternion)sent[1]).eulerAngles.ToString("F1")}, left {((Vector3)sent[2]).ToString("F3")}, right {((Vector3)sent[4]).ToString("F3")}, invalid {(TransformPackage.InvalidFlagsEnum)sent[6]}");
                     break;
+                case "leave":
+                    PhotonHost.RemovePlayer(alice);
+                    UnityHost.Run(0.1f);
+                    Console.WriteLine($"leave: Alice's player {(controller ? "kept" : "gone")}, her avatar {(avatar ? "kept" : "gone")}, players {UnityEngine.Object.FindObjectsOfType<PelberiaAvatarController>().Length}, avatars {PelberiaAvatarManager.Instance.Avatars.Count}");
+                    return;
             }
             UnityHost.Run(1);
             UnityHost.RunUntil(() => avatar.State.LoadState.Value == LoadingState.Ready, 10);

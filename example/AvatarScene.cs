@@ -1,7 +1,13 @@
+using System.Linq;
+using BelvoTo.Multiplayer.PhotonImplementation;
+using BelvoTo.Multiplayer.PlayerHandling;
 using Pelberia.Common.Multiplayer.Avatars;
+using Photon.Pun;
+using Photon.Realtime;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using VRMeetingRoom.Avatar;
 
 /// <summary>The avatar prefab a scene holds, for the example and the tests.</summary>
 static partial class Program {
@@ -74,4 +80,21 @@ static partial class Program {
         root.SetActive(true);
         return avatar;
     }
+
+    /// <summary>The scene's player prefab (a view, the avatar controller with its voice indicator prefab and the
+    /// networked player) and avatar prefab, given to the match maker; prefabs kept under an inactive holder.</summary>
+    internal static void PlayerPrefabs() {
+        var prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
+        var player = Node("Player", prefabs.transform).gameObject;
+        player.AddComponent<PhotonView>();
+        UnityHost.Serialize(player.AddComponent<PelberiaAvatarController>(),
+            ("_voiceIndicatorPrefab", Node("Voice Indicator", prefabs.transform).gameObject.AddComponent<UserVoiceIndicator2D>()));
+        UnityHost.Serialize(Object.FindObjectOfType<PhotonMatchMaker>(), ("_playerPrefab", player.AddComponent<NetworkedPlayer>()),
+            ("_avatarPrefab", BuildAvatar("Avatar", prefabs.transform)));
+    }
+
+    /// <summary>The player object the program made for that player; null when none.</summary>
+    internal static PelberiaAvatarController PlayerObject(Player player) =>
+        Object.FindObjectsOfType<PelberiaAvatarController>().FirstOrDefault(c => c.PhotonPlayer == player);
 }

@@ -88,14 +88,21 @@ static partial class Program {
     }
 
     static void SpaceConverters(string[] args) {
+        PlayerPrefabs();
         var space = NsRoom(args[0], args[1], false);
-        var net = new GameObject("Ann").AddComponent<NetworkedPlayer>();
-        var pose = new TransformPackage();
-        (pose.HeadPosition, pose.HeadRotation) = NsPose(args[2]);
-        string Show(TransformPackage p) => $"head {NsShow(p.HeadPosition)} {NsShow(p.HeadRotation)}";
-        new GameObject("Hook").AddComponent<ContentSpaceSpaceSetter>().OnNewPlayerJoined(new[] { 1001 }, PhotonHost.AddPlayer("Ann"), net);
-        Console.WriteLine($"to network: {Show(pose = net.ToNetworkSpaceConverter(pose))}");
+        var annPlayer = PhotonHost.AddPlayer("Ann");
+        UnityHost.Run(0.1f);
+        var ann = PlayerObject(annPlayer);
+        var me = PlayerObject(PhotonNetwork.LocalPlayer);
+        // The headset's tracking puts the local head at the pose; its networked player sends it.
+        (me.transform.position, me.transform.rotation) = NsPose(args[2]);
+        UnityHost.Run(0.1f);
+        var sent = PhotonHost.Serialized(me.GetComponent<PhotonView>());
+        Console.WriteLine($"to network: head {NsShow(sent[0])} {NsShow(sent[1])}");
         space.position += Vector3.right;
-        Console.WriteLine($"space at {NsShow(space.position)}, back: {Show(net.FromNetworkSpaceConverter(pose))}");
+        // Ann sends the same pose in the space, which has moved here.
+        PhotonHost.Serialize(annPlayer, ann.GetComponent<PhotonView>(), sent);
+        UnityHost.Run(0.1f);
+        Console.WriteLine($"space at {NsShow(space.position)}, Ann back: head {NsShow(ann.transform.position)} {NsShow(ann.transform.rotation)}");
     }
 }

@@ -53,7 +53,7 @@ static partial class Program {
   transform-sync <owner|remote> <space x,y,z> <yaw> [nested] [environment] [holder=<id>] <x,y,z[@yaw]|unnest>...
                                                   PhotonTransformController: poses sent (owner) or packets followed (remote)
   orphan-cleanup [remote-master] <own=<nick|me>|leave=<nick>>...   AutoCleanupPhotonView on a shared object
-  space-converters <space x,y,z> <yaw> <pose x,y,z[@yaw]>   ContentSpaceSpaceSetter on a joining player
+  space-converters <space x,y,z> <yaw> <pose x,y,z[@yaw]>   players' poses through the content-space converters
   laser-pointer <origin x,y,z> <target distance|none> [color=r,g,b] [off] [extra] [orphan]
   networked-tool <step>...                        steps: join spawn despawn destroy lose takeover move=x,y,z scale=x,y,z
   bounds <center x,y,z> <size x,y,z> <parent scale x,y,z> [parent euler x,y,z]

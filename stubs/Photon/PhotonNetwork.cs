@@ -23,6 +23,7 @@ namespace Photon.Pun {
     }
 
     public static class PhotonNetwork {
+        public const int MAX_VIEW_IDS = 1000;
         internal static readonly Dictionary<string, Room> _rooms = new Dictionary<string, Room>();
         static readonly List<(int frame, Action action)> _queue = new List<(int, Action)>();
         static Dispatcher _dispatcher;

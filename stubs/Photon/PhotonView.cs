@@ -28,8 +28,17 @@ namespace Photon.Pun {
         internal static int _lastViewId;
         readonly List<IPhotonViewCallback> _callbackTargets = new List<IPhotonViewCallback>();
         internal object[] _lastSent;
+        int _viewId;
 
-        public int ViewID { get; private set; }
+        /// <summary>A view the program numbers itself (an actor's block of PhotonNetwork.MAX_VIEW_IDS
+        /// ids) belongs to that actor.</summary>
+        public int ViewID {
+            get => _viewId;
+            set {
+                _viewId = value;
+                OwnerActorNr = value / PhotonNetwork.MAX_VIEW_IDS;
+            }
+        }
         /// <summary>0 for a view of the room.</summary>
         public int OwnerActorNr { get; internal set; }
         /// <summary>Null for a view of the room and once the owner has left.</summary>
@@ -40,7 +49,7 @@ namespace Photon.Pun {
         public bool IsMine => Owner?.IsLocal ?? (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient);
 
         void Awake() {
-            ViewID = ++_lastViewId;
+            _viewId = ++_lastViewId;
             PhotonNetwork.Dispatch();
         }
 

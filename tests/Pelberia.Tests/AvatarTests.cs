@@ -41,7 +41,7 @@ namespace Pelberia.Tests {
                 : $"{{'name':'{id}','children':[{{'name':'Hips','children':[{{'name':'Spine'}}]}},{{'name':'{id}','bones':[{bones}]}}]}}");
         }
 
-        PelberiaAvatar Start() {
+        PelberiaAvatar Start(bool avatar = true) {
             UnityHost.Reset(); // the loop's context in place of xunit's
             Item("hair", "'|milarex|avatar|hair'", "Head");
             Item("beard", "'|milarex|avatar|beard','|milarex|avatarchin'", "Head");
@@ -50,8 +50,10 @@ namespace Pelberia.Tests {
             Item("odd", "'|milarex|avatar|wings'", "Head");
             _server = new BackendServer(_data);
             StartApp(("_backendAddress", _server.Address));
-            _avatar = Program.BuildAvatar();
-            _avatar.Initialize(PelberiaAvatarManager.Instance);
+            if (avatar) {
+                _avatar = Program.BuildAvatar();
+                _avatar.Initialize(PelberiaAvatarManager.Instance);
+            }
             return _avatar;
         }
 
@@ -135,39 +137,53 @@ namespace Pelberia.Tests {
             Assert.Equal(("Ann", 0f), (avatar.GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text, avatar.GetComponentInChildren<CanvasGroup>(true).alpha));
         }
 
-        static Photon.Realtime.Player Join() => JoinRoom("Alice")[0];
-
+        /// <summary>In a room with the scene's player prefabs, where Alice joins and publishes her role.</summary>
         PelberiaAvatarController Remote(out Photon.Realtime.Player alice) {
-            Start();
-            alice = Join();
-            var controller = UnityHost.LoadComponent<PelberiaAvatarController>("Player", null, ("_voiceIndicatorPrefab", new GameObject("Indicator").AddComponent<UserVoiceIndicator2D>()));
-            controller.PhotonPlayer = alice;
+            Start(false);
+            Program.PlayerPrefabs();
+            alice = JoinRoom("Alice")[0];
             UnityHost.Run(0.1f);
-            controller.SetAvatar(_avatar);
+            Set(alice, MultiplayerManager.UserDataKey.UserPermission, 0);
+            UnityHost.Run(0.1f);
+            var controller = Program.PlayerObject(alice);
+            _avatar = controller.Avatar;
             return controller;
         }
 
         static void Set(Photon.Realtime.Player player, MultiplayerManager.UserDataKey key, object value) =>
             PhotonHost.SetProperties(player, new Hashtable { [MultiplayerManager.GetUserMetaDataKey(key)] = value });
 
+        static void Pose(Photon.Realtime.Player player, PelberiaAvatarController controller, Vector3 head, Quaternion rotation, Vector3 left, Vector3 right,
+            TransformPackage.InvalidFlagsEnum invalid = TransformPackage.InvalidFlagsEnum.None) {
+            PhotonHost.Serialize(player, controller.GetComponent<PhotonView>(), head, rotation, left, Quaternion.identity, right, Quaternion.identity, (int)invalid);
+            UnityHost.Frame();
+        }
+
         [Fact]
-        public void Controller_SendsTheLocalPose_AppliesRemoteOnes_HidingInvalidAndFarHands() {
-            var controller = Remote(out _);
-            controller.transform.position = V(1, 1.7f, 0);
-            controller.transform.rotation = Quaternion.Euler(0, 90, 0);
-            _avatar.SetHeadLocalRotation(Quaternion.Euler(20, 0, 0));
-            var sent = controller.GetTransformValues();
-            Near(V(1, 1.7f, 0), sent.HeadPosition);
-            Near(V(20, 90, 0), sent.HeadRotation.eulerAngles);
-            controller.UpdateTransformValues(new TransformPackage {
-                HeadPosition = V(0, 1.7f, 2), HeadRotation = Quaternion.Euler(30, 90, 0), LeftHandPosition = V(0.3f, 1.2f, 2.3f),
-                RightHandPosition = V(0, 1, 5), InvalidFlags = TransformPackage.InvalidFlagsEnum.None
-            });
+        public void PlayersInTheRoom_GetAvatars_SendTheLocalPose_ApplyRemoteOnes_HidingInvalidAndFarHands_GoWithTheirPlayers() {
+            var controller = Remote(out var alice);
+            var me = Program.PlayerObject(PhotonNetwork.LocalPlayer);
+            Assert.Equal(("Alice", 3, LoadingState.Ready), (_avatar.GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text, PelberiaAvatarManager.Instance.Avatars.Count, _avatar.State.LoadState.Value));
+            Near(V(-0.01f, -0.03f, -0.07f), _avatar.LeftHand.transform.localPosition);
+            me.transform.position = V(1, 1.7f, 0);
+            me.transform.rotation = Quaternion.Euler(0, 90, 0);
+            me.Avatar.SetHeadLocalRotation(Quaternion.Euler(20, 0, 0));
+            UnityHost.Run(0.1f);
+            var sent = PhotonHost.Serialized(me.GetComponent<PhotonView>());
+            Near(V(1, 1.7f, 0), (Vector3)sent[0]);
+            Near(V(20, 90, 0), ((Quaternion)sent[1]).eulerAngles);
+            Pose(alice, controller, V(0, 1.7f, 2), Quaternion.Euler(30, 90, 0), V(0.3f, 1.2f, 2.3f), V(0, 1, 5));
             Near(V(0, 1.7f, 2), controller.transform.position);
             Near(V(30, 0, 0), _avatar.GetHeadLocalRotation().eulerAngles);
             Assert.Equal((true, false), (_avatar.LeftHandTrackerObject.activeSelf, _avatar.RightHandTrackerObject.activeSelf));
-            controller.UpdateTransformValues(new TransformPackage { HeadPosition = V(0, 1.7f, 2), InvalidFlags = TransformPackage.InvalidFlagsEnum.Head });
+            Pose(alice, controller, V(0, 1.7f, 2), Quaternion.identity, V(0, 0, 0), V(0, 0, 0), TransformPackage.InvalidFlagsEnum.Head);
             Assert.False(controller.gameObject.activeSelf);
+            PhotonHost.RemovePlayer(alice);
+            UnityHost.Run(0.1f);
+            Assert.Equal((true, 2), (controller == null, PelberiaAvatarManager.Instance.Avatars.Count));
+            PhotonNetwork.LeaveRoom();
+            UnityHost.Run(0.1f);
+            Assert.Equal((true, 0), (me == null, PelberiaAvatarManager.Instance.Avatars.Count));
         }
 
         [Fact]
@@ -234,7 +250,7 @@ namespace Pelberia.Tests {
             UnityHost.Run(0.1f);
             PlayerAudio.SetIsVoiceEnabled(false);
             Assert.Equal((true, false, false), (PlayerAudio.SuppressChanges, recorder.TransmitEnabled, voice.GetComponent<AudioSource>().enabled));
-            Join();
+            JoinRoom("Alice");
             voice.GetComponent<PhotonView>().RequestOwnership();
             PlayerAudio.SetIsVoiceEnabled(false);
             PhotonHost.MicrophoneLevel = 0.05f;

@@ -131,16 +131,21 @@ namespace Pelberia.Tests {
         }
 
         [Fact]
-        public void SpaceConverters_JoiningPlayerMapsPoseIntoAndOutOfSpace() {
+        public void SpaceConverters_PlayersSendAndReceivePosesInTheActiveSpace() {
+            Program.PlayerPrefabs();
             Room(false);
-            var net = new GameObject("Ann").AddComponent<NetworkedPlayer>();
-            var pose = new TransformPackage { HeadPosition = new Vector3(2, 1, 3) };
-            new GameObject("Hook").AddComponent<ContentSpaceSpaceSetter>().OnNewPlayerJoined(new[] { 7 }, PhotonHost.AddPlayer("Ann"), net);
-            var sent = net.ToNetworkSpaceConverter(pose);
-            Near(new Vector3(-3, 1, 0), sent.HeadPosition);
-            Assert.Equal(270f, sent.HeadRotation.eulerAngles.y, 2);
+            var ann = PhotonHost.AddPlayer("Ann");
+            UnityHost.Run(0.1f);
+            var me = Program.PlayerObject(PhotonNetwork.LocalPlayer);
+            me.transform.position = new Vector3(2, 1, 3);
+            UnityHost.Run(0.1f);
+            var sent = PhotonHost.Serialized(me.GetComponent<PhotonView>());
+            Near(new Vector3(-3, 1, 0), (Vector3)sent[0]);
+            Assert.Equal(270f, ((Quaternion)sent[1]).eulerAngles.y, 2);
             _space.position = Vector3.zero;
-            Near(new Vector3(0, 1, 3), net.FromNetworkSpaceConverter(sent).HeadPosition);
+            PhotonHost.Serialize(ann, Program.PlayerObject(ann).GetComponent<PhotonView>(), sent);
+            UnityHost.Frame();
+            Near(new Vector3(0, 1, 3), Program.PlayerObject(ann).transform.position);
         }
     }
 }

@@ -69,6 +69,7 @@ namespace Pelberia
             ApplicationInformationUtility.Instance = new ApplicationInformationUtility(_version);
             gameObject.AddComponent<PopupManager>();
             var matchMaker = gameObject.AddComponent<PhotonMatchMaker>();
+            gameObject.AddComponent<ContentSpaceSpaceSetter>();
             MatchMakerReference.Implementation = matchMaker;
             // The user's network state follows the match maker's connection.
             matchMaker.ConnectionStateChanged += (state, oldState) => userState.ConnectionState.Set(

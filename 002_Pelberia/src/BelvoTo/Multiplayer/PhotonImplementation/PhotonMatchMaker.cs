@@ -1,15 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BelvoTo.Multiplayer.PlayerHandling;
 using ExitGames.Client.Photon;
+using Pelberia.Common.Multiplayer.Avatars;
 using Photon.Pun;
 using Photon.Realtime;
+using UnityEngine;
 
 namespace BelvoTo.Multiplayer.PhotonImplementation
 {
     /// <summary>
     /// The match maker on Photon. A new room's properties are the create options, the lobby options,
     /// the given properties and the password; the lobby lists the lobby options and its own keys.
+    /// In a room each player, this client included, has a networked player from the scene's player
+    /// prefab, wearing an avatar from its avatar prefab, on a view numbered from the player's actor
+    /// number; the match maker components on this object are told of each.
     /// </summary>
     public class PhotonMatchMaker : MonoBehaviourPunCallbacks, IMatchMaker
     {
@@ -19,6 +25,11 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
         private readonly Dictionary<string, string> _lobbyOptions = new Dictionary<string, string>();
         private ConnectionState _connectionState;
         private bool _connecting;
+        private readonly Dictionary<int, NetworkedPlayer> _networkedPlayers = new Dictionary<int, NetworkedPlayer>();
+        private IMatchMakerComponent[] _components;
+
+        [SerializeField] private NetworkedPlayer _playerPrefab;
+        [SerializeField] private PelberiaAvatar _avatarPrefab;
 
         public bool useCustomGameVersionOnConnect;
 
@@ -48,6 +59,15 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
             Photon.Realtime.ClientState.Joined => ClientState.Joined,
             _ => ClientState.Disconnected
         };
+
+        private void Start()
+        {
+            _components = GetComponents<IMatchMakerComponent>();
+            for (int i = 0; i < _components.Length; i++)
+            {
+                _components[i].Initialize(i + 1);
+            }
+        }
 
         public void Connect()
         {
@@ -140,6 +160,10 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
         public override void OnJoinedRoom()
         {
             SetConnectionState(ConnectionState.Joined);
+            foreach (var player in PhotonNetwork.PlayerList)
+            {
+                CreateNetworkedPlayer(player);
+            }
             EventJoinRoomSucceeded?.Invoke();
         }
 
@@ -151,9 +175,51 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
             EventJoinRoomFailed?.Invoke(returnCode, message);
         }
 
-        public override void OnLeftRoom() => EventLeftRoom?.Invoke();
+        public override void OnLeftRoom()
+        {
+            foreach (var netPlayer in _networkedPlayers.Values)
+            {
+                Destroy(netPlayer.gameObject);
+            }
+            _networkedPlayers.Clear();
+            EventLeftRoom?.Invoke();
+        }
 
-        public override void OnPlayerLeftRoom(Player otherPlayer) => EventRemotePlayerLeftRoom?.Invoke(otherPlayer.UserId, otherPlayer.NickName);
+        public override void OnPlayerEnteredRoom(Player newPlayer) => CreateNetworkedPlayer(newPlayer);
+
+        public override void OnPlayerLeftRoom(Player otherPlayer)
+        {
+            if (_networkedPlayers.Remove(otherPlayer.ActorNumber, out var netPlayer))
+            {
+                Destroy(netPlayer.gameObject);
+            }
+            EventRemotePlayerLeftRoom?.Invoke(otherPlayer.UserId, otherPlayer.NickName);
+        }
+
+        /// <summary>
+        /// A scene without a player prefab shows no players. The player's views are numbered in its
+        /// own block, the first for the networked player, one more for each match maker component.
+        /// </summary>
+        private void CreateNetworkedPlayer(Player player)
+        {
+            if (_playerPrefab == null)
+            {
+                return;
+            }
+            var viewIds = Enumerable.Range(1, _components.Length + 1).Select(i => player.ActorNumber * PhotonNetwork.MAX_VIEW_IDS + i).ToArray();
+            var netPlayer = _networkedPlayers[player.ActorNumber] = Instantiate(_playerPrefab);
+            netPlayer.photonView.ViewID = viewIds[0];
+            netPlayer.Avatar.PhotonPlayer = player;
+            netPlayer.Avatar.SetPlayerName(player.NickName);
+            var avatar = Instantiate(_avatarPrefab);
+            avatar.Initialize(PelberiaAvatarManager.Instance);
+            avatar.SetIsLocal(player.IsLocal);
+            netPlayer.GetComponent<PelberiaAvatarController>().SetAvatar(avatar);
+            foreach (var component in _components)
+            {
+                component.OnNewPlayerJoined(viewIds, player, netPlayer);
+            }
+        }
 
         private void JoinedOrJoining(bool started)
         {
