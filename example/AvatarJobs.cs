@@ -124,9 +124,9 @@ static partial class Program {
         }
     }
 
-    /// <summary>A remote player's avatar controller in a room. Steps: platform=<type>, mode=<substate>,
-    /// aligning (ARCore), equipment=<id>,... (the player's properties), ar-space, pose=<head x,y,z>@<euler>/<left x,y,z>/<right x,y,z>
-    /// (invalid parts as nan), send (the local pose GetTransformValues gives).</summary>
+    /// <summary>The avatar controller the program makes for Alice, who joins the room. Steps: platform=<type>,
+    /// aligning (ARCore), equipment=<id>,... (her properties), ar-space, pose=<head x,y,z>@<euler>/<left x,y,z>/<right x,y,z>
+    /// (her packet, invalid parts as nan), send (what the local player's networked player wrote), leave (she leaves).</summary>
     static void AvatarController(string[] args) {
         MpLogIn();
         PlayerPrefabs();
