@@ -78,6 +78,8 @@ namespace Pelberia.Tests {
         public void Master_LoadsTheRoomsSpace_PublishesItsId_AndAJoiningPlayerLoadsItsCopy() {
             Data();
             using var server = Start();
+            int loads = 0;
+            Manager.ContentSpaceLoaded += space => loads++;
             Host();
             Assert.Equal(ContentSpaceManagerState.SpaceLoadState.Loaded, Manager.State.LoadState.Value);
             Assert.Equal(("sp", "sp", "Sp"), (MatchMakerReference.Implementation.GetRoomProperties()["LoadedSpace_Key"], Manager.NetworkLoadedSpaceId, Manager.ActiveContentSpace.Title));
@@ -102,7 +104,8 @@ namespace Pelberia.Tests {
             Assert.True(Wait(() => Log.ToString().Contains("RpcContentSpaceStateRequested to MasterClient")));
             PhotonHost.Rpc(PhotonNetwork.MasterClient, StateView, "RpcContentSpaceState", copy);
             Assert.True(Wait(() => _done));
-            Assert.Equal(viewers, Viewers());
+            UnityHost.Run(0.1f);
+            Assert.Equal((viewers, 2), (Viewers(), loads)); // the files cached: loaded at once, settled once
             Assert.Null(Manager.LoadedSpaceFile);
             Near(V(2, 0, 0), _loader.playerStartPosition); // the second slot
         }

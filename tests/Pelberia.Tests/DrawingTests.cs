@@ -101,6 +101,7 @@ namespace Pelberia.Tests {
         [InlineData(true, "ar", "0,1,3", "3D drawing not supported in AR spaces")]
         [InlineData(true, "ui", "0,1,3", "")]
         [InlineData(false, "IOT", "0,1,1.05", "You can't draw on IoT dashboards")]
+        [InlineData(false, "IOT", "0,1,1", "You can't draw on IoT dashboards")]
         [InlineData(false, "UNITY_MODEL", "0,1,1.05", "You can't draw on 3D models")]
         [InlineData(false, "GOOGLE_MAP_TILE", "0,1,1.05", "You can't draw on portals")]
         [InlineData(false, "locked", "0,1,1", "This Viewer is locked")]
@@ -133,14 +134,16 @@ namespace Pelberia.Tests {
         public void Strokes_On2DContentGoUnderItsDrawingViewerHoldingItsLock_3DStrokesGetTheirOwn_AndColoursReachEverything() {
             Start(vr: true);
             var board = Program.Board("b", ContentType.Plane, new Vector3(0, 1, 1));
+            var iot = Program.Board("i", ContentType.IOT, new Vector3(1, 1, 1));
             var pen = Pen(new Vector3(0, 1, 1), out var tip);
             pen.Activate();
             Move(tip, new Vector3(0.3f, 1.1f, 1));
             var drawing = board.GetComponentInChildren<SimpleViewerRoot>();
             Assert.Equal((true, PhotonNetwork.LocalPlayer.ActorNumber.ToString()), (drawing != null, board.OwnerId));
+            Move(tip, new Vector3(1, 1.1f, 1)); // on to the IoT dashboard: the stroke ends at its edge
             pen.Deactivate();
             Move(tip, new Vector3(0.3f, 1.2f, 1));
-            Assert.Equal(((string)null, 1), (board.OwnerId, drawing.GetComponentInChildren<DrawingState>().Items.Count));
+            Assert.Equal(((string)null, 1, null), (board.OwnerId, drawing.GetComponentInChildren<DrawingState>().Items.Count, iot.GetComponentInChildren<SimpleViewerRoot>()));
             pen.Activate();
             Move(tip, new Vector3(0f, 1.2f, 1));
             pen.Deactivate();

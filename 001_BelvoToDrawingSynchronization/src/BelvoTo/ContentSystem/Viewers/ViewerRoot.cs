@@ -180,7 +180,7 @@ namespace BelvoTo.ContentSystem.Viewers
                     Settle(contentSetup.ContentType);
                 });
             }
-            if (remaining == 0)
+            if (setup.ContentSetups.Count == 0)
             {
                 MediaReady = true;
                 onSettled?.Invoke();

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.Drawing;
+using BelvoTo.ContentSystem.UI;
+using BelvoTo.ContentSystem.Viewers;
 using UnityEngine;
 
 namespace BelvoTo.DrawingSystem.Implementations
@@ -71,15 +74,16 @@ namespace BelvoTo.DrawingSystem.Implementations
         }
 
         /// <summary>
-        /// Whether the position is over a surface, near enough to draw on it. The surface is the
-        /// nearest one the position is over within reach, drawn on or not; null when there is none.
+        /// Whether the position is over a surface that takes drawings, near enough to draw on it. The
+        /// surface is the nearest one the position is over within reach, drawn on or not; null when
+        /// there is none.
         /// </summary>
         public bool IsPositionValid(Vector3 position, out Projection2DSurface surface, bool usePadding)
         {
             var padding = usePadding ? SurfacePadding : 0f;
             if (FindSurface(position, padding, SurfaceDistanceThreshold, out surface, out _))
             {
-                return true;
+                return TakesDrawings(surface);
             }
             FindSurface(position, padding, SurfaceReach, out surface, out _);
             return false;
@@ -227,7 +231,7 @@ namespace BelvoTo.DrawingSystem.Implementations
         protected virtual bool ValidatePosition(Vector3 position, out Vector3 currentPosition)
         {
             currentPosition = position;
-            if (!FindSurface(position, 0f, SurfaceDistanceThreshold, out var surface, out var projected))
+            if (!FindSurface(position, 0f, SurfaceDistanceThreshold, out var surface, out var projected) || !TakesDrawings(surface))
             {
                 return false;
             }
@@ -266,6 +270,16 @@ namespace BelvoTo.DrawingSystem.Implementations
         /// </summary>
         protected virtual void OnStopTracing()
         {
+        }
+
+        /// <summary>
+        /// IoT dashboards, 3D models and portals take no drawings.
+        /// </summary>
+        private static bool TakesDrawings(Projection2DSurface surface)
+        {
+            var drawingUI = surface.GetComponentInParent<ContentDrawingUI>();
+            var viewer = drawingUI == null ? null : drawingUI.GetRootViewer() as ViewerRoot;
+            return viewer == null || (viewer.MediaType != ContentType.IOT && viewer.MediaType != ContentType.UNITY_MODEL && viewer.MediaType != ContentType.GOOGLE_MAP_TILE);
         }
 
         private bool FindSurface(Vector3 position, float padding, float distance, out Projection2DSurface surface, out Vector3 projected)
