@@ -158,6 +158,11 @@ namespace Pelberia.Tests {
             Assert.True(free.GetComponentInChildren<DrawingState>().Items[0].Circle);
 
             pen.SetColor(Color.blue);
+            pen.Activate();
+            Move(tip, new Vector3(0.4f, 1.4f, 3));
+            pen.Deactivate();
+            var strokes = Object.FindObjectsOfType<MeshRenderer>().Where(r => r.name == "Stroke").Select(r => r.sharedMaterial.GetColor("_BaseColor")).ToList();
+            Assert.Equal((3, 1), (strokes.Count(c => c.Equals(Color.red)), strokes.Count(c => c.Equals(Color.blue)))); // each in the colour it was drawn in
             Assert.Equal((Color.blue, Color.blue), (Object.FindObjectsOfType<MeshRenderer>().First(r => r.name == "Pen Model").sharedMaterial.GetColor("_BaseColor"),
                 Object.FindObjectsOfType<MeshRenderer>().First(r => r.name == "Drawing Indicator").sharedMaterial.GetColor("_BaseColor")));
         }

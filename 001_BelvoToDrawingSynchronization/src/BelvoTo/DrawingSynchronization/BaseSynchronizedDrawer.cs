@@ -86,14 +86,18 @@ namespace BelvoTo.DrawingSynchronization
         }
 
         /// <summary>
-        /// The strokes' materials and the tip's indicator take the final colour.
+        /// The next strokes' materials and the tip's indicator take the final colour; the materials
+        /// are copies, so finished strokes keep the colour they were drawn in.
         /// </summary>
         protected virtual void UpdateColors(Color originalColor, Color finalColor)
         {
+            _material2D = _material2D == null ? null : new Material(_material2D);
+            _material3D = _material3D == null ? null : new Material(_material3D);
             foreach (var material in new[] { _material2D, _material3D })
             {
                 material?.SetColor("_BaseColor", finalColor);
             }
+            _drawer.SetMaterial(_material2D, _material3D);
             _drawer.SetDrawingIndicatorColor(finalColor);
         }
     }
