@@ -113,6 +113,10 @@ namespace Pelberia.Tests {
             Assert.Equal((1f, 0f), (Base("hair(Clone)").a, Base("mask(Clone)").a));
             UnityHost.Run(PelberiaAvatarManager.Instance.FadeEnd);
             Assert.Equal(0f, Base("hair(Clone)").a);
+            Item("hood", "'|milarex|avatar|head','|milarex|avatar|hair'", "Head", "hood hair"); // its second category fades by the item's info
+            Wear(() => avatar.SetAvatarSettings(new AvatarSettings { ObjectIds = { "hood" } }));
+            UnityHost.Run(PelberiaAvatarManager.Instance.FadeEnd);
+            Assert.Equal(0f, Base("hood hair(Clone)").a);
         }
 
         [Fact]

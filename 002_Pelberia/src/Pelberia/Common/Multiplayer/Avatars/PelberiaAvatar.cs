@@ -972,12 +972,14 @@ namespace Pelberia.Common.Multiplayer.Avatars
 
                 if (comp.Entry.FadeOutOnSelf)
                 {
-                    var id = comp.Info.id;
+                    // Only an item's first component holds its info.
+                    var info = comp.Info ?? comp.Parent.Info;
+                    var id = info.id;
                     if (!_currentFadeStates.TryGetValue(id, out var fadeState))
                     {
                         fadeState = new FadeState();
                         fadeState.Id = id;
-                        if (comp.Info?.tags != null && comp.Info.tags.Contains("|milarex|avatarvisual"))
+                        if (info.tags != null && info.tags.Contains("|milarex|avatarvisual"))
                         {
                             // A start far in the past makes the visual fade appear already
                             // finished.
@@ -991,7 +993,7 @@ namespace Pelberia.Common.Multiplayer.Avatars
                       
                     }
 
-                    newFadeStates.Add(id, fadeState);
+                    newFadeStates[id] = fadeState;
                     StartCoroutine(FadeObjects(renderers, fadeState));
                 }
             }
