@@ -23,7 +23,7 @@ namespace UnityEngine {
 
         /// <summary>Hue, saturation and value in 0..1 to an opaque colour.</summary>
         public static Color HSVToRGB(float H, float S, float V) {
-            float h = (H - (float)System.Math.Floor(H)) * 6f, f = h - (int)h;
+            float h = H * 6f, f = h - (int)h;
             float p = V * (1 - S), q = V * (1 - S * f), t = V * (1 - S * (1 - f));
             return (int)h switch {
                 0 => new Color(V, t, p), 1 => new Color(q, V, p), 2 => new Color(p, V, t),

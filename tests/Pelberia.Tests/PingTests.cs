@@ -81,7 +81,7 @@ namespace Pelberia.Tests {
             sync.OnSetIndicatorActive += on => events += on ? " on" : " off";
             sync.OnSetColor += (r, g, b) => events += $" {r},{g},{b}";
             sync.SendOnVideoChatStarted();
-            Assert.Equal(" on", events);
+            Assert.Equal((" on", "RGBA(0.688, 1.000, 0.250, 1.000)"), (events, MultiplayerColorManager.Instance.GetUniqueColor().ToString())); // actor 2: hue 1.236 wrapped
             var late = PhotonHost.AddPlayer("Late");
             Assert.Contains($"Buffered RPC RPCSetIndicatorColor of view {sync.photonView.ViewID} to Late", Log.ToString());
             PhotonHost.Rpc(late, sync.photonView, "RPCSetIndicatorColor", 0.5f, 0.25f, 1f);

@@ -15,7 +15,7 @@ namespace Pelberia.Common.Multiplayer
         /// </summary>
         public Color GetUniqueColor()
         {
-            return Color.HSVToRGB(PhotonNetwork.LocalPlayer.ActorNumber * 0.618034f, 0.75f, 1f);
+            return Color.HSVToRGB(PhotonNetwork.LocalPlayer.ActorNumber * 0.618034f % 1f, 0.75f, 1f);
         }
     }
 }
