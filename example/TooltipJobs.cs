@@ -90,7 +90,12 @@ static partial class Program {
         rect.anchoredPosition = V2(args[1]);
         trigger.OnPointerEnter(Pointer());
         Frame();
-        var box = (RectTransform)UnityEngine.Object.FindObjectOfType<TooltipDisplay>().transform;
+        var display = UnityEngine.Object.FindObjectOfType<TooltipDisplay>();
+        if (display == null) {
+            Console.WriteLine("no box opened");
+            return;
+        }
+        var box = (RectTransform)display.transform;
         Console.WriteLine($"box {box.sizeDelta} at {box.anchoredPosition}, pivot {box.pivot}, under {box.parent.name}");
         Steps(trigger, "wait=0.1 wait=0.1 wait=0.1 exit wait=0.05 wait=0.05".Split(), null, () => box ? "" : " (destroyed)");
     }
