@@ -19,13 +19,21 @@ namespace BelvoTo.DrawingSystem
             {
                 return false;
             }
-            var drawingUI = surface.GetComponentInParent<ContentDrawingUI>();
-            var viewer = drawingUI == null ? null : drawingUI.GetRootViewer() as ViewerRoot;
+            var viewer = GetSurfaceViewer(surface);
             if (viewer == null || viewer.OwnerId == null)
             {
                 return true;
             }
             return viewer.OwnerId == PhotonNetwork.LocalPlayer.ActorNumber.ToString();
+        }
+
+        /// <summary>
+        /// The viewer whose drawing UI holds the surface; null when none does.
+        /// </summary>
+        public static ViewerRoot GetSurfaceViewer(Projection2DSurface surface)
+        {
+            var drawingUI = surface.GetComponentInParent<ContentDrawingUI>();
+            return drawingUI == null ? null : drawingUI.GetRootViewer() as ViewerRoot;
         }
     }
 }

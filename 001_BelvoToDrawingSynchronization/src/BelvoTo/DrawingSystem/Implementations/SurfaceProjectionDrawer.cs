@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.Drawing;
-using BelvoTo.ContentSystem.UI;
-using BelvoTo.ContentSystem.Viewers;
 using UnityEngine;
 
 namespace BelvoTo.DrawingSystem.Implementations
@@ -277,8 +275,7 @@ namespace BelvoTo.DrawingSystem.Implementations
         /// </summary>
         private static bool TakesDrawings(Projection2DSurface surface)
         {
-            var drawingUI = surface.GetComponentInParent<ContentDrawingUI>();
-            var viewer = drawingUI == null ? null : drawingUI.GetRootViewer() as ViewerRoot;
+            var viewer = DrawingPenTip.GetSurfaceViewer(surface);
             return viewer == null || (viewer.MediaType != ContentType.IOT && viewer.MediaType != ContentType.UNITY_MODEL && viewer.MediaType != ContentType.GOOGLE_MAP_TILE);
         }
 
