@@ -100,10 +100,9 @@ namespace BelvoTo.DrawingSynchronization {
 
             _line.rotation = Quaternion.LookRotation(up, lineDist);
 
-            // Unity's cube is 1 unit tall, so a Y scale of halfLength would make the cube half the
-            // distance long; because the position is the midpoint, that scale is what the code
-            // uses.
-            _line.localScale = new Vector3(_thickness, halfLength, _thickness);
+            // Unity's cube is 1 unit tall, so a Y scale of the whole distance, centred on the
+            // midpoint, reaches from start to end.
+            _line.localScale = new Vector3(_thickness, halfLength * 2, _thickness);
 
             // The inner line shrinks as the pen moves away. At halfLength 0 it is full width, at
             // 0.15 it is half width (0.5), and at 0.3 or more it is gone.

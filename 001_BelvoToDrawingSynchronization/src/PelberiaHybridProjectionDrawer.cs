@@ -420,15 +420,16 @@ namespace BelvoTo.DrawingSynchronization
                 {
                     // Only one viewer's owner lock is held at a time, and moving to another viewer
                     // releases the previous lock first.
-                    if (_lockedViewer != null && _lockedViewer != vr)
+                    var controller = vr.GetComponent<NetworkedViewerController>();
+                    if (_lockedViewer != null && _lockedViewer != controller)
                     {
                         _lockedViewer.ReleaseOwnerLock();
                         _lockedViewer = null;
                     }
 
-                    if (_lockedViewer != vr)
+                    if (_lockedViewer != controller)
                     {
-                        _lockedViewer = vr.GetComponent<NetworkedViewerController>().GrabOwnerLock();
+                        _lockedViewer = controller.GrabOwnerLock();
                     }
 
                 }

@@ -34,7 +34,7 @@ namespace Pelberia.Tests {
 
             Near(new Vector3(0.15f, 0.2f, 0), line.transform.position);
             Near(new Vector3(0.6f, 0.8f, 0), line.transform.up);
-            Near(new Vector3(0.005f, 0.25f, 0.005f), line.transform.localScale);
+            Near(new Vector3(0.005f, 0.5f, 0.005f), line.transform.localScale);
             Near(new Vector3(1 - 0.25f / 0.3f, 1, 1 - 0.25f / 0.3f), inner.localScale);
             Assert.Null(line.GetComponent<Collider>());
             Assert.Null(inner.GetComponent<Collider>());
