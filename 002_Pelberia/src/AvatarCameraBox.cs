@@ -119,10 +119,10 @@ public class AvatarCameraBox : MonoBehaviour
         avatar.LeftHandTrackerObject.GetComponentInChildren<AvatarHand>(true).SetHandVisibility(settings.ShowHands, false);
         gameObject.SetActive(true);
 
-        // With an external parent the box model and halo are left as they are.
+        // The box model shows only in the box; with an external parent the halo is left as it is.
+        BoxModel.SetActive(settings.LocalHolderParent == null);
         if (settings.LocalHolderParent != null)
             return;
-        BoxModel.SetActive(false);
         HaloCanvas.SetActive(settings.ShowHalo);
     }
 

@@ -33,8 +33,6 @@ public class AvatarVoiceManager : MonoBehaviour, IInRoomCallbacks
         _photonView = GetComponent<PhotonView>();
         _recorder = GetComponent<Recorder>();
 
-        // The load-failed handler is never unsubscribed in OnDestroy, unlike the activation
-        // handler.
         _contentSpaceManager.OnContentSpaceActivatedEvent += OnContentSpaceActivated;
         _contentSpaceManager.ContentSpaceLoadFailed += ContentSpaceManager_ContentSpaceLoadFailed;
 
@@ -103,7 +101,10 @@ public class AvatarVoiceManager : MonoBehaviour, IInRoomCallbacks
     private void OnDestroy()
     {
         if (_contentSpaceManager != null)
+        {
             _contentSpaceManager.OnContentSpaceActivatedEvent -= OnContentSpaceActivated;
+            _contentSpaceManager.ContentSpaceLoadFailed -= ContentSpaceManager_ContentSpaceLoadFailed;
+        }
         PelberiaStateManager.ClearAllSubscriptions<AvatarVoiceManager>(this);
         PhotonNetwork.NetworkingClient.RemoveCallbackTarget(this);
     }

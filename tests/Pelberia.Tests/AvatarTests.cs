@@ -87,6 +87,8 @@ namespace Pelberia.Tests {
             Near(PelberiaAvatarManager.Instance.BeardBigChinOffset, Find("beardScale_Head").localPosition);
             Assert.Equal((false, false, Color.blue, Color.red, Color.red), (Find("Hair").gameObject.activeSelf, Find("Body").gameObject.activeSelf,
                 Base("hair(Clone)"), Base("HeadMesh"), avatar.RightHand.AvatarHandVisuals.HandRenderer.material.GetColor("_BaseColor")));
+            Item("wig", "'|milarex|avatar|hair'", "Tail"); // no bone of that name, so nothing is added
+            Wear(() => avatar.SetAvatarSettings(new AvatarSettings { ObjectIds = { "wig" } }));
             avatar.UserResetWithoutEquipment();
             UnityHost.Run(0.1f);
             Assert.Null(Find("hair(Clone)"));
@@ -105,6 +107,9 @@ namespace Pelberia.Tests {
             _ = avatar.UpdateEquipment(new List<string> { "beard" });
             UnityHost.RunUntil(() => Log.ToString().Contains("Connection_Error"), 60);
             Assert.Equal((LoadingState.LoadingOver, true), (avatar.State.LoadState.Value, Find("hair(Clone)") != null));
+            _server = new BackendServer(_data); // back again, the same request loads
+            PelberiaAvatarManager.Instance.Loader = new BelvoTo.ContentSystem.DataManagement.LoadingSystem(new BelvoTo.InternalBackend.StorageManager(_server.Address));
+            Wear(() => _ = avatar.UpdateEquipment(new List<string> { "beard" }));
         }
 
         [Fact]
@@ -232,7 +237,7 @@ namespace Pelberia.Tests {
             box.OpenAvatarCamera(avatar, new CameraBoxSettings {
                 AvatarTexture = texture, ShowHands = hands, ShowHalo = true, LocalScaleFactor = 0.5f, LocalHandPosOffset = V(0.05f, 0, 0.1f), HaloSize = new Vector2(90, 90)
             });
-            Assert.Equal((true, false, true, 0.5f, hands, 90f), (rig.activeSelf, box.BoxModel.activeSelf, box.HaloCanvas.activeSelf, avatar.transform.localScale.x,
+            Assert.Equal((true, true, true, 0.5f, hands, 90f), (rig.activeSelf, box.BoxModel.activeSelf, box.HaloCanvas.activeSelf, avatar.transform.localScale.x,
                 avatar.LeftHandTrackerObject.activeSelf, box.HaloImage.sizeDelta.x));
             Near(V(-0.05f, 0, 0.1f), avatar.LeftHandTrackerObject.transform.localPosition);
             Wear(() => avatar.SetAvatarSettings(new AvatarSettings()));

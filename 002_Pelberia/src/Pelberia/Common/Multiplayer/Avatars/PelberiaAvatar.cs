@@ -790,7 +790,9 @@ namespace Pelberia.Common.Multiplayer.Avatars
                 {
                     Debug.LogError(err);
                     // When the info request fails, the method returns with the state still Loading
-                    // or LoadingOver and the old equipment still in place.
+                    // or LoadingOver and the old equipment still in place. The request is forgotten,
+                    // so the same ids can be requested again.
+                    _latestRequestedIds.Clear();
                     return;
                 }
 
@@ -1444,15 +1446,15 @@ namespace Pelberia.Common.Multiplayer.Avatars
             switch (eq.EType)
             {
                 case EquipmentType.Hair:
-                    // The first added object becomes the active hair, beard or clothing renderer.
-                    // An empty list would throw here.
-                    _hairVisuals = addedObjects?[0]?.GetComponent<Renderer>();
+                    // The first added object becomes the active hair, beard or clothing renderer,
+                    // or none when nothing was added.
+                    _hairVisuals = addedObjects.FirstOrDefault()?.GetComponent<Renderer>();
                     break;
                 case EquipmentType.Beard:
-                    _beardVisuals = addedObjects?[0]?.GetComponent<Renderer>();
+                    _beardVisuals = addedObjects.FirstOrDefault()?.GetComponent<Renderer>();
                     break;
                 case EquipmentType.Shirts:
-                    _clothingVisuals = addedObjects?[0]?.GetComponent<Renderer>();
+                    _clothingVisuals = addedObjects.FirstOrDefault()?.GetComponent<Renderer>();
                     break;
                 case EquipmentType.Head:
                     foreach (var go in addedObjects)
