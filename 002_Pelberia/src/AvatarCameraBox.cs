@@ -233,9 +233,7 @@ public class AvatarCameraBox : MonoBehaviour
 
     public float GetAvatarAngle()
     {
-        // This reads the world yaw, but SetAvatarAngle sets the local one; the two match only when
-        // parents have no yaw.
-        return AvatarHolder.rotation.eulerAngles.y;
+        return AvatarHolder.localRotation.eulerAngles.y;
     }
 
     private void DestroyChildrenOf(Transform childHolder)
