@@ -1448,13 +1448,13 @@ namespace Pelberia.Common.Multiplayer.Avatars
                 case EquipmentType.Hair:
                     // The first added object becomes the active hair, beard or clothing renderer,
                     // or none when nothing was added.
-                    _hairVisuals = addedObjects.FirstOrDefault()?.GetComponent<Renderer>();
+                    _hairVisuals = addedObjects?.FirstOrDefault()?.GetComponent<Renderer>();
                     break;
                 case EquipmentType.Beard:
-                    _beardVisuals = addedObjects.FirstOrDefault()?.GetComponent<Renderer>();
+                    _beardVisuals = addedObjects?.FirstOrDefault()?.GetComponent<Renderer>();
                     break;
                 case EquipmentType.Shirts:
-                    _clothingVisuals = addedObjects.FirstOrDefault()?.GetComponent<Renderer>();
+                    _clothingVisuals = addedObjects?.FirstOrDefault()?.GetComponent<Renderer>();
                     break;
                 case EquipmentType.Head:
                     foreach (var go in addedObjects)
