@@ -86,12 +86,17 @@ namespace Pelberia.Tests {
         }
 
         [Fact]
-        public void TransformSync_NestedOrEnvironmentViewerSendsFalse() {
+        public void TransformSync_NestedOrEnvironmentViewerSendsFalse_UntilUnnestedOrNoLonger() {
             Room(false);
             var outer = Viewer().transform;
             var (nested, flagOff, environment) = (Viewer(outer), Viewer(outer, flag: false), Viewer(environment: true));
             UnityHost.Run(0.2f);
             Assert.Equal((1, 1, false, true), (Sent(nested).Length, Sent(environment).Length, environment.enabled, Sent(flagOff)[0]));
+            nested.transform.SetParent(null, true);
+            environment.GetComponent<CommonViewerRoot>().IsEnvironmentViewer = false;
+            environment.enabled = true;
+            UnityHost.Run(0.2f);
+            Assert.Equal((4, 4), (Sent(nested).Length, Sent(environment).Length));
         }
 
         static GameObject OwnedBy(Player owner) {

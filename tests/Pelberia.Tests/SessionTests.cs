@@ -112,6 +112,7 @@ namespace Pelberia.Tests {
         [Fact]
         public void Jump_CountsDown_RecreatesTheRoomInTheNewSpace_CarryingVoice() {
             using var server = Start();
+            UnityEngine.Object.Destroy(UnityHost.LoadComponent<JumpMenuPopups>("Old Popups").gameObject);
             var (room, old, states, texts) = (Team("dock"), PhotonNetwork.CurrentRoom, new List<object>(), new SortedSet<string>());
             PlayerAudio.SetIsVoiceEnabled(true);
             M.OnJumpStateChanged += (state, _) => states.Add(state);

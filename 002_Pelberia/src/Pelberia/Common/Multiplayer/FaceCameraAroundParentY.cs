@@ -20,7 +20,7 @@ namespace Pelberia.Common.Multiplayer
             _parentTransform = _myTransform.parent;
 
             // Get Camera
-            if (_camTransform == null)
+            if (_camTransform == null && Camera.main != null)
                 _camTransform = Camera.main.transform;
         }
 

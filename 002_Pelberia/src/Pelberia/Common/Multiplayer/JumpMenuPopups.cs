@@ -18,6 +18,11 @@ namespace Pelberia.Common.Multiplayer
 			_pelberiaMultiplayer.OnJumpStateChanged += JumpStateChanged;
 		}
 
+		protected virtual void OnDestroy()
+		{
+			_pelberiaMultiplayer.OnJumpStateChanged -= JumpStateChanged;
+		}
+
 		void JumpStateChanged(PelberiaMultiplayerManager.JumpStateEnum newstate, PelberiaMultiplayerManager.JumpStateEnum oldstate)
 		{
 			_jumpState = newstate;

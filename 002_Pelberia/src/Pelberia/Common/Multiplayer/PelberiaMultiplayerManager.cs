@@ -447,6 +447,11 @@ namespace Pelberia.Common.Multiplayer
                 _matchMaker.ConnectionStateChanged -= OnConnectionStateChanged;
             }
 
+            if (_photonMatchMaker != null)
+            {
+                _photonMatchMaker.OnPhotonConnectedWithProtocol -= OnPhotonPhotonConnectedWithProtocol;
+            }
+
             if (_multiplayerStateManager != null)
             {
                 _multiplayerStateManager.PrepareToJumpToRoomEvent -= OnPrepareToJumpToRoomEvent;

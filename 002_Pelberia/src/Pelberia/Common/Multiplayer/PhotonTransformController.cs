@@ -71,6 +71,7 @@ namespace Pelberia.Common.Multiplayer
         void OnEnable()
         {
             _firstTake = true;
+            _doSync = true;
         }
 
         void Update()
@@ -81,10 +82,10 @@ namespace Pelberia.Common.Multiplayer
                 if (_viewerRoot.IsEnvironmentViewer) {
                     _doSync = false;
                     enabled = false;
-                } else if(_disableNetworkIfViewerIsChild && _viewerRoot.transform.parent != null) {
+                } else if(_disableNetworkIfViewerIsChild) {
                     // A viewer nested under another CommonViewerRoot neither sends nor applies
                     // data. Resetting _firstTake makes the first packet after un-nesting snap.
-                    _viewerIsChild = _viewerRoot.transform.parent.GetComponentInParent<CommonViewerRoot>() != null;
+                    _viewerIsChild = _viewerRoot.transform.parent != null && _viewerRoot.transform.parent.GetComponentInParent<CommonViewerRoot>() != null;
 
                     if(_viewerIsChild)
                         _firstTake = true;
@@ -181,7 +182,7 @@ namespace Pelberia.Common.Multiplayer
 
             // The first packet after enabling or un-nesting is applied directly, so the object
             // does not glide in from a stale pose.
-            if (!_firstTake) return;
+            if (!_firstTake || _viewerIsChild) return;
             
             _firstTake = false;
 
