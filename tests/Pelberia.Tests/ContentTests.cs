@@ -206,6 +206,7 @@ namespace Pelberia.Tests {
         public void SpawnRequests_AreAnsweredWithTheNewId_OrTheMemoryError() {
             var spawner = Spawner(out string answers);
             spawner.SetCallbacks(id => answers += "ok" + id + " ", error => answers += error);
+            spawner.OnSpawnSuccessEvent += id => answers += "ev" + id + " ";
             spawner.RequestSpawnContent(Setup(ContentType.Plane), new Vector3(0, 1, 2), Quaternion.identity, "", id => answers += "cb" + id + " ");
             var alice = PhotonHost.AddPlayer("Alice");
             PhotonHost.Rpc(alice, spawner.GetComponent<PhotonView>(), "RpcSpawnContent", JsonHelper.ToJson(new[] { Setup(ContentType.Plane) }),
@@ -215,7 +216,7 @@ namespace Pelberia.Tests {
             spawner.RequestSpawnContent(Setup(ContentType.Plane), Vector3.zero, Quaternion.identity, "");
             UnityHost.Run(0.5f);
             var id = answers.Split(' ')[0][2..];
-            Assert.Equal($"ok{id} cb{id} Session host does not have enough memory to spawn object", answers);
+            Assert.Equal($"ok{id} ev{id} cb{id} Session host does not have enough memory to spawn object", answers);
             Assert.Contains("RPC RpcSpawnSuccess to #2", Log.ToString());
             Assert.EndsWith($"{id}(0.00, 1.00, 2.00) {int.Parse(id) + 1}(3.00, 1.00, 0.00)", Viewers());
         }

@@ -39,12 +39,6 @@ namespace Pelberia.Common.Multiplayer
 		public void SetCallbacks(Action<string> onSpawnSuccess, Action<string> onSpawnError)
 		{
 			_onSpawnSuccess = onSpawnSuccess;
-			// The appended handler also raises OnSpawnSuccessEvent, and RpcSpawnSuccess raises it
-			// again, so listeners get two events for each success.
-			_onSpawnSuccess += viewerId =>
-			{
-				OnSpawnSuccessEvent?.Invoke(viewerId);
-			};
 			_onSpawnError = onSpawnError;
 			
 		}
@@ -117,9 +111,9 @@ namespace Pelberia.Common.Multiplayer
 			Vector3 spawnPosition = viewerTransform.position; // Initializing it to the current viewers position , to be modified
 			Vector3 objNewPosition = parallelUp + directionAndDistanceFromOriginal;
 
-			// If the first offset is reported as allowed, the reverse side is also checked; when
-			// that side is allowed too, the first result is used, otherwise the reverse offset is
-			// applied.
+			// If the first offset is reported as taken, the reverse side is also checked; when
+			// that side is taken too, the free place found along the first offset is used,
+			// otherwise the reverse offset is applied.
 			if (WorldspacePlacer.GetOffsetAllowedPosition(contentViewer, viewerTransform.position, viewerTransform.rotation, objNewPosition,
 				out var positionOut1))
 			{

@@ -17,6 +17,7 @@ namespace Pelberia.Common.Multiplayer
             RenderTexture cubemapTarget = null;
             RenderTexture equirectTarget = null;
             Texture2D snap = null;
+            RenderTexture previousActive = RenderTexture.active;
             
             try
             {
@@ -71,6 +72,7 @@ namespace Pelberia.Common.Multiplayer
                         DestroyImmediate(cubemapTarget);
                 }
                 
+                RenderTexture.active = previousActive;
                 // A temporary texture goes back to the shared pool through ReleaseTemporary rather
                 // than being destroyed.
                 if (equirectTarget != null) 
