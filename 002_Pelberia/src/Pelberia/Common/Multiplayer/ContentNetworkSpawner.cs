@@ -176,17 +176,18 @@ namespace Pelberia.Common.Multiplayer
 			{
 				// The only spawn failure handled here is a memory error, and it reaches only the
 				// requesting player.
-				PhotonMessageManager.SendMessage<string>(_photonView, RpcSpawnError, PhotonNetwork.LocalPlayer.Get(playerId), 
-					"Session host does not have enough memory to spawn object");
+				PhotonMessageManager.SendMessage<string, string>(_photonView, RpcSpawnError, PhotonNetwork.LocalPlayer.Get(playerId), 
+					"Session host does not have enough memory to spawn object", callbackKey);
 			}
 
 			return result;
 		}
 
 		[PunRPC]
-		private void RpcSpawnError(string error)
+		private void RpcSpawnError(string error, string callbackKey)
 		{
 			_onSpawnError?.Invoke(error); 
+			_spawnCallbacks.Remove(callbackKey);
 		}
 
 		[PunRPC]
