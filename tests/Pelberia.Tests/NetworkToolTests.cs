@@ -123,6 +123,13 @@ namespace Pelberia.Tests {
             Assert.Equal((true, false), (_graphics.activeSelf, (bool)t));
             pen.Spawn();
             Assert.Equal(2, _spawns);
+            Object.Destroy(_tool);
+            Frame();
+            pen.Spawn();
+            Object.Destroy(_tool);
+            Frame();
+            pen.Despawn();
+            Assert.Equal((3, true), (_spawns, _graphics.activeSelf));
         }
 
         [Fact]

@@ -64,6 +64,13 @@ namespace Pelberia.Tests {
         }
 
         [Fact]
+        public void APlainFileNameIsSavedInTheWorkingFolder() {
+            _runner.SaveRecording("pelberia-sequence.json");
+            Assert.True(File.Exists("pelberia-sequence.json"));
+            File.Delete("pelberia-sequence.json");
+        }
+
+        [Fact]
         public void AMissingFileIsReported_AHardBreakStopsAndResetsToTheLobby() {
             bool done = false;
             _runner.PlaybackSequence(_file + ".missing", () => done = true, 0.5f);

@@ -34,5 +34,22 @@ namespace Pelberia.Tests {
             Assert.Equal((1280, 720), (rect.Right - rect.Left, rect.Bottom - rect.Top));
             Assert.Contains("[WindowManager] Window resized to 1280x720", Log.ToString());
         }
+
+        [Fact]
+        public void ForceToSize_InTheEditor_LeavesItsWindowAndCallsBack() {
+            var window = GetActiveWindow();
+            int style = GetWindowLong(window, -16);
+            GetWindowRect(window, out var before);
+            bool done = false;
+            Application.isEditor = true;
+            try {
+                new GameObject("Window").AddComponent<WindowSizeManager>().ForceToSize(1024, 768, () => done = true);
+            }
+            finally {
+                Application.isEditor = false;
+            }
+            GetWindowRect(window, out var after);
+            Assert.Equal((true, style, before), (done, GetWindowLong(window, -16), after));
+        }
     }
 }

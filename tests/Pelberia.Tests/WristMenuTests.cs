@@ -87,6 +87,14 @@ namespace Pelberia.Tests {
         }
 
         [Fact]
+        public void AButtonMadeBeforeTheContentSpaceManager_LeavesTheAppStartsInPlace() {
+            UnityHost.Reset();
+            Ui("lms", new GameObject("Panel").transform, typeof(WristButton), typeof(LmsDisableButtonSetup));
+            StartApp();
+            Assert.NotNull(ContentSpaceManager.Instance.ContentSystemManager);
+        }
+
+        [Fact]
         public void ButtonRules_LobbyKeepsTheCategoryOffTheTrainer_AuthorsSeeLms_EnableReapplies() {
             PermissionManager.SetPermission(UserPermission.Conference_Author);
             State<LmsStateHolder>().TrainingStatus.Set(LmsTrainingStatus.InTraining);

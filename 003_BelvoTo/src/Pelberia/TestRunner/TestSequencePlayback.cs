@@ -106,9 +106,8 @@ namespace Pelberia.TestRunner
 
         public void SaveRecording(string path)
         {
-            string dir = Path.GetDirectoryName(path);
-            // If the path has no directory part, GetDirectoryName returns an empty string and
-            // Directory.Exists is false for it.
+            // A plain file name goes to the working folder, so the directory comes from the full path.
+            string dir = Path.GetDirectoryName(Path.GetFullPath(path));
             if (!Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);

@@ -55,6 +55,12 @@ namespace Pelberia.TestRunner
             // Set resolution properly first so Unity is aware
             Screen.SetResolution(width, height, FullScreenMode.Windowed);
 
+            // In the editor the active window is the editor's own, so it is left as it is
+            if (Application.isEditor)
+            {
+                return;
+            }
+
             // Get the window handle
             System.IntPtr windowHandle = GetActiveWindow();
 

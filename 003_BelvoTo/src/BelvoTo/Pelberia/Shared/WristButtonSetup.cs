@@ -18,14 +18,18 @@ namespace BelvoTo.Pelberia.Shared
 	public abstract class WristButtonSetup : MonoBehaviour
 	{
 		/// <summary>
-		/// Applies visibility; it runs on every enable and every time a content space is activated.
+		/// Applies visibility; it runs on every enable and, when Awake found the content space manager,
+		/// every time a content space is activated.
 		/// </summary>
 		public abstract void Setup();
 
 		protected virtual void Awake()
 		{
-			// Requires the ContentSpaceManager instance to exist already when Awake runs.
-			MonoSingleton<ContentSpaceManager>.Instance.OnContentSpaceActivatedEvent += OnContentSpaceActivated;
+			// Hooked up only when the ContentSpaceManager exists already (see the life cycle above).
+			if (MonoSingleton<ContentSpaceManager>.SafeInstance != null)
+			{
+				MonoSingleton<ContentSpaceManager>.SafeInstance.OnContentSpaceActivatedEvent += OnContentSpaceActivated;
+			}
 		}
 
 		protected virtual void OnDestroy()

@@ -50,6 +50,10 @@ namespace BelvoTo.Pelberia.Shared.Tools {
 		/// Run setup to spawn our networked prefab. This method must be called before use.
 		/// </summary>
 		private void DoSpawn() {
+			// A tool destroyed elsewhere is let go first, so that it can be spawned again.
+			if (!_isToolSpawned) {
+				DeleteSpawn();
+			}
 			// Guards against spawning twice while a spawn request is still pending.
 			if (_spawnHasBeenTriggered) {
 				return;
@@ -87,7 +91,8 @@ namespace BelvoTo.Pelberia.Shared.Tools {
 		/// Destroy the networked prefab from all scripts.
 		/// </summary>
 		private void DeleteSpawn() {
-			if (_spawnedTool == null) {
+			// A tool destroyed elsewhere is still let go; only a pending or unspawned one is not.
+			if (ReferenceEquals(_spawnedTool, null)) {
 				return;
 			}
 
@@ -97,14 +102,16 @@ namespace BelvoTo.Pelberia.Shared.Tools {
 
 			_onToolDespawned?.Invoke(_spawnedTool);
 
-			PhotonView view = _spawnedTool.GetComponent<PhotonView>();
-			// Ownership is requested first because PhotonNetwork.Destroy is meant for the owner or
-			// master client.
-			if (!view.IsMine) {
-				PhotonMessageManager.RequestOwnershipSafe(view);
-			}
+			if (_isToolSpawned) {
+				PhotonView view = _spawnedTool.GetComponent<PhotonView>();
+				// Ownership is requested first because PhotonNetwork.Destroy is meant for the owner or
+				// master client.
+				if (!view.IsMine) {
+					PhotonMessageManager.RequestOwnershipSafe(view);
+				}
 
-			PhotonNetwork.Destroy(_spawnedTool);
+				PhotonNetwork.Destroy(_spawnedTool);
+			}
 
 			_spawnedTool = null;
 			_toolTransform = null;
@@ -117,6 +124,11 @@ namespace BelvoTo.Pelberia.Shared.Tools {
 		}
 
 		private void OnSpawned(GameObject obj) {
+			// A wrapper destroyed while its spawn was pending has no use for the tool.
+			if (this == null) {
+				PhotonNetwork.Destroy(obj);
+				return;
+			}
 			_spawnedTool = obj;
 			_toolTransform = _spawnedTool.transform;
 
