@@ -50,6 +50,10 @@ namespace Pelberia.Tests {
             Stress(helper, 1, 3);
             UnityHost.Run(0.7f);
             Assert.Matches("Player 2: 0 missing so far \\(received 3/3\\)(.|\n)*Player 1: Missing 1 so far → 2\n.*Summary complete", Log.ToString());
+            helper.StartSendingRPC();
+            Popup().Press("Yes");
+            UnityHost.Run(1.1f);
+            Assert.Equal((6, 2), (Log.ToString().Split("RPC RPC_StressMessage to All").Length - 1, Log.ToString().Split("FINAL message from Player 2").Length - 1));
         }
 
         [Fact]

@@ -97,6 +97,10 @@ namespace Pelberia.Common.Multiplayer
         private void StartSending()
         {
             Debug.Log("[PhotonDebug] Starting message stress test...");
+            // A run that finished keeps its last index and records until the next one, which starts
+            // from empty.
+            if (_currentIndex == totalMessages)
+                ResetState();
             _isSending = true;
             _sendRoutine = StartCoroutine(SendMessagesCoroutine());
         }
