@@ -103,7 +103,7 @@ namespace Pelberia.Common.Multiplayer
             // browser channels at once.
             if (!String.IsNullOrEmpty(_agoraChannelName))
             {
-                _connectionManager.RequestLeaveChannelWithChannelId(_agoraChannelName);
+                LeaveChannel();
             }
             
             // Every client in the same Photon room computes the same channel id, so broadcaster
@@ -149,6 +149,12 @@ namespace Pelberia.Common.Multiplayer
             else
             {
                 Debug.LogError("Can't connect to Agora channel.");
+                // The track created for this join has no channel to publish on.
+                if (role == WebBrowserRole.Active)
+                {
+                    _rtcEngine.DestroyCustomVideoTrack(_customVideoTrackId);
+                    _customVideoTrackId = 0;
+                }
             }
         }
         
