@@ -8,7 +8,7 @@ namespace BelvoTo.Pelberia.Shared
 		public override void Setup()
 		{
 			// Hidden unless every link in the chain exists and iotEnabled is true.
-			gameObject.SetActive(MonoSingleton<ContentSpaceManager>.Instance?.ContentSystemManager?.AppSettings?.iotEnabled == true);
+			gameObject.SetActive(MonoSingleton<ContentSpaceManager>.SafeInstance?.ContentSystemManager?.AppSettings?.iotEnabled == true);
 		}
 	}
 }
