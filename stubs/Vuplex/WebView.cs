@@ -28,6 +28,7 @@ namespace Vuplex.WebView {
         void Scroll(Vector2 scrollDelta);
         void SendKey(string key);
         Task<byte[]> GetRawTextureData();
+        void Dispose();
     }
 
     public static class Web {
@@ -117,7 +118,7 @@ namespace Vuplex.WebView {
         internal void Focus(bool focused) =>
             FocusedInputFieldChanged?.Invoke(this, new FocusedInputFieldChangedEventArgs(focused ? FocusedInputFieldType.Text : FocusedInputFieldType.None));
 
-        internal void Dispose() {
+        public void Dispose() {
             IsDisposed = true;
             WebHost._webViews.Remove(this);
             UnityEngine.Object.Destroy(Texture);

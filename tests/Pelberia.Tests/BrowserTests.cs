@@ -140,6 +140,9 @@ namespace Pelberia.Tests {
             Assert.Contains($"RPC RpcUpdateActiveBrowser to #{dan.ActorNumber}", Log.ToString());
             Step(() => PhotonHost.Rpc(bob, StateView, "RpcRequestActiveBrowser", "1", (int)ActiveBrowsing, bob.ActorNumber, ""));
             Assert.Contains("Bob has taken control of the active browser.", Popups);
+            int frames = AgoraHost.PushedFrames;
+            Step(() => { }, 1);
+            Assert.Equal(frames, AgoraHost.PushedFrames); // a viewer now: this client streams no more
             Step(() => PhotonHost.RemovePlayer(bob));
             Assert.Equal(Inactive, _viewer.GetBrowserRole());
             Step(UI.PressRequestButton);
@@ -154,6 +157,7 @@ namespace Pelberia.Tests {
             Assert.True(string.IsNullOrEmpty(Object.FindObjectOfType<AgoraStreamingEngine>().GetChannelName())); // alone, no one watches
             Start("Bob");
             Step(UI.PressRequestButton, 0.5f);
+            Step(UI.PressRequestButton, 0.5f); // granted again: still one capture
             int frames = AgoraHost.PushedFrames;
             Step(() => { }, 1);
             Assert.Equal((10, 160, 96), (AgoraHost.PushedFrames - frames, AgoraHost.LastFrame.stride, AgoraHost.LastFrame.height));
@@ -166,6 +170,17 @@ namespace Pelberia.Tests {
             Step(UI.PressRequestButton);
             Step(() => AgoraConnectionManager.SetChannelConnectionState(Object.FindObjectOfType<AgoraStreamingEngine>().GetChannelName(), CONNECTION_STATE_TYPE.CONNECTION_STATE_FAILED));
             Assert.Equal((StreamingError, "Terminated"), (_viewer.GetBrowserRole(), Shown));
+        }
+
+        [Fact]
+        public void Viewer_InASceneWithoutABrowserManager_IsDestroyed() {
+            Start();
+            Step(_viewer.DestroyViewer); // the manager keeps its browsers for the process
+            Object.DestroyImmediate(Object.FindObjectOfType<InternetBrowserManager>());
+            var viewer = Program.Browser(Welcome, "2");
+            Step(() => { });
+            Step(viewer.DestroyViewer);
+            Assert.False(viewer);
         }
 
         [Theory]

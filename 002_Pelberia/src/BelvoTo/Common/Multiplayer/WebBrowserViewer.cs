@@ -1162,8 +1162,11 @@ namespace BelvoTo.Common.Multiplayer
 
 		public override void DestroyViewer()
 		{
-			_internetBrowserManager.DeregisterBrowserInstance(_viewerRoot);
-			_internetBrowserManager.OnAgoraConnectionStateChanged -= OnStreamingConnectionStateChanged;
+			if (_internetBrowserManager != null)
+			{
+				_internetBrowserManager.DeregisterBrowserInstance(_viewerRoot);
+				_internetBrowserManager.OnAgoraConnectionStateChanged -= OnStreamingConnectionStateChanged;
+			}
 
 			base.DestroyViewer();
 		}

@@ -473,20 +473,17 @@ namespace Pelberia.Common.Multiplayer
             // previous holder whether to show the "taken control" notice.
             CallInformActiveUserChangedPopup(activePlayerId);
 
-            // Capture and watcher coroutines are stopped only when the browser id changes. When
-            // the same browser passes to another user, the old coroutine keeps running.
-            if (_activeBrowserId != activeBrowserId)
+            // Capture and watcher coroutines are stopped on every update, so a browser that passes
+            // to another user stops streaming here and the active user restarts a single capture.
+            if (_browserStreamCoroutine != null)
             {
-                if (_browserStreamCoroutine != null)
-                {
-                    StopCoroutine(_browserStreamCoroutine);
-                    _browserStreamCoroutine = null;
-                }
-                if (_activeBrowserMemoryWatcherCoroutine != null)
-                {
-                    StopCoroutine(_activeBrowserMemoryWatcherCoroutine);
-                    _activeBrowserMemoryWatcherCoroutine = null;
-                }
+                StopCoroutine(_browserStreamCoroutine);
+                _browserStreamCoroutine = null;
+            }
+            if (_activeBrowserMemoryWatcherCoroutine != null)
+            {
+                StopCoroutine(_activeBrowserMemoryWatcherCoroutine);
+                _activeBrowserMemoryWatcherCoroutine = null;
             }
 
             _activeBrowserId = activeBrowserId;

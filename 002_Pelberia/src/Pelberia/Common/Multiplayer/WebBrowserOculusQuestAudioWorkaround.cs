@@ -35,5 +35,10 @@ namespace Pelberia.Common.Multiplayer
 
             Debug.Log("Started Oculus Audio Workaround Browser");
         }
+
+        void OnDestroy()
+        {
+            _offScreenWebView?.Dispose();
+        }
     }
 }
