@@ -56,6 +56,7 @@ namespace Pelberia.Common.Multiplayer
         private Coroutine _browserStreamCoroutine;
         private Coroutine _activeBrowserMemoryWatcherCoroutine;
         private RenderTexture _streamingTexture;
+        private Texture2D _helperTexture;
         private Material _materialForBlitting;
         private byte[] _pixelBuffer;
 
@@ -88,6 +89,13 @@ namespace Pelberia.Common.Multiplayer
         {
             UnsubscribeFromEvents();
             PelberiaStateManager.ClearAllSubscriptions(this);
+            if (_streamingTexture != null)
+            {
+                _streamingTexture.Release();
+                Destroy(_streamingTexture);
+            }
+            if (_helperTexture != null)
+                Destroy(_helperTexture);
             
             // The streaming engine is destroyed with this object, and it is not guarded by
             // _initialized.
@@ -224,7 +232,9 @@ namespace Pelberia.Common.Multiplayer
             // The helper texture holds one horizontal band, a quarter of the rounded height.
             // Reading in four bands spreads the GPU readback over four frames instead of stalling
             // one.
-            Texture2D helperTex = new Texture2D(texWidth, texHeight / totalSections, TextureFormat.BGRA32, false);
+            if (_helperTexture != null)
+                Destroy(_helperTexture);
+            Texture2D helperTex = _helperTexture = new Texture2D(texWidth, texHeight / totalSections, TextureFormat.BGRA32, false);
             // BGRA32 is four bytes per pixel, so a 1920x1072 frame needs 1920*1072*4 = 8,232,960
             // bytes, and each band is a quarter of that.
             _pixelBuffer = new byte[texWidth * texHeight * 4];
@@ -456,6 +466,7 @@ namespace Pelberia.Common.Multiplayer
             }
 
             ResetActiveBrowserInfo();
+            SetupStreamingEngineConnection();
 
             return;
         }
