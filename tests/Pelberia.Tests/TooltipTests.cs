@@ -68,6 +68,9 @@ namespace Pelberia.Tests {
             Assert.Equal("Draw", Text);
             trigger.OnPointerExit(Pointer());
             Assert.Equal("shown hidden", events);
+            trigger.OnPointerEnter(Pointer()); // back before the old box is gone
+            Run(1.1f);
+            Assert.Equal("shown hiddenshown ", events);
         }
 
         [Fact]
@@ -121,7 +124,7 @@ namespace Pelberia.Tests {
             Run(0.2f);
             Assert.False(Shown);
             trigger.OnPointerEnter(Pointer(2));
-            Run(9.9f);
+            Run(10.9f); // ten seconds from the opening
             Assert.True(Shown);
             Run(0.3f);
             Assert.False(Shown);
@@ -161,7 +164,7 @@ namespace Pelberia.Tests {
         }
 
         IotDashboardCell Cell(PelberiaTooltipTrigger trigger, bool ios) {
-            PelberiaStateManager.GetSingleton<PlatformState>().IsIOS.Set(ios);
+            PelberiaStateManager.GetSingleton<PlatformState>()?.IsIOS.Set(ios);
             var cell = LoadComponent<IotDashboardCell>("Sensor", null, ("MoreInfoButton", trigger.GetComponent<Button>()),
                 ("TooltipPanel", new GameObject("Panel", typeof(RectTransform))), ("MoreInfoButtonImage", trigger.GetComponent<Image>()),
                 ("SensorName", "Heat"), ("Unit", "C"), ("_valueText", new GameObject("Value").AddComponent<TextMeshProUGUI>()));
@@ -193,6 +196,16 @@ namespace Pelberia.Tests {
             Run(1.1f);
             trigger.OnPointerExit(Pointer());
             Assert.True(panel.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void IotCell_EnabledBeforeThePlatformState_SetsUpOnceItComes() {
+            var platform = PelberiaStateManager.GetSingleton<PlatformState>();
+            platform.UnPublish();
+            var cell = Cell(Trigger(), false);
+            platform.Publish();
+            Run(1.1f);
+            Assert.False(cell.TooltipPanel.activeSelf);
         }
     }
 }

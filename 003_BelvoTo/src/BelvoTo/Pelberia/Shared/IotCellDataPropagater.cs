@@ -17,14 +17,26 @@ namespace BelvoTo.Pelberia.Shared
         private IEnumerator _pollCoroutine;
         
         private PlatformState _platformState;
+        private bool _enablePending;
         
         private async void Awake()
         {
             _platformState = await PelberiaStateManager.GetSingletonAsync<PlatformState>(this);
+            // An enable that came before the platform state was published runs now.
+            if (_enablePending)
+            {
+                OnEnable();
+            }
         }
         
         private void OnEnable()
         {
+            // Until the platform state is published, Awake enables the cell once it is.
+            _enablePending = _platformState == null;
+            if (_enablePending)
+            {
+                return;
+            }
             // Stops any poll left from an earlier enable, so two update loops never run at once.
             CleanupUpdater();
             _pollCoroutine = UpdateValuesCoroutine();
@@ -45,6 +57,12 @@ namespace BelvoTo.Pelberia.Shared
         
         private void OnDisable()
         {
+            // Nothing was set up while the enable waited for the platform state.
+            if (_enablePending)
+            {
+                _enablePending = false;
+                return;
+            }
             // The poll stops on disable and restarts on the next enable.
             CleanupUpdater();
             IotDashboardCell.MoreInfoButton.onClick.RemoveListener(OnMoreInfoButtonClicked);

@@ -103,12 +103,15 @@ namespace BelvoTo.Pelberia.Shared
 		}
 
 		/// <summary>
-		/// Only clears pointers that still map to this entry, because a pointer may already have
-		/// moved to another trigger.
+		/// Only clears the trigger and pointers that still map to this entry, because the trigger
+		/// may have a new entry and a pointer may already have moved to another trigger.
 		/// </summary>
 		void OnDestroyDisplay(TriggerInfo tInfo)
 		{
-			_allTriggers.Remove(tInfo.Trigger);
+			if (_allTriggers.TryGetValue(tInfo.Trigger, out var triggerTInfo) && triggerTInfo == tInfo)
+			{
+				_allTriggers.Remove(tInfo.Trigger);
+			}
 			foreach (var p in tInfo.Pointers)
 			{
 				if (_activeTriggers.TryGetValue(p, out var oldTInfo) && oldTInfo == tInfo)
@@ -147,10 +150,7 @@ namespace BelvoTo.Pelberia.Shared
 			TriggerInfo tInfo;
 			if (_allTriggers.Remove(tooltipTrigger, out tInfo))
 			{
-				if (tInfo.Display != null)
-				{
-					tInfo.Display.Close(_fadeOutSeconds);
-				}
+				tInfo.CloseDisplay(_fadeOutSeconds);
 
 				foreach (var p in tInfo.Pointers)
 				{
@@ -244,6 +244,8 @@ namespace BelvoTo.Pelberia.Shared
 					// Init then moves it under the canvas.
 					Display = Instantiate(tooltipPrefab, Rect, false);
 					Display.Init(fadeInSeconds, fadeOutSeconds, this, onDisplayDestroyed);
+					// The time out counts from the opening, not from the first hover.
+					TriggerTime = Time.time;
 					onToolTipInitialized?.Invoke(Display.transform.gameObject);
 					Trigger?.OnOpenTooltipDisplay();
 				}
