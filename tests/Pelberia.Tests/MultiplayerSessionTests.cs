@@ -61,7 +61,7 @@ namespace Pelberia.Tests {
             Net(NetworkState.Offline, PhotonConnectionState.ConnectingFailed);
             UnityHost.Run(0.2f);
             Net(NetworkState.Connected, PhotonConnectionState.Connected);
-            User.UserFlowState.Set(FlowState.EduRoomFlow);
+            User.UserFlowState.Set(FlowState.ARcademy);
             UnityHost.Run(0.1f);
             Net(NetworkState.Offline, PhotonConnectionState.Disconnected);
         }

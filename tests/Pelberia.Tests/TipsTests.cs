@@ -56,9 +56,9 @@ namespace Pelberia.Tests {
         }
 
         [Fact]
-        public void Setup_RunsOnceOnLoginInOfflineOrOnlineFlow_OfflineRefetches() {
+        public void Setup_RunsOnceOnLoginInOfflineOnlineOrEduRoomFlow_OfflineAndEduRoomRefetch() {
             using var server = Start(Tip("A"));
-            Login(EduRoomFlow);
+            Login(MainMenu);
             Login(OnlineFlow, LoginState.None);
             Assert.Equal(0, Count("Fetching"));
             Login(OnlineFlow, LoginState.LoggedIn);
@@ -68,6 +68,7 @@ namespace Pelberia.Tests {
             Assert.Equal(2, Count("Fetching"));
             var state = State;
             Login(EduRoomFlow);
+            Assert.Equal(3, Count("Fetching"));
             Login(OnlineFlow, LoginState.LoggedIn);
             Assert.Equal(3, Count("Fetching"));
             Assert.Same(state, State);
@@ -88,12 +89,13 @@ namespace Pelberia.Tests {
         }
 
         [Fact]
-        public void FetchError_FromAGoneServer_RetriesStopInTheEduRoom() {
+        public void FetchError_FromAGoneServer_RetriesStopInTheEduRoomBeforeSignIn() {
             Start().Dispose();
             Login(OnlineFlow);
             Assert.True(Wait(() => Count("Error\":\"Connection_Error") == 1));
-            Login(EduRoomFlow);
-            UnityHost.Run(11);
+            Login(OnlineFlow, LoginState.None);
+            Login(EduRoomFlow, LoginState.None);
+            Wait(() => false, 11);
             Assert.Equal(2, Count("Fetching"));
         }
 

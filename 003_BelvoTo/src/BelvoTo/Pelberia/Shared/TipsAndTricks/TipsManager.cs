@@ -41,10 +41,11 @@ namespace BelvoTo.Pelberia.Shared.TipsAndTricks
 
 		private void RunTipsSetup()
 		{
-			// Setup runs at most once, and only while the user is in the offline or online flow;
-			// any other flow is ignored here.
+			// Setup runs at most once, and only while the user is in the offline, online or edu
+			// room flow; any other flow is ignored here.
 			if (_hasRunSetup || (_userState.UserFlowState.Value != PelberiaUserState.FlowState.OfflineFlow
-				&& _userState.UserFlowState.Value != PelberiaUserState.FlowState.OnlineFlow))
+				&& _userState.UserFlowState.Value != PelberiaUserState.FlowState.OnlineFlow
+				&& _userState.UserFlowState.Value != PelberiaUserState.FlowState.EduRoomFlow))
 			{
 				return;
 			}
@@ -64,9 +65,10 @@ namespace BelvoTo.Pelberia.Shared.TipsAndTricks
 					MonoSingleton<ContentSpaceManager>.Instance.OnContentSpaceActivatedEvent += PreloadNextTip;
 				}
 				
-				// Clears the tip list before fetching so stale tips are not picked while the
-				// request is pending.
+				// Clears the tip list and the preloaded tips before fetching so stale tips are not
+				// picked while the request is pending.
 				_tipState.Tips.Set(new Tips());
+				_preloadedTipsStack.Clear();
 				FetchTips(tipsFromBackend =>
 				{
 					_tipState.Tips.Set(tipsFromBackend);
@@ -86,6 +88,7 @@ namespace BelvoTo.Pelberia.Shared.TipsAndTricks
 			if (_userState.UserFlowState.Value == PelberiaUserState.FlowState.OfflineFlow && _hasRunSetup)
 			{
 				_tipState.Tips.Set(new Tips());
+				_preloadedTipsStack.Clear();
 				FetchTips(tipsFromBackend =>
 				{
 					_tipState.Tips.Set(tipsFromBackend);
@@ -98,8 +101,7 @@ namespace BelvoTo.Pelberia.Shared.TipsAndTricks
 			}
 			else if (_userState.UserFlowState.Value == PelberiaUserState.FlowState.EduRoomFlow)
 			{
-				// Entering the edu room resets the flag, but RunTipsSetup returns at once because
-				// the edu room flow fails its flow check.
+				// Entering the edu room resets the flag, so setup runs again for the edu room's tips.
 				_hasRunSetup = false;
 				RunTipsSetup();
 			}
@@ -224,8 +226,7 @@ namespace BelvoTo.Pelberia.Shared.TipsAndTricks
 
 		private void ErrorGettingTips(PelberiaHttpError error, Action<Tips> tipsReady)
 		{
-			// No retry happens once setup has been reset, which ends the retry loop after an edu
-			// room switch.
+			// No retry happens while setup has been reset and has not run again.
 			if (!_hasRunSetup)
 			{
 				return;
