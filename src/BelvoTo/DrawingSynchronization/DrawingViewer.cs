@@ -190,7 +190,7 @@ namespace BelvoTo.DrawingSynchronization
             var vRoot = _viewerRoot.transform.parent.GetComponentInParent<IContentViewer>();
             if (vRoot != null)
             {
-                drawingSurfaceReference.surface = (DrawingSurface)(vRoot as ViewerRoot).UIRoot.transform.GetComponentInChildren<Projection2DSurface>();
+                drawingSurfaceReference.surface = (vRoot as ViewerRoot).UIRoot.transform.GetComponentInChildren<Projection2DSurface>();
             }
             else
             {
