@@ -67,7 +67,7 @@ namespace BelvoTo.DrawingSynchronization
             OnNewExtruderCreated += ExtruderCreated;
         }
 
-        private void ExtruderCreated(PointExtruder obj)
+        private void ExtruderCreated(PointExtruder extruder)
         {
             // Marks the next batch of points as the first in a new stroke. PointsAdded uses this
             // flag to create the 3D drawing backend once per stroke.
@@ -76,7 +76,7 @@ namespace BelvoTo.DrawingSynchronization
 
         private bool _createNew = false;
         
-        private void PointsAdded(List<OrientedPoint> obj)
+        private void PointsAdded(List<OrientedPoint> points)
         {
             // Runs only for the first points after an extruder is created. Later batches of the
             // same stroke return early.
@@ -485,8 +485,7 @@ namespace BelvoTo.DrawingSynchronization
             if (ContentSpaceManager.SafeInstance.CurrentContentSpace == null)
                 return false;
 
-            var isArSpace = ContentSpaceManager.Instance.CurrentContentSpace.IsARSpace;
-            return isArSpace;
+            return ContentSpaceManager.Instance.CurrentContentSpace.IsARSpace;
         }
     }
 }
