@@ -106,9 +106,9 @@ namespace BelvoTo.DrawingSynchronization {
 
             // The inner line shrinks as the pen moves away. At halfLength 0 it is full width, at
             // 0.15 it is half width (0.5), and at 0.3 or more it is gone.
-            float innerLength = Mathf.Clamp01(1 - Mathf.InverseLerp(0, SublineDistance, halfLength));
+            float innerWidth = Mathf.Clamp01(1 - Mathf.InverseLerp(0, SublineDistance, halfLength));
 
-            _subLine.localScale = new Vector3(innerLength, 1, innerLength);
+            _subLine.localScale = new Vector3(innerWidth, 1, innerWidth);
         }
 
         internal void SetTracing(bool tracing) {
