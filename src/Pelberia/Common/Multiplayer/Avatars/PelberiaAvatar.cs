@@ -1039,9 +1039,7 @@ namespace Pelberia.Common.Multiplayer.Avatars
             for (var i = 0; i < materials.Count; i++)
             {
                 var material = materials[i];
-                var col = Color.white;
-                col = material.GetColor("_BaseColor");
-                cols[i] = col;
+                cols[i] = material.GetColor("_BaseColor");
             }
 
                 var start = fadeState.FadeStart;
@@ -1334,14 +1332,13 @@ namespace Pelberia.Common.Multiplayer.Avatars
             // Renderers that the entry names as blocked are turned off and recorded, so the reset
             // can turn them on again.
             DisableOldRendererersByName(transform, comp.Entry.BlockedRenderers);
-            var asset = sourceGo;
 
             var renderers = sourceRoot.GetComponentsInChildren<Renderer>(true);
 
             List<GameObject> addedObjects = new List<GameObject>();
             foreach (var renderer in renderers)
             {
-                UpdateSourceToDest(comp, asset, renderer, ref addedObjects);
+                UpdateSourceToDest(comp, sourceGo, renderer, ref addedObjects);
             }
 
             UpdateAdjustments(comp);
@@ -1778,8 +1775,7 @@ namespace Pelberia.Common.Multiplayer.Avatars
                 // rig's own pose.
                 if (!_originalBonePos.ContainsKey(destChild))
                 {
-                    var val = new ValueTuple<Vector3, Quaternion, Vector3>(destChild.localPosition, destChild.localRotation, destChild.localScale);
-                    _originalBonePos[destChild] = val;
+                    _originalBonePos[destChild] = new ValueTuple<Vector3, Quaternion, Vector3>(destChild.localPosition, destChild.localRotation, destChild.localScale);
                 }
 
                 destChild.localPosition = child.localPosition;
@@ -1884,8 +1880,7 @@ namespace Pelberia.Common.Multiplayer.Avatars
 
         private Mesh CloneMesh(Mesh sourceMesh)
         {
-            var sharedMesh =  Instantiate(sourceMesh);
-            return sharedMesh;
+            return Instantiate(sourceMesh);
         }
 
         private Mesh GetPartOfOldMesh(Mesh oldMesh, Func<Vector3, bool> validVert,
