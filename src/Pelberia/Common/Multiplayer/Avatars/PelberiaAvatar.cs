@@ -459,11 +459,11 @@ namespace Pelberia.Common.Multiplayer.Avatars
             baseOffset = Quaternion.Inverse(targetEyeRotation) * (to - targetEyePosition);
         }
 
-        private void DebugPosition(Vector3 worldHeadPosition, Color color, float size = 0.05f)
+        private void DebugPosition(Vector3 position, Color color, float size = 0.05f)
         {
-            Debug.DrawLine(worldHeadPosition,worldHeadPosition + size * Vector3.right,color);
-            Debug.DrawLine(worldHeadPosition,worldHeadPosition + size * Vector3.up,color);
-            Debug.DrawLine(worldHeadPosition,worldHeadPosition + size * Vector3.forward,color);
+            Debug.DrawLine(position,position + size * Vector3.right,color);
+            Debug.DrawLine(position,position + size * Vector3.up,color);
+            Debug.DrawLine(position,position + size * Vector3.forward,color);
         }
 
         internal void SetHeadRotation(Quaternion headRotation)
@@ -872,8 +872,7 @@ namespace Pelberia.Common.Multiplayer.Avatars
                         }
                         else
                         {
-                            var c = await LoadFromBackend(loader, info, _avatarManager);
-                            components.AddRange(c);
+                            components.AddRange(await LoadFromBackend(loader, info, _avatarManager));
                         }
                     }
                 }
@@ -1049,8 +1048,8 @@ namespace Pelberia.Common.Multiplayer.Avatars
             while (true)
             {
                 var t = Time.time;
-                var val = Mathf.Clamp01(Mathf.InverseLerp(fadeStart, fadeEnd, t));
-                var alpha = 1- val;
+                var progress = Mathf.Clamp01(Mathf.InverseLerp(fadeStart, fadeEnd, t));
+                var alpha = 1- progress;
                 // Squaring makes the fade fall faster early on. For example, halfway through gives
                 // an alpha of 0.25.
                 alpha *= alpha; 
@@ -1062,7 +1061,7 @@ namespace Pelberia.Common.Multiplayer.Avatars
                     
 
                 }
-                if (val == 1)
+                if (progress == 1)
                 {
                     yield break;
                 }
@@ -1331,7 +1330,7 @@ namespace Pelberia.Common.Multiplayer.Avatars
             var sourceRoot = comp.RootGo.transform;
             // Renderers that the entry names as blocked are turned off and recorded, so the reset
             // can turn them on again.
-            DisableOldRendererersByName(transform, comp.Entry.BlockedRenderers);
+            DisableOldRenderersByName(transform, comp.Entry.BlockedRenderers);
 
             var renderers = sourceRoot.GetComponentsInChildren<Renderer>(true);
 
@@ -1789,7 +1788,7 @@ namespace Pelberia.Common.Multiplayer.Avatars
         private void AddOrReplaceSkinnedGloves(SkinnedMeshRenderer skinnedSource, GameObject sourceGo,
             List<GameObject> addedObjects, bool replace)
         {
-            SkinnedMeshRenderer preFix = null;
+            SkinnedMeshRenderer addedHand = null;
             var assetLib = MonoSingleton<BelvoTo.ContentSystem.ContentSpaceManager>.Instance.Loader;
             GetOrCreateHandMeshes(sourceGo, skinnedSource.name, out var prefabRight, out var prefabLeft, out var remapPoses);
             if (prefabRight == null)
@@ -1797,21 +1796,21 @@ namespace Pelberia.Common.Multiplayer.Avatars
                 Debug.LogError("Could find no right hand in model");
                 return;
             }
-            preFix = AddOrReplaceHand(prefabRight, RightHand, replace);
-            if (preFix != null)
+            addedHand = AddOrReplaceHand(prefabRight, RightHand, replace);
+            if (addedHand != null)
             {
-                preFix.enabled = true;
-                    preFix.gameObject.SetActive(true);
-                addedObjects.Add(preFix.gameObject);
+                addedHand.enabled = true;
+                    addedHand.gameObject.SetActive(true);
+                addedObjects.Add(addedHand.gameObject);
             }
             // The right-hand prefab is applied to the left hand as well. The left renderer from
             // GetOrCreateHandMeshes is not used here.
-            preFix = AddOrReplaceHand(prefabRight, LeftHand, replace);
-            if (preFix != null)
+            addedHand = AddOrReplaceHand(prefabRight, LeftHand, replace);
+            if (addedHand != null)
             {
-                preFix.enabled = true;
-                preFix.gameObject.SetActive(true);
-                addedObjects.Add(preFix.gameObject);
+                addedHand.enabled = true;
+                addedHand.gameObject.SetActive(true);
+                addedObjects.Add(addedHand.gameObject);
             }
         }
 
@@ -1836,10 +1835,10 @@ namespace Pelberia.Common.Multiplayer.Avatars
             var skinnedSource = prefabObject.transform.FindRecursive(sourceName).GetComponent<SkinnedMeshRenderer>();
             var sourceMesh = skinnedSource.sharedMesh;
             var avatarModelTransform = skinnedSource.transform.parent;
-            var rightSidePrefix = avatarModelTransform.Find("right_" + sourceName);
-            var leftSidePrefix = avatarModelTransform.Find("left_" + sourceName);
-            rightRenderer = rightSidePrefix?.GetComponent<SkinnedMeshRenderer>();
-            leftRenderer = leftSidePrefix?.GetComponent<SkinnedMeshRenderer>();
+            var rightSideTransform = avatarModelTransform.Find("right_" + sourceName);
+            var leftSideTransform = avatarModelTransform.Find("left_" + sourceName);
+            rightRenderer = rightSideTransform?.GetComponent<SkinnedMeshRenderer>();
+            leftRenderer = leftSideTransform?.GetComponent<SkinnedMeshRenderer>();
 
             if (rightRenderer != null)
             {
@@ -2118,29 +2117,29 @@ namespace Pelberia.Common.Multiplayer.Avatars
             return newInstance;
         }
 
-        private void BuildPrefixFreeDictRecursive(Transform bone, string newBonePrefix, Dictionary<string, Transform> newBoneDict,
-            Transform[] oldVisualsBones)
+        private void BuildPrefixFreeDictRecursive(Transform bone, string bonePrefix, Dictionary<string, Transform> boneDict,
+            Transform[] skinnedBones)
         {
             var boneName = bone.name.ToLower();
-            if (boneName.StartsWith(newBonePrefix))
+            if (boneName.StartsWith(bonePrefix))
             {
                 // Only bones that the old renderer actually skins are keyed. A duplicate
                 // lowercased name would make Add throw.
-                if (oldVisualsBones.Contains(bone))
+                if (skinnedBones.Contains(bone))
                 {
-                    boneName = boneName.Substring(newBonePrefix.Length);
-                    newBoneDict.Add(boneName,bone);
+                    boneName = boneName.Substring(bonePrefix.Length);
+                    boneDict.Add(boneName,bone);
                 }
             }
           
             foreach (Transform child in bone)
             {
-                BuildPrefixFreeDictRecursive(child,newBonePrefix,newBoneDict,oldVisualsBones);
+                BuildPrefixFreeDictRecursive(child,bonePrefix,boneDict,skinnedBones);
             }
         }
 
 
-        private void DisableOldRendererersByName(Transform trans, params string[] names)
+        private void DisableOldRenderersByName(Transform trans, params string[] names)
         {
             foreach (var child in trans.FindAllRecursive(names))
             {
