@@ -375,8 +375,8 @@ namespace Pelberia.Common.Multiplayer.Avatars
         {
             ContentSpace currentContentSpace = ContentSpaceManager.SafeInstance.CurrentContentSpace;
             var isARSupported = _platformState != null && _platformState.IsARSupported;
-            bool result = currentContentSpace != null && currentContentSpace.IsARSpace;
-            return isARSupported && result;
+            bool isArSpace = currentContentSpace != null && currentContentSpace.IsARSpace;
+            return isARSupported && isArSpace;
         }
 
         /// <summary>
