@@ -174,8 +174,8 @@ public class AvatarVoiceManager : MonoBehaviour, IInRoomCallbacks
 
     private bool IsAligning()
     {
-        var loadingState = _anchorAlignmentState?.AlignmentState?.Value;
-        return loadingState == AnchorAlignmentState.EAlignmentState.Aligning;
+        var alignmentState = _anchorAlignmentState?.AlignmentState?.Value;
+        return alignmentState == AnchorAlignmentState.EAlignmentState.Aligning;
     }
 
     private bool IsOnlyPlayer()
