@@ -65,8 +65,7 @@ public class AttentionPingController : MonoBehaviour
 
     void MovePingBody()
     {
-        var position = new Vector3(_cameraMain.position.x, _startYHeight, _cameraMain.position.z);
-        transform.position = position;
+        transform.position = new Vector3(_cameraMain.position.x, _startYHeight, _cameraMain.position.z);
     }
 
     void FaceUser()
@@ -79,16 +78,15 @@ public class AttentionPingController : MonoBehaviour
         camPos.y = 0;
 
         // Rotate the billboard so that it always faces the same direction as main camera.
-        var q = Quaternion.LookRotation(thisPos - camPos, Vector3.up);
-        transform.rotation = q;
+        transform.rotation = Quaternion.LookRotation(thisPos - camPos, Vector3.up);
     }
 
     float RaycastFloor()
     {
         // Only colliders on the TeleportSurface layer count as floor, within 10 units below the
         // camera, and otherwise the height falls back to -1.5.
-        int layer = 1 << LayerMask.NameToLayer("TeleportSurface");
-        var hasFoundFloor = Physics.Raycast(_cameraMain.transform.position, Vector3.down, out var hit, 10f, layer);
+        int layerMask = 1 << LayerMask.NameToLayer("TeleportSurface");
+        var hasFoundFloor = Physics.Raycast(_cameraMain.position, Vector3.down, out var hit, 10f, layerMask);
         return hasFoundFloor ? hit.point.y : _defaultHeight;
     }
 }
