@@ -1203,7 +1203,7 @@ namespace BelvoTo.Common.Multiplayer
 		{
 			// The transform is detached while the parent is scaled and then reattached with world
 			// position kept. Otherwise this object would grow along with its parent's new scale.
-			Transform viewerRootDummy = transform.parent.transform;
+			Transform viewerRootDummy = transform.parent;
 			transform.SetParent(null, true);
 			Vector3 localScale;
 			// Dividing by 1000 maps pixels to scale, so the default 1600 by 900 gives a parent
@@ -1229,13 +1229,13 @@ namespace BelvoTo.Common.Multiplayer
 
 		private void ShowErrorPage()
 		{
-			TextAsset beforeFileName = Resources.Load<TextAsset>("Webbrowser/ErrorPage");
-			if (beforeFileName == null)
+			TextAsset errorPage = Resources.Load<TextAsset>("Webbrowser/ErrorPage");
+			if (errorPage == null)
 			{
 				return;
 			}
 
-			_webView.WebView.LoadHtml(beforeFileName.text);
+			_webView.WebView.LoadHtml(errorPage.text);
 		}
 
 		/// <summary>
