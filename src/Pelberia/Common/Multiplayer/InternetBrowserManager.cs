@@ -540,13 +540,13 @@ namespace Pelberia.Common.Multiplayer
         private IEnumerator ActiveBrowserMemoryWatcher()
         {
             // The watcher checks once per second that 10 MB can still be allocated.
-            long overhead = (long)MemoryUtil.ConvertMegabytesToBytes(_requiredMemoryOverheadInMb);
+            long overhead = MemoryUtil.ConvertMegabytesToBytes(_requiredMemoryOverheadInMb);
             while (true)
             {
-                bool canUseInput = MemoryManager.CanUseSafely(overhead);
+                bool hasEnoughMemory = MemoryManager.CanUseSafely(overhead);
                 // The first shortage restarts the browser and sets _memoryLimitReachedOnce. A
                 // second shortage shuts the browser down and clears the flag again.
-                if (!canUseInput && !_memoryLimitReachedOnce)
+                if (!hasEnoughMemory && !_memoryLimitReachedOnce)
                 {
                     // The field is cleared before the reset starts, so the reset's StopCoroutine
                     // branch does not stop this coroutine while it is still running.
@@ -554,7 +554,7 @@ namespace Pelberia.Common.Multiplayer
                     StartCoroutine(ResetBrowserOnMemLimitReached());
                     yield break;
                 }
-                if (!canUseInput && _memoryLimitReachedOnce)
+                if (!hasEnoughMemory && _memoryLimitReachedOnce)
                 {
                     _activeBrowserMemoryWatcherCoroutine = null;
                     StartCoroutine(TerminateBrowserOnMemLimitReached());
