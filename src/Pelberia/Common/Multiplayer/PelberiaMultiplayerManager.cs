@@ -146,7 +146,7 @@ namespace Pelberia.Common.Multiplayer
             if (_photonMatchMaker != null)
             {
                 _photonMatchMaker.useCustomGameVersionOnConnect = false;
-                _photonMatchMaker.OnPhotonConnectedWithProtocol += OnPhotonPhotonConnectedWithProtocol;
+                _photonMatchMaker.OnPhotonConnectedWithProtocol += OnPhotonConnectedWithProtocol;
             }
 
             _sessionState.CallbackHandler = this;
@@ -167,7 +167,7 @@ namespace Pelberia.Common.Multiplayer
             });
         }
 
-        private void OnPhotonPhotonConnectedWithProtocol(ConnectionProtocol protocol)
+        private void OnPhotonConnectedWithProtocol(ConnectionProtocol protocol)
         {
             Debug.Log($"[Photon] Connected with protocol: {Photon.Pun.PhotonNetwork.NetworkingClient.LoadBalancingPeer.TransportProtocol.ToString()}");
             new CustomAnalyticsEvent("PhotonConnected", new Dictionary<string, object> { { "Protocol", protocol.ToString() } });
@@ -289,8 +289,7 @@ namespace Pelberia.Common.Multiplayer
                             return;
                         }
 
-                        var contentSave = contentSaves.FirstOrDefault(save => save.id == sessionLoadable);
-                        JumpTargetFile = contentSave;
+                        JumpTargetFile = contentSaves.FirstOrDefault(save => save.id == sessionLoadable);
 
                         if (JumpTargetFile == null)
                         {
@@ -345,7 +344,7 @@ namespace Pelberia.Common.Multiplayer
             return ((int) key).ToString("D");
         }
 
-        private void CheckUserPermissionUserLeft(string arg1, string arg2)
+        private void CheckUserPermissionUserLeft(string userId, string userName)
         {
             CheckUserPermission();
         }
@@ -358,9 +357,9 @@ namespace Pelberia.Common.Multiplayer
                 var customProps = player.CustomProperties;
                 _permissionKey = MultiplayerManager.GetUserMetaDataKey(MultiplayerManager.UserDataKey.UserPermission);
                 if (   customProps != null
-                    && customProps.TryGetValue(_permissionKey, out var temp))
+                    && customProps.TryGetValue(_permissionKey, out var permissionValue))
                 {
-                    var userPermission = (UserPermission) temp;
+                    var userPermission = (UserPermission) permissionValue;
                     if (userPermission == UserPermission.Conference_Author || userPermission == UserPermission.ProcedureBuilder)
                     {
                         hasPermission = true;
@@ -410,7 +409,7 @@ namespace Pelberia.Common.Multiplayer
             }
         }
 
-        private void OnJoinRoomFailed(short arg1, string arg2)
+        private void OnJoinRoomFailed(short returnCode, string message)
         {
             JumpState = JumpStateEnum.Illegal;
             _matchMaker.Disconnect();
@@ -449,7 +448,7 @@ namespace Pelberia.Common.Multiplayer
 
             if (_photonMatchMaker != null)
             {
-                _photonMatchMaker.OnPhotonConnectedWithProtocol -= OnPhotonPhotonConnectedWithProtocol;
+                _photonMatchMaker.OnPhotonConnectedWithProtocol -= OnPhotonConnectedWithProtocol;
             }
 
             if (_multiplayerStateManager != null)
@@ -551,7 +550,7 @@ namespace Pelberia.Common.Multiplayer
             };
         }
 
-        private void OnConnectFailed(string obj)
+        private void OnConnectFailed(string cause)
         {
             JumpState = JumpStateEnum.Illegal;
             _userState.PhotonState.Set(PelberiaUserState.PhotonConnectionState.ConnectingFailed);
@@ -763,7 +762,7 @@ namespace Pelberia.Common.Multiplayer
             var storageManager = MonoSingleton<ContentSpaceManager>.Instance.StorageManager;
             var xrContainer = storageManager != null ? storageManager.GetBackendContainer() : "";
 
-            _matchMaker.AddOrChangeCreateRoomOption("5", xrContainer);
+            _matchMaker.AddOrChangeCreateRoomOption(GetSessionMetaDataKey(MultiplayerManager.SessionDataKey.XrContainer), xrContainer);
 
             var nickname = GetUserNickname();
             _matchMaker.AddOrChangeCreateLobbyOption("CreatorName", nickname);
