@@ -53,7 +53,7 @@ namespace Pelberia.Common.Multiplayer
 				_spawnCallbacks.Add(spawnCallbackKey, onViewerSpawned);
 			}
 			PhotonMessageManager.SendMessage<string, int, string>(_photonView, RpcDuplicateViewer, RpcTarget.MasterClient, viewerId, 
-				PhotonNetwork.LocalPlayer.ActorNumber, (string)spawnCallbackKey);
+				PhotonNetwork.LocalPlayer.ActorNumber, spawnCallbackKey);
 		}
 		
 		public void RequestSpawnContent(ContentViewerSetup viewerSetup, Vector3 position, Quaternion rotation, string parentId, 
@@ -80,7 +80,7 @@ namespace Pelberia.Common.Multiplayer
 				" rot "+csRot.eulerAngles+" sc "+ csScale);
 
 			PhotonMessageManager.SendMessage<string, int, Vector3, Quaternion, string, string>(_photonView, RpcSpawnContent, RpcTarget.MasterClient, 
-				JsonHelper.ToJson(contentViewerSetups), PhotonNetwork.LocalPlayer.ActorNumber, csPos, csRot, parentId, (string)spawnCallbackKey);
+				JsonHelper.ToJson(contentViewerSetups), PhotonNetwork.LocalPlayer.ActorNumber, csPos, csRot, parentId, spawnCallbackKey);
 		}
 		
 		[PunRPC]
@@ -109,19 +109,19 @@ namespace Pelberia.Common.Multiplayer
 			
 			
 			Vector3 spawnPosition = viewerTransform.position; // Initializing it to the current viewers position , to be modified
-			Vector3 objNewPosition = parallelUp + directionAndDistanceFromOriginal;
+			Vector3 preferredOffset = parallelUp + directionAndDistanceFromOriginal;
 
 			// If the first offset is reported as taken, the reverse side is also checked; when
 			// that side is taken too, the free place found along the first offset is used,
 			// otherwise the reverse offset is applied.
-			if (WorldspacePlacer.GetOffsetAllowedPosition(contentViewer, viewerTransform.position, viewerTransform.rotation, objNewPosition,
-				out var positionOut1))
+			if (WorldspacePlacer.GetOffsetAllowedPosition(contentViewer, viewerTransform.position, viewerTransform.rotation, preferredOffset,
+				out var allowedOffset))
 			{
 				Vector3 alternative = directionAndDistanceFromOriginal - parallelUp;
 				if (WorldspacePlacer.GetOffsetAllowedPosition(contentViewer, viewerTransform.position, viewerTransform.rotation, alternative,
 					out var alternativePositionOut))
 				{
-					spawnPosition += positionOut1;
+					spawnPosition += allowedOffset;
 				}
 				else
 				{
@@ -130,7 +130,7 @@ namespace Pelberia.Common.Multiplayer
 			}
 			else
 			{
-				spawnPosition += objNewPosition;
+				spawnPosition += preferredOffset;
 			}
 			// The spawn position is converted to parent-local space, matching the local rotation
 			// and scale passed along with it.
