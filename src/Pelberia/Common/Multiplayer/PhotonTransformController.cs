@@ -138,9 +138,9 @@ namespace Pelberia.Common.Multiplayer
             {
                 // True means a payload follows. False means nothing else was written, so stop
                 // reading.
-                var ignoreData = (bool) stream.ReceiveNext();
+                var hasData = (bool) stream.ReceiveNext();
                 
-                if (!ignoreData) return;
+                if (!hasData) return;
             }
 
             // ActiveContentSpace can be null when attempting to disconnect, this is a hotfix for the time being
@@ -197,8 +197,8 @@ namespace Pelberia.Common.Multiplayer
 
                 if (_rotationModel.SynchronizeEnabled == true)
                 {
-                    Quaternion localRotation2 = _rotationControl.GetNetworkRotation();
-                    Quaternion targetNetworkRotationLocal = spaceTransform.rotation * localRotation2;
+                    Quaternion networkLocalRotation = _rotationControl.GetNetworkRotation();
+                    Quaternion targetNetworkRotationLocal = spaceTransform.rotation * networkLocalRotation;
                     _controlledTransform.rotation = targetNetworkRotationLocal;
                 }
 
