@@ -239,17 +239,17 @@ namespace Pelberia.Common.Multiplayer
 			if (envList.Count > 0)
 			{
 				_environmentViewer = envList[0];
-				var iCV = _environmentViewer.GetComponent<IContentViewer>();
+				var contentViewer = _environmentViewer.GetComponent<IContentViewer>();
 
 				// If the environment is already loaded, completion runs straight away. Otherwise
 				// it waits for the viewer's loaded event.
-				if (iCV.MediaReady)
+				if (contentViewer.MediaReady)
 				{
 					OnEnvironmentLoaded(ContentType.Environment);
 				}
 				else
 				{
-					iCV.OnMediaContentLoaded += OnEnvironmentLoaded;
+					contentViewer.OnMediaContentLoaded += OnEnvironmentLoaded;
 				}
 
 				if (envList.Count > 1)
@@ -631,8 +631,8 @@ namespace Pelberia.Common.Multiplayer
 				else
 				{
 					//Place on default position
-					Vector3 playerStartPosition = _currentSpace.GetStartPosition();
-					PlacePlayer(playerStartPosition, Vector3.forward, isFoot: true, hasEnvironment: false);
+					Vector3 startPosition = _currentSpace.GetStartPosition();
+					PlacePlayer(startPosition, Vector3.forward, isFoot: true, hasEnvironment: false);
 				}
 			}
 
