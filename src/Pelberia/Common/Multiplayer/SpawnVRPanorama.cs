@@ -195,8 +195,7 @@ namespace Pelberia.Common.Multiplayer
             // The panorama camera prefab must carry both a Camera and a MILAREXPanoramaCapture
             // component. Capture returns null on failure, so PanoThumbnailImage can be null
             // afterward.
-            byte[] panoramaBytes = _panoramaCameraClone.GetComponent<MILAREXPanoramaCapture>().Capture();
-            _panoThumbnailImage = panoramaBytes;
+            _panoThumbnailImage = _panoramaCameraClone.GetComponent<MILAREXPanoramaCapture>().Capture();
 
             Destroy(_panoramaCameraClone);
             
