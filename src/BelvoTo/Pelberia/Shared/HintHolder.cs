@@ -33,22 +33,22 @@ namespace BelvoTo.Pelberia.Shared
             {
                 // This array is a copy, so the changes only apply once it is assigned back to the
                 // renderer.
-                var sharedMaterials = parentRenderer.materials;
+                var materials = parentRenderer.materials;
                 if(_parentMaterial != null)
                 {
-                    for(int i = 0; i < sharedMaterials.Length; i++)
+                    for(int i = 0; i < materials.Length; i++)
                     {
-                        sharedMaterials[i] = _parentMaterial;
+                        materials[i] = _parentMaterial;
                     }
                 }
                 // The highlight slot overrides the fill above and is skipped when the index is out
                 // of range.
-                if (_highlightMaterial != null && _highlightIndex < sharedMaterials.Length)
+                if (_highlightMaterial != null && _highlightIndex < materials.Length)
                 {
-                    sharedMaterials[_highlightIndex] = _highlightMaterial;
+                    materials[_highlightIndex] = _highlightMaterial;
                 }
 
-                parentRenderer.materials = sharedMaterials;
+                parentRenderer.materials = materials;
             }
 
             _canvasTransform = _tooltipHolder.GetComponentInParent<Canvas>().transform;
