@@ -26,10 +26,10 @@ namespace BelvoTo.Pelberia.Shared
 		{
 			// Authors and above always see the button; other users see it only when they are not
 			// in a learning-system training.
-			var inLms = PermissionManager.AuthorOrHigher() 
+			var showButton = PermissionManager.AuthorOrHigher() 
 			            || _lmsState.TrainingStatus.Value == LmsTrainingStatus.NotInLms;
 
-			gameObject.SetActive(inLms);
+			gameObject.SetActive(showButton);
 		}
 	}
 }
