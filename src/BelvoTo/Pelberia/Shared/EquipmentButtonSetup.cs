@@ -10,7 +10,7 @@ namespace BelvoTo.Pelberia.Shared
 	{
 		ProcedureActiveState _procedureActiveState;
 		PelberiaUserState _userState;
-		PlatformState _platformformState;
+		PlatformState _platformState;
 		static public event Action OnEquipmentButtonDeactivated;
 
 		WristButton _thisWristButton;
@@ -30,7 +30,7 @@ namespace BelvoTo.Pelberia.Shared
 
 			if (_procedureActiveState == null)
 			{
-				_platformformState = await PelberiaStateManager.GetSingletonAsync<PlatformState>(this);
+				_platformState = await PelberiaStateManager.GetSingletonAsync<PlatformState>(this);
 				_userState = await PelberiaStateManager.GetSingletonAsync<PelberiaUserState>(this);
 				_procedureActiveState = await PelberiaStateManager.GetSingletonAsync<ProcedureActiveState>(this);
 				
@@ -50,8 +50,8 @@ namespace BelvoTo.Pelberia.Shared
 			// The parent category can stay visible in the lobby, except on the VR trainer client,
 			// even while this button is hidden.
 			var categoryActive = inPelberiaXr || 
-			                     (_platformformState.PlatformSubState == PlatformState.SubState.Lobby &&
-			                      _platformformState.PlatformType != PlatformState.Type.VrTrainerClient);
+			                     (_platformState.PlatformSubState == PlatformState.SubState.Lobby &&
+			                      _platformState.PlatformType != PlatformState.Type.VrTrainerClient);
 			_categoryParent.gameObject.SetActive(categoryActive);
 			gameObject.SetActive(inPelberiaXr);
 
