@@ -43,7 +43,7 @@ namespace BelvoTo.Pelberia.Shared.Tools {
         float _originalAlpha;
         private Vector3 _reticleOriginalScale;
         private Vector3 _beamPosition;
-        private IMatchMaker _imatchMaker;
+        private IMatchMaker _matchMaker;
         private Photon.Pun.PhotonView _photonView;
 
 
@@ -61,8 +61,8 @@ namespace BelvoTo.Pelberia.Shared.Tools {
 
             _photonView = GetComponent<Photon.Pun.PhotonView>();
 
-            _imatchMaker = MatchMakerReference.Implementation;
-            _imatchMaker.EventRemotePlayerLeftRoom += IMathchMaker_EventRemotePlayerLeftRoom;
+            _matchMaker = MatchMakerReference.Implementation;
+            _matchMaker.EventRemotePlayerLeftRoom += MatchMaker_EventRemotePlayerLeftRoom;
         }
 
         void Update() {
@@ -107,9 +107,9 @@ namespace BelvoTo.Pelberia.Shared.Tools {
         // update the graph stuffs in late update
         void LateUpdate() {
             // The beam starts at the graphic child's parent and runs to the point found in Update.
-            var reticleUp = _graphicChild.parent.position;
+            var beamStart = _graphicChild.parent.position;
 
-            Vector3 direction = _beamPosition - reticleUp;
+            Vector3 direction = _beamPosition - beamStart;
 
             if (direction.magnitude <= 0) {
                 return;
@@ -123,8 +123,8 @@ namespace BelvoTo.Pelberia.Shared.Tools {
         }
 
         private void OnDestroy() {
-            if (_imatchMaker != null) {
-                _imatchMaker.EventRemotePlayerLeftRoom -= IMathchMaker_EventRemotePlayerLeftRoom;
+            if (_matchMaker != null) {
+                _matchMaker.EventRemotePlayerLeftRoom -= MatchMaker_EventRemotePlayerLeftRoom;
             }
         }
         public (Color, bool) GetBeamStateDouple() {
@@ -191,7 +191,7 @@ namespace BelvoTo.Pelberia.Shared.Tools {
             _laserPointerModel.transform.localRotation = Quaternion.Euler(rotator);
         }
 
-        private void IMathchMaker_EventRemotePlayerLeftRoom(string id, string displayName) {
+        private void MatchMaker_EventRemotePlayerLeftRoom(string id, string displayName) {
             // Only the master client removes a pointer that has lost its owner; a local Destroy is
             // used if the network destroy throws.
             if (Photon.Pun.PhotonNetwork.IsMasterClient && _photonView.Owner == null) {
