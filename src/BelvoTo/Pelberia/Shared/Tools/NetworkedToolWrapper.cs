@@ -123,13 +123,13 @@ namespace BelvoTo.Pelberia.Shared.Tools {
 			DeleteSpawn();
 		}
 
-		private void OnSpawned(GameObject obj) {
+		private void OnSpawned(GameObject tool) {
 			// A wrapper destroyed while its spawn was pending has no use for the tool.
 			if (this == null) {
-				PhotonNetwork.Destroy(obj);
+				PhotonNetwork.Destroy(tool);
 				return;
 			}
-			_spawnedTool = obj;
+			_spawnedTool = tool;
 			_toolTransform = _spawnedTool.transform;
 
 			if (graphicsObject != null) {
