@@ -90,7 +90,7 @@ namespace BelvoTo.Pelberia.Shared
 		/// The parameter is ignored and the fade-out time from Init is used; re-enabling restarts
 		/// Update so the fade-out runs.
 		/// </summary>
-		internal void Close(float _fadeOutSeconds)
+		internal void Close(float fadeOutSeconds)
 		{
 			open = false;
 			enabled = true;
@@ -141,8 +141,7 @@ namespace BelvoTo.Pelberia.Shared
 
 			// The width is clamped down to the wrapped text width so short tips don't get a wide
 			// empty box.
-			Vector2 size = new Vector2(Mathf.Min(preferredSize.x, width), preferredSize.y);
-			_rectTransform.sizeDelta = size;
+			_rectTransform.sizeDelta = new Vector2(Mathf.Min(preferredSize.x, width), preferredSize.y);
 		}
 
 		void PlaceInTopOfCanvas()
