@@ -142,7 +142,7 @@ namespace BelvoTo.Pelberia.Shared.WristMenu
         private PelberiaBackendUserSettings _userBackendState;
         private AnchorAlignmentState _alignmentState;
         private bool _isVrPlatform;
-        private IProcedureViewer _oldProcedureState;
+        private IProcedureViewer _previousProcedureViewer;
 
         
         #region Unity Functions
@@ -156,7 +156,7 @@ namespace BelvoTo.Pelberia.Shared.WristMenu
             PelberiaStateManager.WaitForSingleton<PlatformState>(this, () =>
             {
                 _platformState = PelberiaStateManager.GetSingleton<PlatformState>();
-                _isVrPlatform = (bool) _platformState.IsVR;
+                _isVrPlatform = _platformState.IsVR;
             });
 
             PelberiaStateManager.WaitForSingleton<AnchorAlignmentState>(this, () =>
@@ -220,8 +220,7 @@ namespace BelvoTo.Pelberia.Shared.WristMenu
             var contentSpace = MonoSingleton<ContentSpaceManager>.SafeInstance.CurrentContentSpace;
             if (contentSpace != null)
             {
-                var usingInches = contentSpace.UsingInches;
-                UpdateMeasurementSystem(usingInches);
+                UpdateMeasurementSystem(contentSpace.UsingInches);
                 UpdateARButtonStates(contentSpace);
                 if (contentSpace.IsARSpace)
                 {
@@ -254,13 +253,13 @@ namespace BelvoTo.Pelberia.Shared.WristMenu
                 procedureViewer = _procedureEditorState.CurrentIProcedureViewer.Value;
             }
 
-            if (procedureViewer != _oldProcedureState)
+            if (procedureViewer != _previousProcedureViewer)
             {
-                if (_oldProcedureState != null)
+                if (_previousProcedureViewer != null)
                 {
                     PelberiaStateManager.Unsubscribe<WristMenuFunctions>(this, UpdateProcedureVisibility);
                 }
-                _oldProcedureState = procedureViewer;
+                _previousProcedureViewer = procedureViewer;
                 if(procedureViewer != null)
                 {
                 #if PLATFORM_IOS || PLATFORM_ANDROID
@@ -342,7 +341,7 @@ namespace BelvoTo.Pelberia.Shared.WristMenu
             OnActiveStateChanged(!_isVrPlatform);
         }
         
-        private void ResetButtonStates(ContentSpace obj)
+        private void ResetButtonStates(ContentSpace contentSpace)
         {
             ResetButtonStates();
         }
